@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Web;
+
+namespace APICommon.Common
+{
+    public static class Utils
+    {
+        private static readonly string[] CoverArtExtensions = { ".jpg", ".jpeg", ".png", ".gif" };
+
+        public static URLStructure GetStructureFromURL(string url)
+        {
+            return new URLStructure(url);
+        }
+
+        /// <summary>
+        /// The query string's parameters, URL-decoded when asked; keys keep their order.
+        /// </summary>
+        public static NameValueCollection ParseQueryString(string queryString, bool decode)
+        {
+            if (decode)
+            {
+                return HttpUtility.ParseQueryString(queryString ?? "");
+            }
+            var parameters = new NameValueCollection();
+            foreach (var pair in (queryString ?? "").TrimStart('?').Split('&'))
+            {
+                if (pair.Length == 0) continue;
+                var equals = pair.IndexOf('=');
+                parameters.Add(equals > -1 ? pair.Substring(0, equals) : pair, equals > -1 ? pair.Substring(equals + 1) : "");
+            }
+            return parameters;
+        }
+
+        public static void AddGenreToTrack(DLL_Track track, string genre)
+        {
+            if (string.IsNullOrEmpty(genre))
+            {
+                return;
+            }
+            if (!track.Genres.Exists(g => string.Equals(g, genre, StringComparison.OrdinalIgnoreCase)))
+            {
+                track.Genres.Add(genre);
+            }
+        }
+
+        /// <summary>
+        /// The date format of a day, month and year string such as "25-12-2013" or "2013-12-25";
+        /// null when the order can't be told from the string.
+        /// </summary>
+        public static string GetFormatFromDateString(string dateString, string separator)
+        {
+            var parts = (dateString ?? "").Split(new[] { separator }, StringSplitOptions.None);
+            if (parts.Length != 3)
+            {
+                return null;
+            }
+            if (parts[0].Length == 4)
+            {
+                return "yyyy" + separator + "MM" + separator + "dd";
+            }
+            int middle;
+            if (parts[2].Length == 4 && int.TryParse(parts[1], out middle))
+            {
+                return middle > 12 ? "MM" + separator + "dd" + separator + "yyyy" : "dd" + separator + "MM" + separator + "yyyy";
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Whether a price's format is the lossless or the lossy kind asked for. Stem formats
+        /// match only when stems are not excluded.
+        /// </summary>
+        public static bool TrackFormatMatches(string format, bool lossless, bool excludeStems)
+        {
+            if (string.IsNullOrEmpty(format))
+            {
+                return false;
+            }
+            var lowerFormat = format.ToLowerInvariant();
+            if (excludeStems && lowerFormat.Contains("stem"))
+            {
+                return false;
+            }
+            var isLossless = lowerFormat.Contains("wav") || lowerFormat.Contains("aif") || lowerFormat.Contains("flac") || lowerFormat.Contains("lossless");
+            return lossless == isLossless;
+        }
+
+        public static double ConvertBytesToMegabytes(long bytes)
+        {
+            return bytes / 1024d / 1024d;
+        }
+
+        public static long CalculateFolderSize(string folder)
+        {
+            long size = 0;
+            if (Directory.Exists(folder))
+            {
+                foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                {
+                    size += new FileInfo(file).Length;
+                }
+            }
+            return size;
+        }
+
+        /// <summary>
+        /// Throws on a name that is not a member of the enum.
+        /// </summary>
+        public static T EnumFromString<T>(string value)
+        {
+            return (T)Enum.Parse(typeof(T), value.Trim(), true);
+        }
+
+        public static string GetJustNameFromFilepath(string filePath)
+        {
+            return Path.GetFileName(filePath);
+        }
+
+        public static bool EnsureDirectoryExists(string directory)
+        {
+            if (string.IsNullOrEmpty(directory))
+            {
+                return false;
+            }
+            if (!Directory.Exists(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
+            return Directory.Exists(directory);
+        }
+
+        /// <summary>
+        /// The cover art file saved under this path with any of the image extensions; null when
+        /// there is none.
+        /// </summary>
+        public static string FindCoverArtFileUsingDifferentExtentions(string pathWithoutExtension)
+        {
+            foreach (var extension in CoverArtExtensions)
+            {
+                if (File.Exists(pathWithoutExtension + extension))
+                {
+                    return pathWithoutExtension + extension;
+                }
+            }
+            return null;
+        }
+    }
+}
