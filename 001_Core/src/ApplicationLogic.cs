@@ -5629,7 +5629,7 @@ namespace Core
             {
                 BackgroundJobManager.UpdateGUIForJobState(
                     "Failed", 100, false);
-                LogWriter.Error(ErrorHandling.ExtractExceptionInfo(e, "Update failed"));
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Update failed"));
             }
 
             BackgroundJobManager.CleanupJob();
