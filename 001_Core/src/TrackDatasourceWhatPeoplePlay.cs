@@ -17,7 +17,7 @@ namespace Core
     /// Datasource for one store. It reads release rows from HTML, then loads each release's tracks
     /// from a JSON endpoint.
     /// </summary>
-    public class TrackDatasourceWhatPeoplePlay : TrackDatasourceWithConfig
+    public class TrackDatasourceWhatPeoplePlay : TrackDatasourceHtml
     {
         #region Constructors
 

@@ -146,5 +146,41 @@ namespace APICommon.Common
             }
             return null;
         }
+
+        /// <summary>
+        /// A file path in the preload folder named after the track, with the preview's extension
+        /// (".mp3" when the URL has none), numbered when the name is taken.
+        /// </summary>
+        public static string MakeUniqueSafePreloadPreviewFilepath(string preloadRoot, DLL_Track track, string fileUrl)
+        {
+            var extension = Path.GetExtension(new URLStructure(fileUrl).GetBaseUrl());
+            if (string.IsNullOrEmpty(extension) || extension.Length > 5)
+            {
+                extension = ".mp3";
+            }
+            var name = track.Artist + " - " + track.Title;
+            foreach (var invalid in Path.GetInvalidFileNameChars())
+            {
+                name = name.Replace(invalid, '_');
+            }
+            var path = Path.Combine(preloadRoot, name + extension);
+            for (var number = 2; File.Exists(path); number++)
+            {
+                path = Path.Combine(preloadRoot, name + " (" + number + ")" + extension);
+            }
+            return path;
+        }
+
+        public static void TruncateFile(string filePath, long maxSize)
+        {
+            using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Write))
+            {
+                stream.SetLength(maxSize);
+            }
+        }
+
+        public static string CreateApplicationReport(Exception exception, string reportName, string emailAddress, string description, DLL_Settings settings) { throw new NotImplementedException(); } // PLACEHOLDER
+
+        public static SendCrashReportResult SendApplicationReport(string reportPath) { throw new NotImplementedException(); } // PLACEHOLDER
     }
 }

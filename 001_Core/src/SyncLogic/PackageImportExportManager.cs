@@ -834,7 +834,7 @@ namespace Core.SyncLogic
                         // are then added to the app here rather than by the list manager, so each
                         // one can get its preload file first.
                         _newTracks = new List<DLL_Track>(); // We need to override how the playlist manager handles tracks added so that it can try to download the preloaded version
-                        if (packageDataAccessManager.LoadTrackList(TrackListType.Playlist))
+                        if (packageDataAccessManager.LoadTrackList(TrackListType.Playlist, null, null))
                         {
                             if (BackgroundJobManager.StopIsPending())
                             {
@@ -901,7 +901,7 @@ namespace Core.SyncLogic
                         }
 
                         _newTracks = new List<DLL_Track>(); // We need to override how the shortlist handles tracks added
-                        if (packageDataAccessManager.LoadTrackList(TrackListType.Shortlist))
+                        if (packageDataAccessManager.LoadTrackList(TrackListType.Shortlist, null, null))
                         {
                             foreach (var track in _newTracks)
                             {

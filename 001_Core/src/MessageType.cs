@@ -1,0 +1,22 @@
+// PLACEHOLDER: to be written for real
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using APICommon.Common;
+using APICommon.ActionTracking;
+using APICommon.InAppMessaging;
+using APICommon.TrackDatasourceConfig;
+using APICommon.Devices;
+
+namespace Core
+{
+    public enum MessageType
+    {
+        Error,
+        Exclamation,
+        Question,
+        Information,
+        Warning
+    }
+}

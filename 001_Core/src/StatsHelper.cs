@@ -1,0 +1,18 @@
+// PLACEHOLDER: to be written for real
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using APICommon.Common;
+using APICommon.ActionTracking;
+using APICommon.InAppMessaging;
+using APICommon.TrackDatasourceConfig;
+using APICommon.Devices;
+
+namespace Core
+{
+    public static class StatsHelper
+    {
+        public static void SetAppLogic(ApplicationLogic applicationLogic) { throw new NotImplementedException(); }
+    }
+}

@@ -1,0 +1,21 @@
+// PLACEHOLDER: to be written for real
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using APICommon.Common;
+using APICommon.ActionTracking;
+using APICommon.InAppMessaging;
+using APICommon.TrackDatasourceConfig;
+using APICommon.Devices;
+
+namespace Core.WebDialog
+{
+    public enum WebDialogActions
+    {
+        NewsletterSignup,
+        SendFeedback,
+        FacebookLogin,
+        FacebookLogout
+    }
+}
