@@ -1,5 +1,3 @@
-using VIBlend.Utilities;
-using VIBlend.WinForms.Controls;
 using Core;
 using APICommon.Common;
 using System.Collections.Generic;
@@ -82,7 +80,7 @@ namespace SoundHound
 
         private delegate void HandleGUINotificationMessageCallback(NotificationMessage messageType, string message);
 
-        private delegate void HandleOpenDialogEventCallback(WebDialog.WebDialogSpec webDialogSpec);
+        private delegate void HandleOpenDialogEventCallback(Core.WebDialog.WebDialogSpec webDialogSpec);
 
         /// <summary>
         /// Values are powers of two so modifiers can be combined as flags, for example Control |
