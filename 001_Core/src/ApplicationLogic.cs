@@ -226,6 +226,7 @@ namespace Core
             _platformIdentifier = BuildPlatformIdentifier();
 
             StatsHelper.SetAppLogic(this);
+            BackgroundJobManager.SetAppLogic(this);
             SyncHelper.SetAppLogic(this, environmentSettings);
 
             ShoppingCartHelper.SetAppLogic(this);
@@ -5146,7 +5147,7 @@ namespace Core
         }
 
         // don't modify using ui dispatcher as method might be triggered by exit from installer
-        private void DoJobFrameUpdate(String message, int progress, JobActionResult actionResult, bool showCancelButton)
+        internal void DoJobFrameUpdate(String message, int progress, JobActionResult actionResult, bool showCancelButton)
         {
             if (JobFrameUpdateEvent != null)
                 JobFrameUpdateEvent(message, progress, actionResult, showCancelButton);

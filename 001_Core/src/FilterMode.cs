@@ -1,16 +1,9 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// How FilterManager.FilterTracks treats fetched tracks: Exclude drops the tracks an exclude
+    /// filter matches; Include also keeps only the tracks an include filter (a follow) matches.
+    /// </summary>
     public enum FilterMode
     {
         Include,

@@ -1,18 +1,14 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The fix that FixManager applied, reported with a message through FixActionEvent.
+    /// </summary>
     public enum FixActionCode
     {
-        
+        ClearPreloads,
+        ClearFilters,
+        ResetLastFetchTimes,
+        RepairDatabase,
+        ResetDatabase
     }
 }

@@ -1,18 +1,13 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// Converts audio files; the host program implements it and hands it to ApplicationLogic.
+    /// </summary>
     public interface IAudioConverter
     {
+        /// <summary>
+        /// Writes the WAV file as an AIFF file at aiffFilepath; throws when it fails.
+        /// </summary>
         void ConvertWavToAiff(string wavFilepath, string aiffFilepath);
     }
 }

@@ -1,18 +1,12 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The errors of the media player that ApplicationLogic handles by kind; any other error is
+    /// Other and is told by its error code.
+    /// </summary>
     public enum MediaPlayerCommonError
     {
+        Other,
         SourceNotFound
     }
 }

@@ -1,16 +1,9 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// An error of the media player, handed to ApplicationLogic.MediaPlayerErrorHandler.
+    /// errorCode is the player's own code and sourceURL the preview it was playing.
+    /// </summary>
     public class MediaPlayerError
     {
         public MediaPlayerCommonError commonError;

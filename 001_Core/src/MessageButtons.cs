@@ -1,22 +1,15 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The buttons of a message shown to the user. Core writes Ok and the program writes OK for
+    /// the same thing, so both names are one value.
+    /// </summary>
     public enum MessageButtons
     {
-        Ok,
         OK,
+        OKCancel,
         YesNo,
         YesNoCancel,
-        OKCancel
+        Ok = OK
     }
 }

@@ -1,21 +1,13 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The button the user pressed on a message; Cancel also stands for "nobody answered".
+    /// </summary>
     public enum MessageResult
     {
+        OK,
         Cancel,
         Yes,
-        No,
-        OK
+        No
     }
 }

@@ -1,22 +1,15 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The kind of a message shown to the user. Core writes Exclamation and the program writes
+    /// Warning for the same thing, so both names are one value.
+    /// </summary>
     public enum MessageType
     {
         Error,
-        Exclamation,
-        Question,
         Information,
-        Warning
+        Question,
+        Warning,
+        Exclamation = Warning
     }
 }

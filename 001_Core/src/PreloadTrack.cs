@@ -1,16 +1,11 @@
-// PLACEHOLDER: to be written for real
-using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
 using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
 
 namespace Core
 {
+    /// <summary>
+    /// A track to preload, with the lists it is on; carried by the preload progress event.
+    /// </summary>
     public class PreloadTrack
     {
         public DLL_Track Track { get; set; }

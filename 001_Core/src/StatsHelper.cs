@@ -1,18 +1,15 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// Holds the ApplicationLogic for statistics; nothing reads statistics through it yet.
+    /// </summary>
     public static class StatsHelper
     {
-        public static void SetAppLogic(ApplicationLogic applicationLogic) { throw new NotImplementedException(); }
+        private static ApplicationLogic _applicationLogic;
+
+        public static void SetAppLogic(ApplicationLogic applicationLogic)
+        {
+            _applicationLogic = applicationLogic;
+        }
     }
 }

@@ -1,16 +1,9 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.WebDialog
 {
+    /// <summary>
+    /// What a web dialog is for. The Facebook dialogs report their navigations back to
+    /// ApplicationLogic (LoginToFacebook, PerformFacebookDisconnect); the others only show a page.
+    /// </summary>
     public enum WebDialogActions
     {
         NewsletterSignup,

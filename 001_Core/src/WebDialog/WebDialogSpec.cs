@@ -1,16 +1,11 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.WebDialog
 {
+    /// <summary>
+    /// A web page for the program to show in its browser dialog: URL is opened with PostData (a
+    /// form-encoded body; null or empty for a GET) and Headers (extra request headers, one
+    /// "Name: value" per line). Action tells the program what to report back when the page
+    /// navigates.
+    /// </summary>
     public class WebDialogSpec
     {
         public WebDialogActions Action { get; set; }
