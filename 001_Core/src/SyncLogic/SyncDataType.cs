@@ -1,23 +1,16 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.SyncLogic
 {
+    /// <summary>
+    /// A kind of data in an export package. The names are written into the package's manifest
+    /// and read back by name, so a name must never change.
+    /// </summary>
     public enum SyncDataType
     {
-        Preload,
-        Shortlist,
         Playlist,
+        Shortlist,
         History,
+        Filters,
         Settings,
-        Filters
+        Preload
     }
 }

@@ -1,16 +1,8 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.SyncLogic
 {
+    /// <summary>
+    /// One kind of data to import from a package and how to write it.
+    /// </summary>
     public class SyncImportAction
     {
         public SyncDataType DataType { get; set; }

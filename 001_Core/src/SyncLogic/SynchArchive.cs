@@ -1,16 +1,8 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.SyncLogic
 {
+    /// <summary>
+    /// A package zipped into one file, as written by an export and read by an import.
+    /// </summary>
     public class SynchArchive
     {
         public string Path { get; set; }

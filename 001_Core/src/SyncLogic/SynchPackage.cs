@@ -1,19 +1,25 @@
-// PLACEHOLDER: to be written for real
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
+using System.Globalization;
 
 namespace Core.SyncLogic
 {
+    /// <summary>
+    /// An export package unpacked in RootFolder: its database, its Preload folder and the
+    /// manifest's details. CreationTimestamp is the creation date as ISO 8601 local time, which
+    /// reads back the same whatever the culture.
+    /// </summary>
     public class SynchPackage
     {
-        public SynchPackage(string rootFolder, Version storageVersion, Version applicationVersion, DateTime creationDate, List<SyncDataType> contents) { }
+        public SynchPackage(string rootFolder, Version storageVersion, Version applicationVersion, DateTime creationDate, List<SyncDataType> contents)
+        {
+            RootFolder = rootFolder;
+            StorageVersion = storageVersion;
+            ApplicationVersion = applicationVersion;
+            CreationTimestamp = creationDate.ToString("s", CultureInfo.InvariantCulture);
+            Contents = contents;
+        }
+
         public Version ApplicationVersion { get; set; }
         public List<SyncDataType> Contents { get; set; }
         public string CreationTimestamp { get; set; }

@@ -1,18 +1,11 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core.SyncLogic
 {
+    /// <summary>
+    /// How imported data meets the local data: Overwrite replaces it, Merge adds to it.
+    /// </summary>
     public enum SynchWriteAction
     {
-        Overwrite
+        Overwrite,
+        Merge
     }
 }
