@@ -24,8 +24,6 @@ namespace SoundHound
         private Button addToShortlistButton;
         private Button autoSyncButton;
         private PictureBox localChangesPictureBox;
-        private Label accountLabel;
-        private Label messagesLabel;
         private TabControl trackListsTabControl;
         private TabPage playlistTabPage;
         private TabPage shortlistTabPage;
@@ -37,6 +35,8 @@ namespace SoundHound
         private Button cancelJobButton;
         private StatusStrip statusStrip;
         private ToolStripStatusLabel notificationLabel;
+        private ToolStripStatusLabel accountLabel;
+        private ToolStripStatusLabel messagesLabel;
 
         protected override void Dispose(bool disposing)
         {
@@ -66,8 +66,6 @@ namespace SoundHound
             this.addToShortlistButton = new Button();
             this.autoSyncButton = new Button();
             this.localChangesPictureBox = new PictureBox();
-            this.accountLabel = new Label();
-            this.messagesLabel = new Label();
             this.trackListsTabControl = new TabControl();
             this.playlistTabPage = new TabPage("Playlist");
             this.shortlistTabPage = new TabPage("Shortlist");
@@ -79,8 +77,13 @@ namespace SoundHound
             this.cancelJobButton = new Button();
             this.statusStrip = new StatusStrip();
             this.notificationLabel = new ToolStripStatusLabel();
+            this.accountLabel = new ToolStripStatusLabel();
+            this.messagesLabel = new ToolStripStatusLabel();
 
             // menu
+            this.getLatestMenuItem.Name = "getLatestMenuItem";
+            this.storeChartsMenuItem.Name = "storeChartsMenuItem";
+            this.preloadMenuItem.Name = "preloadMenuItem";
             this.tracksMenuItem.DropDownItems.AddRange(new ToolStripItem[]
             {
                 this.getLatestMenuItem, this.storeChartsMenuItem, this.preloadMenuItem, new ToolStripSeparator(), this.exitMenuItem
@@ -113,17 +116,11 @@ namespace SoundHound
             this.localChangesPictureBox.Name = "localChangesPictureBox";
             this.localChangesPictureBox.Size = new Size(24, 24);
             this.localChangesPictureBox.Margin = new Padding(3, 5, 3, 3);
-            this.accountLabel.Name = "accountLabel";
-            this.accountLabel.AutoSize = true;
-            this.accountLabel.Margin = new Padding(8, 9, 3, 3);
-            this.messagesLabel.Name = "messagesLabel";
-            this.messagesLabel.AutoSize = true;
-            this.messagesLabel.Margin = new Padding(8, 9, 3, 3);
             this.playerPanel.Controls.AddRange(new Control[]
             {
                 this.playButton, this.previousButton, this.nextButton, this.nextArtistButton, this.nextLabelButton,
                 this.skipButton, this.fastListenCheckBox, this.addToShortlistButton, this.autoSyncButton,
-                this.localChangesPictureBox, this.accountLabel, this.messagesLabel
+                this.localChangesPictureBox
             });
 
             // the two lists
@@ -153,9 +150,13 @@ namespace SoundHound
             this.cancelJobButton.Click += this.CancelJobButtonClick;
             this.jobPanel.Controls.AddRange(new Control[] { this.jobLabel, this.jobProgressBar, this.cancelJobButton });
 
-            // notifications
+            // notifications, account and unread messages
             this.notificationLabel.Name = "notificationLabel";
-            this.statusStrip.Items.Add(this.notificationLabel);
+            this.notificationLabel.Spring = true;
+            this.notificationLabel.TextAlign = ContentAlignment.MiddleLeft;
+            this.accountLabel.Name = "accountLabel";
+            this.messagesLabel.Name = "messagesLabel";
+            this.statusStrip.Items.AddRange(new ToolStripItem[] { this.notificationLabel, this.accountLabel, this.messagesLabel });
 
             // the window
             this.Name = "MainGUI";
