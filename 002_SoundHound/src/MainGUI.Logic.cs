@@ -133,6 +133,11 @@ namespace SoundHound
             }
 
             _mediaPlayer.UnloadMedia();
+
+            ApplicationLogic.UpdateJobLabelEvent -= SetJobLabel;
+            ApplicationLogic.AutoSyncPollStarted -= HandleAutoSyncPollStartedEvent;
+            ApplicationLogic.AutoSyncPollFinished -= HandleAutoSyncPollFinishedEvent;
+            ApplicationLogic.AutoSyncLocalQueueChanged -= HandleAutoSyncLocalQueueChanged;
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

@@ -29,7 +29,7 @@ namespace SoundHound
             {
                 Dock = DockStyle.Bottom,
                 Height = 24,
-                BackColor = Color.Transparent,
+                BackColor = Color.Black,
                 ForeColor = Color.White,
                 TextAlign = ContentAlignment.MiddleLeft,
                 Text = "Starting.."
@@ -42,6 +42,7 @@ namespace SoundHound
             _screen = new SplashScreen();
             _screen.Show();
             _screen.Refresh();
+            _screen._messageLabel.Refresh();
         }
 
         public static void ShowMessage(string message)
@@ -50,7 +51,7 @@ namespace SoundHound
                 return;
 
             _screen._messageLabel.Text = message;
-            _screen.Refresh();
+            _screen._messageLabel.Refresh();
         }
 
         public static void CloseScreen()
