@@ -37,6 +37,8 @@ namespace SoundHound
         public MainGUI(bool debug)
         {
             InitializeComponent();
+            // The handle exists from here on, so events raised on other threads before the window
+            // shows are marshalled rather than run on their own thread.
             CreateHandle();
             GUIHelper.BindToGUI(this);
 
