@@ -90,7 +90,7 @@ namespace Core
 		{
 			LogWriter.Debug("Setting up database manager");
 			_databaseFile = dbPath;
-			_databaseManager = new DatabaseManager(dbPath, "DataAccessManager");
+			_databaseManager = new DatabaseManager(dbPath, "DataAccessManager" + dbPath);
 			InitialiseDataStore();
 		}
 

@@ -341,7 +341,7 @@ namespace Core
 
             // Cleared only after the commit, so the named statement stays valid for every row
             // update above.
-            _dataAccessManager.GetDatabaseManager().ClearPreparedStatements(preparedUpdateStatement);
+            _dataAccessManager.GetDatabaseManager().ClearPreparedStatements(new[] {preparedUpdateStatement});
         }
 
         /// <summary>

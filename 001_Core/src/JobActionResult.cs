@@ -1,0 +1,12 @@
+namespace Core
+{
+    /// <summary>
+    /// The outcome of a step of a background job.
+    /// </summary>
+    public enum JobActionResult
+    {
+        Success,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,12 @@
+namespace Core
+{
+    /// <summary>
+    /// The kind of a notification shown to the user.
+    /// </summary>
+    public enum NotificationMessage
+    {
+        General,
+        PlaylistTracksSkipped,
+        TrackAddedToShortlist
+    }
+}
