@@ -90,7 +90,7 @@ namespace Tests
         [Fact]
         public void ApplicationSettingsRoundTrip()
         {
-            var settings = new DLL_Settings { ApplicationInstanceId = "instance-1", ProfileId = 42, CurrencyCode = "EUR", sSortKey = "Artist", AutoSyncActive = true };
+            var settings = new DLL_Settings { ApplicationInstanceId = "instance-1", ProfileId = 42, CurrencyCode = "EUR", sSortKey = "Artist", AutoSyncActive = true, DefaultFetchTimespan = TimeSpan.FromDays(14) };
             Dam.SaveApplicationSettings(settings);
             settings.ProfileId = 43;
             Dam.SaveApplicationSettings(settings);
@@ -99,6 +99,7 @@ namespace Tests
 
             Assert.Equal(SerializerHelper.SerializeToXml(settings), SerializerHelper.SerializeToXml(loaded));
             Assert.Equal(43, loaded.ProfileId);
+            Assert.Equal(TimeSpan.FromDays(14), loaded.DefaultFetchTimespan);
         }
 
         [Fact]

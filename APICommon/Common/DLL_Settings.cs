@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace APICommon.Common
 {
@@ -25,7 +26,18 @@ namespace APICommon.Common
         public string ProxyUsername;
         public string ProxyPassword;
 
+        [XmlIgnore]
         public TimeSpan DefaultFetchTimespan = TimeSpan.FromDays(7);
+
+        /// <summary>
+        /// XmlSerializer writes no value for a TimeSpan, so the stored form is its ticks.
+        /// </summary>
+        [XmlElement("DefaultFetchTimespan")]
+        public long DefaultFetchTimespanTicks
+        {
+            get { return DefaultFetchTimespan.Ticks; }
+            set { DefaultFetchTimespan = TimeSpan.FromTicks(value); }
+        }
         public bool bPreferredFormatIsLossless;
         public bool ExcludeTracksOnCompilations;
         public bool bAutoPreloadAfterGetLatest;
