@@ -103,7 +103,7 @@ namespace Core.SyncLogic
             catch (Exception e)
             {
                 message = DescribeFailure(e, "Export");
-                messageType = MessageType.Error;
+                messageType = BackgroundJobManager.StopIsPending() ? MessageType.Information : MessageType.Error;
             }
             finally
             {
@@ -157,7 +157,7 @@ namespace Core.SyncLogic
             catch (Exception e)
             {
                 message = DescribeFailure(e, "Import");
-                messageType = MessageType.Error;
+                messageType = BackgroundJobManager.StopIsPending() ? MessageType.Information : MessageType.Error;
             }
             finally
             {
