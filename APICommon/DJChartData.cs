@@ -1,12 +1,10 @@
-// PLACEHOLDER: to be written for real
-using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
 
 namespace APICommon
 {
+    /// <summary>
+    /// A DJ's chart offered by the vendor API; Id is what GetChartTracks takes.
+    /// </summary>
     public class DJChartData
     {
         public string DJ { get; set; }

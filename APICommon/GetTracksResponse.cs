@@ -1,12 +1,11 @@
-// PLACEHOLDER: to be written for real
-using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
 using APICommon.Common;
 
 namespace APICommon
 {
+    /// <summary>
+    /// One page of a track list from the vendor API: the tracks from Offset on, out of TotalTracks.
+    /// </summary>
     public class GetTracksResponse
     {
         public int TotalTracks { get; set; }

@@ -1,18 +1,14 @@
-// PLACEHOLDER: to be written for real
-using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.Devices;
 using APICommon.InAppMessaging;
 
 namespace APICommon
 {
+    /// <summary>
+    /// What the profile update brings back, carried as XML in OperationResponse.Message.
+    /// </summary>
     public class ProfileUpdatePiggybackResponse
     {
         public TrackhunterAPI.ApplicationProfile RemoteAppProfile { get; set; }
-        public List<APICommon.InAppMessaging.InAppMessage> InAppMessages { get; set; }
+        public List<InAppMessage> InAppMessages { get; set; }
     }
 }

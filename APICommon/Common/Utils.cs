@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
+using System.Text;
 using System.Web;
+using log4net;
 
 namespace APICommon.Common
 {
     public static class Utils
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         private static readonly string[] CoverArtExtensions = { ".jpg", ".jpeg", ".png", ".gif" };
 
         public static URLStructure GetStructureFromURL(string url)
@@ -179,8 +185,83 @@ namespace APICommon.Common
             }
         }
 
-        public static string CreateApplicationReport(Exception exception, string reportName, string emailAddress, string description, DLL_Settings settings) { throw new NotImplementedException(); } // PLACEHOLDER
+        /// <summary>
+        /// The folder application reports are written to; the temporary folder when not set.
+        /// </summary>
+        public static string ApplicationReportLocation { get; set; }
 
-        public static SendCrashReportResult SendApplicationReport(string reportPath) { throw new NotImplementedException(); } // PLACEHOLDER
+        /// <summary>
+        /// Writes an application report (the exception if any, the user's e-mail address and
+        /// description, the settings with the proxy password masked, the versions) as XML and
+        /// returns the file's path; null when it could not be written.
+        /// </summary>
+        public static string CreateApplicationReport(Exception exception, string reportName, string emailAddress, string description, DLL_Settings settings)
+        {
+            try
+            {
+                var reportSettings = ObjectCopier.Clone(settings);
+                if (reportSettings != null && !string.IsNullOrEmpty(reportSettings.ProxyPassword))
+                {
+                    reportSettings.ProxyPassword = new string('*', reportSettings.ProxyPassword.Length);
+                }
+
+                var versions = new StringBuilder();
+                var entryAssembly = Assembly.GetEntryAssembly();
+                if (entryAssembly != null)
+                {
+                    versions.AppendLine(entryAssembly.GetName().Name + ": " + entryAssembly.GetName().Version);
+                }
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    var name = assembly.GetName();
+                    if (name.Name == "Core" || name.Name == "APICommon")
+                    {
+                        versions.AppendLine(name.Name + ": " + name.Version);
+                    }
+                }
+                versions.Append("Runtime: " + Environment.Version);
+
+                var report = new ApplicationReport
+                {
+                    Name = reportName,
+                    Created = DateTime.Now,
+                    EmailAddress = emailAddress,
+                    Description = description,
+                    ExceptionInfo = exception == null ? null : ErrorHandler.ExtractExceptionInfo(exception, true),
+                    Versions = versions.ToString(),
+                    OperatingSystem = Environment.OSVersion.ToString(),
+                    Settings = reportSettings
+                };
+
+                var folder = string.IsNullOrEmpty(ApplicationReportLocation) ? Path.GetTempPath() : ApplicationReportLocation;
+                EnsureDirectoryExists(folder);
+                var reportPath = Path.Combine(folder, reportName + "_" + report.Created.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".xml");
+                File.WriteAllText(reportPath, SerializerHelper.SerializeToXml(report), Encoding.UTF8);
+                return reportPath;
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed creating application report [" + reportName + "]", false));
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Sends a report written by CreateApplicationReport to the vendor API.
+        /// </summary>
+        public static SendCrashReportResult SendApplicationReport(string reportPath)
+        {
+            try
+            {
+                var report = SerializerHelper.DeserializeFromXml<ApplicationReport>(File.ReadAllText(reportPath, Encoding.UTF8));
+                var response = ApiUtils.Post<ApplicationReport, OperationResponse>("ApplicationReport", report);
+                return new SendCrashReportResult { Successful = response.Success, Message = response.Message };
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed sending application report [" + reportPath + "]", false));
+                return new SendCrashReportResult { Successful = false, Message = "The report could not be sent, please try again later" };
+            }
+        }
     }
 }

@@ -1,14 +1,14 @@
-// PLACEHOLDER: to be written for real
 using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
 
 namespace APICommon.Devices
 {
+    /// <summary>
+    /// An application instance signed in to the profile, as the vendor API lists it.
+    /// </summary>
     public class ProfileDevicesDataModel
     {
+        public string ApplicationInstanceId { get; set; }
+        public string PlatformIdentifier { get; set; }
         public DateTime LastUsed { get; set; }
     }
 }
