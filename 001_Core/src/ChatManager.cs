@@ -1,21 +1,52 @@
-// PLACEHOLDER: to be written for real
 using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using APICommon;
 using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
+using log4net;
 
 namespace Core
 {
+    /// <summary>
+    /// The user's chat account at the vendor: whether it exists and how many messages are unread,
+    /// as the vendor API reports them.
+    /// </summary>
     public static class ChatManager
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         public static int UnreadMessageCount { get; set; }
-        public static bool DoesUserExist(string applicationInstanceId) { throw new NotImplementedException(); }
-        public static string GetSafeUserId(string applicationInstanceId) { throw new NotImplementedException(); }
-        public static void Cleanup() { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Asks the vendor API whether the instance has a chat user, and takes its unread count;
+        /// false when the call fails.
+        /// </summary>
+        public static bool DoesUserExist(string applicationInstanceId)
+        {
+            try
+            {
+                var response = ApiUtils.Post<ChatUserRequest, ChatUserResponse>("Chat/UserExists", new ChatUserRequest { ApplicationInstanceId = applicationInstanceId });
+                UnreadMessageCount = response.UnreadMessageCount;
+                return response.Exists;
+            }
+            catch (Exception e)
+            {
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed checking chat user", false));
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The chat user id of an instance: its id with only letters and digits, in lower case.
+        /// </summary>
+        public static string GetSafeUserId(string applicationInstanceId)
+        {
+            return Regex.Replace(applicationInstanceId ?? "", "[^A-Za-z0-9]", "").ToLowerInvariant();
+        }
+
+        public static void Cleanup()
+        {
+            UnreadMessageCount = 0;
+        }
     }
 }

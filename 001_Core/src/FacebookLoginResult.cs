@@ -1,16 +1,9 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// The outcome of FacebookManager.PerformLogin; ErrorCode says why it failed ("MissingEmail"
+    /// when the user did not grant the e-mail address).
+    /// </summary>
     public class FacebookLoginResult
     {
         public bool LoginSuccessful { get; set; }

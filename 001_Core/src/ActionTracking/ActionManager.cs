@@ -1,36 +1,161 @@
-// PLACEHOLDER: to be written for real
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
+using System.Reflection;
 using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
+using APICommon.Common;
+using log4net;
+using Action = APICommon.ActionTracking.Action;
 
 namespace Core.ActionTracking
 {
+    /// <summary>
+    /// Queues what the user does as actions in the local store; they are sent to the vendor API
+    /// with the next profile update and then marked consumed.
+    /// </summary>
     public static class ActionManager
     {
-        public static void SetDataAccessManager(Core.DataAccessManager dataAccessManager) { throw new NotImplementedException(); }
-        public static void CleanDeadActions() { throw new NotImplementedException(); }
-        public static void SaveCustomEventAction(CustomEvent customEvent) { throw new NotImplementedException(); }
-        public static List<APICommon.ActionTracking.Action> GetActionsToConsumeRemotely() { throw new NotImplementedException(); }
-        public static void MarkActionsConsumed(List<APICommon.ActionTracking.Action> actions) { throw new NotImplementedException(); }
-        public static void SaveAddToShortlistAction(DLL_Track track) { throw new NotImplementedException(); }
-        public static void SaveGetMoreByArtistAction() { throw new NotImplementedException(); }
-        public static void SaveGetMoreByLabelAction() { throw new NotImplementedException(); }
-        public static void SaveSearchAction() { throw new NotImplementedException(); }
-        public static void SaveSearchCancelledAction() { throw new NotImplementedException(); }
-        public static void SaveSearchFinishedAction() { throw new NotImplementedException(); }
-        public static void SaveGetCancelledAction() { throw new NotImplementedException(); }
-        public static void SaveGetFinishedAction() { throw new NotImplementedException(); }
-        public static void SaveGetStoreChartsAction() { throw new NotImplementedException(); }
-        public static void SaveGetLatestAction() { throw new NotImplementedException(); }
-        public static void SaveGetLatestFollowedAction() { throw new NotImplementedException(); }
-        public static void SaveGetPopularAction() { throw new NotImplementedException(); }
-        public static void SaveGetChartPlaylistAction() { throw new NotImplementedException(); }
-        public static void SaveRecheckPricesAction() { throw new NotImplementedException(); }
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        // the most actions sent with one profile update
+        private const int ActionsToSendPerUpdate = 200;
+
+        // actions still unsent after this many days are expired
+        private const int DaysToKeepUnsentActions = 30;
+
+        private static readonly List<ActionCode> ActionCodesToConsumeRemotely = new List<ActionCode>
+        {
+            ActionCode.ActionAddToShortlist,
+            ActionCode.ActionAddToTrackhunterCart,
+            ActionCode.ActionAddToStoreCart,
+            ActionCode.ActionMarkInAppMessageRead,
+            ActionCode.ActionCustomEvent
+        };
+
+        private static DataAccessManager _dataAccessManager;
+
+        public static void SetDataAccessManager(DataAccessManager dataAccessManager)
+        {
+            _dataAccessManager = dataAccessManager;
+        }
+
+        /// <summary>
+        /// Expires the actions that were never sent in time and deletes the consumed and expired ones.
+        /// </summary>
+        public static void CleanDeadActions()
+        {
+            _dataAccessManager.ExpireActions(ActionCodesToConsumeRemotely, DateTime.Now.AddDays(-DaysToKeepUnsentActions));
+            _dataAccessManager.CleanDeadActions();
+        }
+
+        public static List<Action> GetActionsToConsumeRemotely()
+        {
+            return _dataAccessManager.GetActions(ActionCodesToConsumeRemotely, ActionStatus.Pending, ActionsToSendPerUpdate);
+        }
+
+        public static void MarkActionsConsumed(List<Action> actions)
+        {
+            _dataAccessManager.MarkActionsConsumed(actions);
+        }
+
+        public static void SaveAction(Action action)
+        {
+            _dataAccessManager.SaveAction(action);
+        }
+
+        public static void SaveCustomEventAction(CustomEvent customEvent)
+        {
+            SaveAction(new ActionCustomEvent(0, DateTime.Now, ActionStatus.Pending, customEvent));
+        }
+
+        public static void SaveAddToShortlistAction(DLL_Track track)
+        {
+            SaveAction(new ActionAddToShortlist(0, DateTime.Now, ActionStatus.Pending, track));
+        }
+
+        public static void SaveInAppMessageReadAction(string messageId, string actionTaken)
+        {
+            SaveAction(new ActionInAppMessageRead(0, DateTime.Now, ActionStatus.Pending, messageId, actionTaken));
+        }
+
+        public static void SaveGetMoreByArtistAction()
+        {
+            SaveNamedCustomEventAction("GetMoreByArtist");
+        }
+
+        public static void SaveGetMoreByLabelAction()
+        {
+            SaveNamedCustomEventAction("GetMoreByLabel");
+        }
+
+        public static void SaveSearchAction()
+        {
+            SaveNamedCustomEventAction("Search");
+        }
+
+        public static void SaveSearchCancelledAction()
+        {
+            SaveNamedCustomEventAction("SearchCancelled");
+        }
+
+        public static void SaveSearchFinishedAction()
+        {
+            SaveNamedCustomEventAction("SearchFinished");
+        }
+
+        public static void SaveGetCancelledAction()
+        {
+            SaveNamedCustomEventAction("GetCancelled");
+        }
+
+        public static void SaveGetFinishedAction()
+        {
+            SaveNamedCustomEventAction("GetFinished");
+        }
+
+        public static void SaveGetStoreChartsAction()
+        {
+            SaveNamedCustomEventAction("GetStoreCharts");
+        }
+
+        public static void SaveGetLatestAction()
+        {
+            SaveNamedCustomEventAction("GetLatest");
+        }
+
+        public static void SaveGetLatestFollowedAction()
+        {
+            SaveNamedCustomEventAction("GetLatestFollowed");
+        }
+
+        public static void SaveGetPopularAction()
+        {
+            SaveNamedCustomEventAction("GetPopular");
+        }
+
+        public static void SaveGetChartPlaylistAction()
+        {
+            SaveNamedCustomEventAction("GetChartPlaylist");
+        }
+
+        public static void SaveRecheckPricesAction()
+        {
+            SaveNamedCustomEventAction("RecheckPrices");
+        }
+
+        // The jobs are recorded as custom events, the one action code the store keeps for them;
+        // an event that CustomEvent does not name is only logged.
+        private static void SaveNamedCustomEventAction(string eventName)
+        {
+            CustomEvent customEvent;
+
+            if (Enum.TryParse(eventName, out customEvent))
+            {
+                SaveCustomEventAction(customEvent);
+            }
+            else
+            {
+                LogWriter.Debug("Custom event [" + eventName + "] not recorded");
+            }
+        }
     }
 }
