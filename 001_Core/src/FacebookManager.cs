@@ -16,8 +16,10 @@ namespace Core
     /// its login success page with the access token in the address's fragment
     /// ("...login_success.html#access_token=...&amp;expires_in=..."), or with "error=access_denied"
     /// when the user cancels. That address is the response data that LoginIsLikely and
-    /// PerformLogin read. PerformLogin then reads the user's profile (id, name, e-mail) and picture
-    /// from the service. The account is kept in the local store as a FacebookState.
+    /// PerformLogin read. PerformLogin then reads the user's profile with the token
+    /// (graph.../me?fields=id,name,email&amp;access_token=..., answered with the JSON object
+    /// {"id", "name", "email"}) and picture (graph.../{id}/picture). The account is kept in the
+    /// local store as a FacebookState.
     /// </summary>
     public class FacebookManager
     {

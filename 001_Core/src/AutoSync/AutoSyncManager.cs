@@ -570,15 +570,12 @@ namespace Core.AutoSync
             }
         }
 
+        // one by one, as removing many at once would stop the track playing here
         private static void RemoveFromPlaylist(List<DLL_Track> tracks)
         {
-            var playlistTracks = FindInList(_applicationLogic.GetPlaylistManager(), tracks);
-
-            if (playlistTracks.Count > 0)
+            foreach (var playlistTrack in FindInList(_applicationLogic.GetPlaylistManager(), tracks))
             {
-                _applicationLogic.GetPlaylistManager().RemoveTracksFromList(playlistTracks, false);
-                _applicationLogic.RaiseTracksRemovedFromPlaylistEvent(playlistTracks);
-                _applicationLogic.RaisePlaylistChangedEvent();
+                _applicationLogic.RemoveTrackFromPlaylist(playlistTrack, false, false);
             }
         }
 
