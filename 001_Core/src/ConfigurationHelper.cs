@@ -30,7 +30,6 @@ namespace Core
 
         public static string sConfigurationPath;
         public static string sApplicationInstallPath;
-        public static string sApplicationReportLocation;
 
         /// <summary>
         /// The what's-new text shipped in the install path.
@@ -58,7 +57,7 @@ namespace Core
 
         public static void SetApplicationReportLocation(string path)
         {
-            sApplicationReportLocation = path;
+            Utils.ApplicationReportLocation = path;
         }
 
         public string GetPlaylistStoragePath()

@@ -209,7 +209,7 @@ namespace Core
             {
                 OpenWebDialogEvent(new WebDialogSpec
                 {
-                    Action = WebDialogActions.FacebookLogin,
+                    Action = WebDialogActions.FacebookShare,
                     Title = "Share on Facebook",
                     URL = DialogBaseUrl + "/dialog/feed" +
                           "?app_id=" + ClientId +

@@ -46,6 +46,19 @@ namespace APICommon.ActionTracking
     {
         ApplicationStartup,
         HousekeepingPlaylistListened,
-        HousekeepingIdle
+        HousekeepingIdle,
+        GetMoreByArtist,
+        GetMoreByLabel,
+        Search,
+        SearchCancelled,
+        SearchFinished,
+        GetCancelled,
+        GetFinished,
+        GetStoreCharts,
+        GetLatest,
+        GetLatestFollowed,
+        GetPopular,
+        GetChartPlaylist,
+        RecheckPrices
     }
 }

@@ -79,83 +79,67 @@ namespace Core.ActionTracking
 
         public static void SaveGetMoreByArtistAction()
         {
-            SaveNamedCustomEventAction("GetMoreByArtist");
+            SaveCustomEventAction(CustomEvent.GetMoreByArtist);
         }
 
         public static void SaveGetMoreByLabelAction()
         {
-            SaveNamedCustomEventAction("GetMoreByLabel");
+            SaveCustomEventAction(CustomEvent.GetMoreByLabel);
         }
 
         public static void SaveSearchAction()
         {
-            SaveNamedCustomEventAction("Search");
+            SaveCustomEventAction(CustomEvent.Search);
         }
 
         public static void SaveSearchCancelledAction()
         {
-            SaveNamedCustomEventAction("SearchCancelled");
+            SaveCustomEventAction(CustomEvent.SearchCancelled);
         }
 
         public static void SaveSearchFinishedAction()
         {
-            SaveNamedCustomEventAction("SearchFinished");
+            SaveCustomEventAction(CustomEvent.SearchFinished);
         }
 
         public static void SaveGetCancelledAction()
         {
-            SaveNamedCustomEventAction("GetCancelled");
+            SaveCustomEventAction(CustomEvent.GetCancelled);
         }
 
         public static void SaveGetFinishedAction()
         {
-            SaveNamedCustomEventAction("GetFinished");
+            SaveCustomEventAction(CustomEvent.GetFinished);
         }
 
         public static void SaveGetStoreChartsAction()
         {
-            SaveNamedCustomEventAction("GetStoreCharts");
+            SaveCustomEventAction(CustomEvent.GetStoreCharts);
         }
 
         public static void SaveGetLatestAction()
         {
-            SaveNamedCustomEventAction("GetLatest");
+            SaveCustomEventAction(CustomEvent.GetLatest);
         }
 
         public static void SaveGetLatestFollowedAction()
         {
-            SaveNamedCustomEventAction("GetLatestFollowed");
+            SaveCustomEventAction(CustomEvent.GetLatestFollowed);
         }
 
         public static void SaveGetPopularAction()
         {
-            SaveNamedCustomEventAction("GetPopular");
+            SaveCustomEventAction(CustomEvent.GetPopular);
         }
 
         public static void SaveGetChartPlaylistAction()
         {
-            SaveNamedCustomEventAction("GetChartPlaylist");
+            SaveCustomEventAction(CustomEvent.GetChartPlaylist);
         }
 
         public static void SaveRecheckPricesAction()
         {
-            SaveNamedCustomEventAction("RecheckPrices");
-        }
-
-        // The jobs are recorded as custom events, the one action code the store keeps for them;
-        // an event that CustomEvent does not name is only logged.
-        private static void SaveNamedCustomEventAction(string eventName)
-        {
-            CustomEvent customEvent;
-
-            if (Enum.TryParse(eventName, out customEvent))
-            {
-                SaveCustomEventAction(customEvent);
-            }
-            else
-            {
-                LogWriter.Debug("Custom event [" + eventName + "] not recorded");
-            }
+            SaveCustomEventAction(CustomEvent.RecheckPrices);
         }
     }
 }

@@ -9,6 +9,7 @@ namespace Core.WebDialog
         NewsletterSignup,
         SendFeedback,
         FacebookLogin,
-        FacebookLogout
+        FacebookLogout,
+        FacebookShare
     }
 }
