@@ -1,16 +1,9 @@
-// PLACEHOLDER: to be written for real
-using System;
-using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using APICommon.Common;
-using APICommon.ActionTracking;
-using APICommon.InAppMessaging;
-using APICommon.TrackDatasourceConfig;
-using APICommon.Devices;
-
 namespace Core
 {
+    /// <summary>
+    /// One track of a release as the release-list endpoint returns it (see WPPData); the field
+    /// names are the JSON keys. The price is the store's euro amount as text.
+    /// </summary>
     public class WPPReleaseTrack
     {
         public string name;
