@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Core;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the stores' stand-in (stubs/WebStandIn) on a free port for the tests of a class and
+    /// sends every fetch through it: ContentFetcher's proxy for the datasources, the default proxy
+    /// for the exchange-rate feed and cover downloads.
+    /// </summary>
+    public sealed class StandInFixture : IDisposable
+    {
+        private readonly Process _process;
+
+        public int Port { get; private set; }
+
+        public StandInFixture()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "SoundHound.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            var exe = Path.Combine(root, "stubs", "WebStandIn", "bin", "Debug", "net48", "WebStandIn.exe");
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetDirectoryName(exe)
+            });
+            string line;
+            while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on"))
+            {
+            }
+            // The stand-in logs a line per request; reading them keeps its pipe from filling.
+            new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            UseProxy(Port);
+        }
+
+        /// <summary>
+        /// Points every fetch at a proxy on this port of the loopback address.
+        /// </summary>
+        public static void UseProxy(int port)
+        {
+            var proxy = new WebProxy("http://127.0.0.1:" + port);
+            ContentFetcher.SetProxy(proxy);
+            WebRequest.DefaultWebProxy = proxy;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+            }
+            _process.Dispose();
+        }
+    }
+}
