@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using APICommon.Common;
+using Core;
+using Core.SyncLogic;
+using Mono.Data.Sqlite;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs of ApplicationLogic that run without the maker's server, driven as the window
+    /// drives them, against the stores' stand-in. In the last 7 days HtmlStore's House lists
+    /// three Kira Vale tracks on Northbound Audio and two Ostrander tracks on Tessellate Records.
+    /// </summary>
+    public class ApplicationLogicTests : IClassFixture<StandInFixture>
+    {
+        public ApplicationLogicTests(StandInFixture standIn)
+        {
+            StandInFixture.UseProxy(standIn.Port);
+        }
+
+        private static AppSession StartWithStores(string dataFolder, params string[] stores)
+        {
+            var session = new AppSession(dataFolder, s => { s.GeoLocationCountryCode = "GB"; s.CurrencyCode = "GBP"; });
+            session.App.RefreshExchangeRates();
+            session.App.SetPreferredDatasourceGenres(stores.ToList(), new List<string> { "House" });
+            return session;
+        }
+
+        private static AppSession StartWithLatest(string dataFolder = null)
+        {
+            var session = StartWithStores(dataFolder, "HtmlStore");
+            session.App.GetLatestTracks(7);
+            session.WaitForJob();
+            return session;
+        }
+
+        private static string Names(IEnumerable<DLL_Track> tracks)
+        {
+            return string.Join(", ", tracks.Select(t => t.Artist + " - " + t.Title).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void GetLatestFillsThePlaylist()
+        {
+            using (var session = StartWithLatest())
+            {
+                var playlist = session.App.GetPlaylistArray();
+
+                Assert.Equal("Kira Vale - Low Tide (Original Mix), Kira Vale - Midnight Signal (Dub Mix), Kira Vale - Midnight Signal (Original Mix), Ostrander - Copper Sky (Extended Mix), Ostrander - Copper Sky (Lenny Marsh Remix)", Names(playlist));
+                Assert.All(playlist, t => Assert.Equal("GBP", t.Prices[0].Currency));
+                Assert.All(playlist, t => Assert.StartsWith("http://html-store.example/", t.PreviewURL));
+            }
+        }
+
+        [Fact]
+        public void NextPreviousAndNextArtistMoveTheCursorAndMarkListened()
+        {
+            using (var session = StartWithLatest())
+            {
+                var playlist = session.App.GetPlaylistArray();
+                session.App.PlayFromPlaylistTrack(playlist[0]);
+                Assert.Same(playlist[0], session.App.GetPlayingTrack());
+
+                session.App.PlayNextPlaylistTrack();
+                Assert.Same(playlist[1], session.App.GetPlayingTrack());
+                Assert.True(playlist[0].Listened);
+
+                session.App.PlayPreviousPlaylistTrack();
+                Assert.Same(playlist[0], session.App.GetPlayingTrack());
+
+                session.App.PlayNextArtistPlaylistTrack();
+                Assert.NotEqual(playlist[0].Artist, session.App.GetPlayingTrack().Artist);
+                // The store's previews expire, so each play asks for a freshly stamped URL.
+                Assert.Equal(new URLStructure(session.App.GetPlayingTrack().PreviewURL).GetBaseUrl(), new URLStructure(session.Player.PlayedUrls.Last()).GetBaseUrl());
+            }
+        }
+
+        [Fact]
+        public void LikingATrackAddsItToTheShortlist()
+        {
+            using (var session = StartWithLatest())
+            {
+                var track = session.App.GetPlaylistArray()[2];
+
+                Assert.True(session.App.LikePlaylistTrack(track, true));
+
+                Assert.Equal(track.Title, Assert.Single(session.App.GetShortlistArray()).Title);
+            }
+        }
+
+        [Fact]
+        public void AFilterRemovesMatchingTracks()
+        {
+            using (var session = StartWithLatest())
+            {
+                session.App.AddFilterAndFilterPlaylist(new DLL_Filter("artist", "exclude", "ostrander", "contains"));
+                session.WaitForJob();
+
+                Assert.DoesNotContain(session.App.GetPlaylistArray(), t => t.Artist == "Ostrander");
+                Assert.Equal(3, session.App.GetPlaylistArray().Count);
+            }
+        }
+
+        [Fact]
+        public void RemovingByLabelFollowsTheLabelCounts()
+        {
+            using (var session = StartWithLatest())
+            {
+                var counts = session.App.GetPlaylistLabelCounts();
+                Assert.Equal(new[] { "Northbound Audio:3", "Tessellate Records:2" }, counts.Select(c => c.Key + ":" + c.Value).OrderBy(c => c));
+
+                session.App.RemoveTracksFromPlaylistByLabel("Tessellate Records");
+                session.WaitForJob();
+
+                Assert.All(session.App.GetPlaylistArray(), t => Assert.Equal("Northbound Audio", t.PublishingLabel));
+                Assert.Equal("Northbound Audio:3", string.Join(",", session.App.GetPlaylistLabelCounts().Select(c => c.Key + ":" + c.Value)));
+            }
+        }
+
+        [Fact]
+        public void PreloadingWritesThePreviewFiles()
+        {
+            using (var session = StartWithLatest())
+            {
+                session.App.PreloadTracks(TrackListType.Playlist);
+                session.WaitForJob();
+
+                var playlist = session.App.GetPlaylistArray();
+                Assert.All(playlist, t => Assert.True(t.IsPreloaded() && File.Exists(t.PreloadedPreviewURL) && new FileInfo(t.PreloadedPreviewURL).Length > 0, t.Title));
+                Assert.Equal(playlist.Count, Directory.GetFiles(Path.Combine(session.DataFolder, "preload")).Length);
+            }
+        }
+
+        [Fact]
+        public void RecheckingPricesAddsTheOtherStoresPricesToTheShortlist()
+        {
+            using (var session = StartWithStores(null, "HtmlStore", "JsonStore"))
+            {
+                session.App.GetLatestTracks(7);
+                session.WaitForJob();
+                var track = session.App.GetPlaylistArray().First(t => t.Title == "Low Tide (Original Mix)");
+                session.App.LikePlaylistTrack(track, true);
+                var liked = session.App.GetShortlistArray().Single();
+                var storesBefore = liked.Prices.Select(p => p.Source).Distinct().Count();
+
+                session.App.RecheckPrices();
+                session.WaitForJob();
+
+                liked = session.App.GetShortlistArray().Single();
+                Assert.True(liked.Prices.Select(p => p.Source).Distinct().Count() > storesBefore, string.Join(";", liked.Prices.Select(p => p.Source + " " + p.Currency + " " + p.Price)));
+                Assert.StartsWith("£", session.App.GetCheapestPriceForTrackAsString(liked).Split(',').Last());
+            }
+        }
+
+        [Fact]
+        public void AHeardTrackIsSkippedOnTheNextGetLatest()
+        {
+            using (var session = StartWithLatest())
+            {
+                var heard = session.App.GetPlaylistArray().First(t => t.Title == "Low Tide (Original Mix)");
+                session.App.MarkPlaylistTrackAsListened(heard, true);
+                session.App.ClearPlaylist();
+
+                session.App.GetLatestTracks(7);
+                session.WaitForJob();
+
+                Assert.Equal(4, session.App.GetPlaylistArray().Count);
+                Assert.DoesNotContain(session.App.GetPlaylistArray(), t => t.Title == heard.Title);
+            }
+        }
+
+        [Fact]
+        public void AnExportedPackageRestoresThePlaylistInAFreshDataFolder()
+        {
+            var package = Path.Combine(Path.GetTempPath(), "sh-test-" + Guid.NewGuid().ToString("N") + SyncHelper.PackageFileExtension);
+            try
+            {
+                string exported;
+                using (var session = StartWithLatest())
+                {
+                    exported = Names(session.App.GetPlaylistArray());
+                    Assert.True(SyncHelper.ExportPackage(package, new List<SyncDataType> { SyncDataType.Playlist }));
+                    session.WaitForJob();
+                }
+                Assert.True(File.Exists(package));
+
+                using (var session = new AppSession())
+                {
+                    Assert.Empty(session.App.GetPlaylistArray());
+                    Assert.True(SyncHelper.ImportPackage(package, new List<SyncImportAction> { new SyncImportAction { DataType = SyncDataType.Playlist, WriteAction = SynchWriteAction.Overwrite } }));
+                    session.WaitForJob();
+
+                    Assert.Equal(exported, Names(session.App.GetPlaylistArray()));
+                }
+            }
+            finally
+            {
+                File.Delete(package);
+            }
+        }
+
+        [Fact]
+        public void ClosingSavesTheListsFiltersAndSettings()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "sh-test-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var session = StartWithLatest(folder))
+                {
+                    session.App.MarkPlaylistTrackAsListened(session.App.GetPlaylistArray()[0], true);
+                    session.App.LikePlaylistTrack(session.App.GetPlaylistArray()[1], true);
+                    session.App.FollowArtist("Ostrander");
+                    session.App.SetPlayerButtonSkipAmount(35);
+                }
+
+                using (var session = new AppSession(folder))
+                {
+                    Assert.Equal(4, session.App.GetPlaylistArray().Count);
+                    Assert.Single(session.App.GetShortlistArray());
+                    Assert.Contains("Ostrander", session.App.GetFollowedArtists());
+                    Assert.Equal(35, session.App.GetPlayerButtonSkipAmount());
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void TheStorageMigrationGivesOldPricesTheirStoresCurrency()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "sh-test-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (StartWithLatest(folder))
+                {
+                }
+                // Prices as the older storage kept them: source and price, no currency.
+                using (var connection = new SqliteConnection("URI=file:" + Path.Combine(folder, "trackhunter.s3db")))
+                {
+                    connection.Open();
+                    using (var command = new SqliteCommand("update Playlist set Prices = 'HtmlStore|1.16'", connection))
+                    {
+                        Assert.Equal(5, command.ExecuteNonQuery());
+                    }
+                }
+
+                using (var session = new AppSession(folder))
+                {
+                    Assert.False(session.App.StorageMigrationRequired());
+                    Assert.All(session.App.GetPlaylistArray(), t => Assert.Equal("HtmlStore GBP 1.16", t.Prices.Single().Source + " " + t.Prices.Single().Currency + " " + t.Prices.Single().Price));
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
