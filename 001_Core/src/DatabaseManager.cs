@@ -31,6 +31,7 @@ namespace Core
         /// Counts repair attempts over the life of this instance; it is only used in log messages.
         /// </summary>
         private int _dbFixAttemptCount ;
+        private bool _fixingDatabase;
 
         private SqliteTransaction _activeTransaction;
 
@@ -475,12 +476,15 @@ namespace Core
         /// </summary>
         internal void TryFixDatabase()
         {
+            if (_fixingDatabase) return;
+            _fixingDatabase = true;
             _dbFixAttemptCount += 1;
             LogWriter.Warn(string.Format("Trying to fix the database Attempt[{0}]..",_dbFixAttemptCount));
             // The pause gives other users of the shared connection a moment before the rebuild is
             // attempted.
             Thread.Sleep(500);
             ExecuteNonQuery("REINDEX");
+            _fixingDatabase = false;
         }
 
         /// <summary>

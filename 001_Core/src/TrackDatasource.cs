@@ -2025,7 +2025,7 @@ namespace Core
       if (!string.IsNullOrEmpty(searchCriteria.Title))
       {
         title = searchCriteria.Title;
-        var stripped = StringHelper.RemoveOriginalMixSuffixFromTrackTitle(title);
+        title = StringHelper.RemoveOriginalMixSuffixFromTrackTitle(title).Trim();
       }
 
       if (!String.IsNullOrEmpty(BaseSearchURL))
