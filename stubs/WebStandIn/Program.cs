@@ -7,6 +7,8 @@
 //   html-store.example                                        HtmlStoreSite
 //   json-store.example                                        JsonStoreSite
 //   <country code>.fxexchangerate.com                         ExchangeRateFeed
+//   api.vendor-site.example (the maker's server)              ApiSite, from data/api.xml
+//   www.facebook.com, graph.facebook.com (the sign-in)        FacebookSite
 // Any other host gets 404; https (CONNECT) gets 501.
 //
 // Usage: mono WebStandIn.exe <port> [dataFolder]
@@ -34,7 +36,8 @@ namespace WebStandIn
                 new BeatportSite(catalogue),
                 new HtmlStoreSite(catalogue),
                 new JsonStoreSite(catalogue),
-                new ExchangeRateFeed(catalogue)
+                new ExchangeRateFeed(catalogue),
+                new ApiSite(dataFolder), new FacebookSite()
             });
             server.Run(port);
             return 0;
