@@ -1,0 +1,460 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using APICommon.ActionTracking;
+using APICommon.Common;
+using APICommon.Devices;
+using Core;
+using Core.ActionTracking;
+using Core.AutoSync;
+using Core.WebDialog;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs that go through the maker's server (issue 6), each driving ApplicationLogic as the
+    /// window does, against the stand-in (stubs/WebStandIn: ApiSite and FacebookSite) started once
+    /// for the class. Each run of the program has its own data folder; a second ApplicationLogic on
+    /// a folder is the program started again. Users and genres are new in each test, as the
+    /// stand-in keeps what every test sent it.
+    /// </summary>
+    public class ServerTests : IClassFixture<ServerTests.ServerStandIn>, IDisposable
+    {
+        private readonly ServerStandIn _standIn;
+        private readonly List<string> _folders = new List<string>();
+        private readonly List<ProgramRun> _runs = new List<ProgramRun>();
+
+        public ServerTests(ServerStandIn standIn)
+        {
+            _standIn = standIn;
+            _standIn.Reachable(true);
+        }
+
+        public void Dispose()
+        {
+            _standIn.Reachable(true);
+            foreach (var run in _runs)
+            {
+                run.Logic.GetDataAccessManager().GetDatabaseManager().Cleanup();
+            }
+            foreach (var folder in _folders)
+            {
+                try
+                {
+                    Directory.Delete(folder, true);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        [Fact]
+        public void StartUpProfileUpdateSendsTheQueuedActionsAndMarksThemConsumed()
+        {
+            var folder = NewFolder();
+            var firstRun = Start(folder);
+            firstRun.Logic.LikePlaylistTrack(Track("Queued Up", "Kira Vale", "Deep House"), true);
+            Assert.Contains(ActionManager.GetActionsToConsumeRemotely(), a => a.Code == ActionCode.ActionAddToShortlist);
+
+            // the program ends without closing, so the like is still queued when it starts again
+            var secondRun = Start(folder);
+
+            var queued = ActionManager.GetActionsToConsumeRemotely();
+            Assert.Equal(new List<ActionCode> { ActionCode.ActionCustomEvent }, queued.Select(a => a.Code).ToList());
+            Assert.Equal(CustomEvent.ApplicationStartup.ToString(), queued[0].Data);
+            Assert.Equal("welcome-charts", secondRun.Logic.GetInAppMessage().MessageID);
+        }
+
+        [Fact]
+        public void PopularTracksReachThePlaylist()
+        {
+            var genre = "Popular " + Guid.NewGuid().ToString("N");
+            var everywhere = Track("Liked Everywhere", "Ostrander", genre);
+            var once = Track("Liked Once", "Deltaform", genre);
+            foreach (var likes in new[] { new[] { everywhere, once }, new[] { everywhere } })
+            {
+                var run = Start(NewFolder());
+                foreach (var track in likes)
+                {
+                    run.Logic.LikePlaylistTrack(track, true);
+                }
+                Close(run);
+            }
+            var listener = Start(NewFolder());
+
+            listener.Logic.GetPopularTracks(new List<string> { genre });
+            WaitForJob();
+
+            Assert.Equal(new[] { "Liked Everywhere", "Liked Once" }, listener.Added.Select(t => t.Title));
+            Assert.Equal(2, listener.Logic.GetPlaylistArray().Count(t => t.Genres.Contains(genre)));
+        }
+
+        [Fact]
+        public void DjChartTracksReachThePlaylist()
+        {
+            var run = Start(NewFolder());
+
+            var chart = run.Logic.GetDJChartOptions(new List<string> { "Drum and Bass" }).Cast<KeyValuePair<string, string>>().Single();
+            run.Logic.GetTracksFromChart(chart.Value);
+            WaitForJob();
+
+            Assert.Equal("Deltaform - Rollers Only (Drum and Bass)", chart.Key);
+            Assert.Equal(new[] { "Night Bus (Original Mix)", "Sub Zero Transit (Original Mix)" }, run.Logic.GetPlaylistArray().Select(t => t.Title).OrderBy(t => t));
+            Assert.All(run.Logic.GetPlaylistArray(), t => Assert.Equal("Beatport", t.Sources.Single().Source));
+        }
+
+        [Fact]
+        public void SigningInGivesAProfileIdAndConnectsTheAccount()
+        {
+            var user = NewUser();
+            var run = Start(NewFolder());
+            var connectionChanges = 0;
+            run.Logic.AccountConnectionStateChanged += () => connectionChanges++;
+
+            Assert.True(SignIn(run, user));
+
+            Assert.True(run.Logic.IsConnectedToFacebook(false));
+            Assert.Equal(user + "@mail.example", run.Logic.GetUsersEmailAddress());
+            Assert.True(int.Parse(run.Logic.GetRemoteProfileID()) >= 0);
+            Assert.Equal(1, connectionChanges);
+            Assert.Contains("Facebook connected", run.Messages);
+
+            var sameUserElsewhere = Start(NewFolder());
+            Assert.True(SignIn(sameUserElsewhere, user));
+            Assert.Equal(run.Logic.GetRemoteProfileID(), sameUserElsewhere.Logic.GetRemoteProfileID());
+            var otherUser = Start(NewFolder());
+            Assert.True(SignIn(otherUser, NewUser()));
+            Assert.NotEqual(run.Logic.GetRemoteProfileID(), otherUser.Logic.GetRemoteProfileID());
+        }
+
+        [Fact]
+        public void ShortlistedTrackReachesTheOtherDeviceAfterAnAutoSyncPoll()
+        {
+            var user = NewUser();
+            var laptopFolder = NewFolder();
+            var desktopFolder = NewFolder();
+            foreach (var folder in new[] { laptopFolder, desktopFolder })
+            {
+                var firstRun = Start(folder);
+                SignIn(firstRun, user);
+                Poll(() => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
+                Close(firstRun);
+            }
+
+            var laptop = Start(laptopFolder);
+            laptop.Logic.LikePlaylistTrack(Track("Synced Across", "Ada Krell", "Techno"), true);
+            Assert.True(laptop.Logic.AutoSyncLocalChangesExist());
+            Poll(laptop.Logic.DoAutoSync);
+            Assert.False(laptop.Logic.AutoSyncLocalChangesExist());
+            Close(laptop);
+
+            var desktop = Start(desktopFolder);
+            Assert.DoesNotContain(desktop.Logic.GetShortlistArray(), t => t.Title == "Synced Across");
+            Poll(desktop.Logic.DoAutoSync);
+
+            Assert.Contains(desktop.Logic.GetShortlistArray(), t => t.Title == "Synced Across" && t.Artist == "Ada Krell");
+            Assert.Contains(desktop.Liked, t => t.Title == "Synced Across");
+        }
+
+        [Fact]
+        public void DevicesListShowsEachSignedInInstanceAndADeviceCanBeRemoved()
+        {
+            var user = NewUser();
+            var phone = Start(NewFolder());
+            SignIn(phone, user);
+            var desktop = Start(NewFolder());
+            SignIn(desktop, user);
+
+            var devices = AccountDevices(desktop);
+            Assert.Equal(new[] { desktop.Logic.GetAppInstanceID(), phone.Logic.GetAppInstanceID() }, devices.Select(d => d.ApplicationInstanceId));
+            Assert.All(devices, d => Assert.StartsWith("Windows", d.PlatformIdentifier));
+            Assert.True(devices[0].LastUsed >= devices[1].LastUsed);
+
+            Assert.True(desktop.Logic.RemoveDeviceFromAccount(phone.Logic.GetAppInstanceID()));
+            Assert.Equal(new[] { desktop.Logic.GetAppInstanceID() }, AccountDevices(desktop).Select(d => d.ApplicationInstanceId));
+            Assert.False(desktop.Logic.RemoveDeviceFromAccount(phone.Logic.GetAppInstanceID()));
+        }
+
+        [Fact]
+        public void UpdateIsFoundAndDownloaded()
+        {
+            var run = Start(NewFolder());
+            var notified = false;
+            var downloaded = new ManualResetEventSlim();
+            run.Logic.NotifyUserOfUpdateEvent += () => notified = true;
+            run.Logic.DownloadCompleteEvent += downloaded.Set;
+
+            Assert.True(run.Logic.CheckForUpdates());
+
+            Assert.True(notified);
+            Assert.True(downloaded.Wait(TimeSpan.FromSeconds(30)));
+            Assert.StartsWith("Trackhunter 1.1.0.0 update package", File.ReadAllText(run.Environment.TempAppUpdateFilePath));
+            Assert.False(run.Logic.CheckForUpdates());
+        }
+
+        [Fact]
+        public void UnreachableServerLeavesTheStartUpActionsAndTheAutoSyncChangesQueued()
+        {
+            var folder = NewFolder();
+            var firstRun = Start(folder);
+            SignIn(firstRun, NewUser());
+            Poll(() => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
+            firstRun.Logic.LikePlaylistTrack(Track("Kept Back", "Juno Park", "Tech House"), true);
+            _standIn.Reachable(false);
+            Close(firstRun);
+
+            var secondRun = Start(folder);
+            Assert.Contains(ActionManager.GetActionsToConsumeRemotely(), a => a.Code == ActionCode.ActionAddToShortlist);
+
+            Poll(secondRun.Logic.DoAutoSync);
+            Assert.Contains("AutoSync can't reach the server at the moment, it will try again later", secondRun.Notifications);
+            Assert.True(secondRun.Logic.AutoSyncLocalChangesExist());
+
+            _standIn.Reachable(true);
+            Poll(secondRun.Logic.DoAutoSync);
+            Assert.False(secondRun.Logic.AutoSyncLocalChangesExist());
+        }
+
+        #region The window's side
+
+        /// <summary>
+        /// One run of the program: what the window would show is recorded, and every question is
+        /// answered yes (but for the offer to send feedback on exit).
+        /// </summary>
+        private class ProgramRun
+        {
+            public ApplicationLogic Logic;
+            public TestEnvironment Environment;
+            public WebDialogSpec LastDialog;
+            public readonly List<string> Messages = new List<string>();
+            public readonly List<string> Notifications = new List<string>();
+            public readonly List<DLL_Track> Added = new List<DLL_Track>();
+            public readonly List<DLL_Track> Liked = new List<DLL_Track>();
+        }
+
+        private ProgramRun Start(string folder)
+        {
+            var run = new ProgramRun { Environment = new TestEnvironment(folder) };
+            run.Logic = new ApplicationLogic((l, m) => { }, run.Environment, new SilentPlayer(), null);
+            run.Logic.ShowMessageEvent += (title, message, type, buttons) =>
+            {
+                run.Messages.Add(title);
+                return title == "Feedback" ? MessageResult.No : MessageResult.Yes;
+            };
+            run.Logic.ShowNotificationMessageEvent += (type, message) => run.Notifications.Add(message);
+            run.Logic.OpenWebDialogEvent += spec => run.LastDialog = spec;
+            run.Logic.TracksAddedToPlaylistEvent += tracks => run.Added.AddRange(tracks);
+            run.Logic.TrackLikedEvent += track => run.Liked.Add(track);
+            run.Logic.LoadTrackListData();
+            WaitForJob();
+            _runs.Add(run);
+            return run;
+        }
+
+        private static void Close(ProgramRun run)
+        {
+            Assert.True(run.Logic.CloseApplication());
+        }
+
+        /// <summary>
+        /// Connects as the window does: opens the sign-in dialog, signs in there as the user and
+        /// hands the address the dialog ends on to LoginToFacebook.
+        /// </summary>
+        private static bool SignIn(ProgramRun run, string user)
+        {
+            run.Logic.ConnectToFacebook();
+            Assert.Equal(WebDialogActions.FacebookLogin, run.LastDialog.Action);
+            string page;
+            using (var client = new WebClient())
+            {
+                page = client.DownloadString(run.LastDialog.URL + "&user=" + user);
+            }
+            var endAddress = WebUtility.HtmlDecode(Regex.Match(page, "id=\"continue\" href=\"([^\"]*)\"").Groups[1].Value);
+            return run.Logic.LoginToFacebook(endAddress);
+        }
+
+        /// <summary>
+        /// Does what starts an AutoSync poll and waits until the poll has finished.
+        /// </summary>
+        private static void Poll(System.Action startPoll)
+        {
+            WaitForJob();
+            var finished = new ManualResetEventSlim();
+            AutoSyncManager.AutoSyncPollFinishedEventHandler handler = finished.Set;
+            ApplicationLogic.AutoSyncPollFinished += handler;
+            try
+            {
+                startPoll();
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(30)), "the AutoSync poll did not finish");
+            }
+            finally
+            {
+                ApplicationLogic.AutoSyncPollFinished -= handler;
+            }
+        }
+
+        private static List<ProfileDevicesDataModel> AccountDevices(ProgramRun run)
+        {
+            List<ProfileDevicesDataModel> devices = null;
+            var ended = new ManualResetEventSlim();
+            ApplicationLogic.GetAccountDevicesEndedEventHandler handler = (code, list) =>
+            {
+                devices = list;
+                ended.Set();
+            };
+            run.Logic.GetAccountDevicesEndedEvent += handler;
+            run.Logic.GetAccountDevices();
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(30)));
+            run.Logic.GetAccountDevicesEndedEvent -= handler;
+            return devices;
+        }
+
+        private static void WaitForJob()
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (BackgroundJobManager.IsProcessing(false))
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "the background job did not end");
+                Thread.Sleep(50);
+            }
+        }
+
+        private static DLL_Track Track(string title, string artist, string genre)
+        {
+            var track = new DLL_Track(title, artist, null, "Test Label", new[] { genre }, DateTime.Today.AddDays(-2),
+                "http://geo-samples.beatport.example/track/700101.LOFI.mp3", null);
+            track.AddPrice("Beatport", "USD", 1.72);
+            track.AddSource("Beatport", "http://www.beatport.example/track/test/700101");
+            return track;
+        }
+
+        private static string NewUser()
+        {
+            return "user" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        private string NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "ServerTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            _folders.Add(folder);
+            return folder;
+        }
+
+        #endregion
+
+        #region Minimal harness: environment, player and the stand-in
+
+        private class TestEnvironment : IEnvironmentSettings
+        {
+            public TestEnvironment(string folder)
+            {
+                ApplicationDataPath = folder;
+                ApplicationReportPath = Path.Combine(folder, "reports");
+                CoverArtDirectory = Path.Combine(folder, "CoverArt");
+                PreloadDirectory = Path.Combine(folder, "Preload");
+                TempAppUpdateFilePath = Path.Combine(folder, "update", "TrackhunterUpdate.exe");
+            }
+
+            public string ApplicationDataPath { get; private set; }
+            public string ApplicationInstallPath { get { return null; } }
+            public string ApplicationReportPath { get; private set; }
+            public int AutoSyncPollIntervalSeconds { get { return 3600; } }
+            public bool ConcurrentDatabaseCalls { get { return false; } }
+            public string CoverArtDirectory { get; private set; }
+            public int ExchangeRateStaleThesholdDays { get { return 7; } }
+            public List<string> LegacyCleanupPaths { get { return new List<string>(); } }
+            public List<LockedAppSetting> LockedAppSettings { get { return new List<LockedAppSetting>(); } }
+            public int MaxGetLatestDays { get { return 30; } }
+            public int MinGetLatestDays { get { return 1; } }
+            public int MaxSearchResults { get { return 100; } }
+            public int MaxTracklistItems { get { return 1000; } }
+            public int MinDiskSpaceAllowedInMB { get { return 0; } }
+            public string PlatformIdentifier { get { return "Windows"; } }
+            public string PreloadDirectory { get; private set; }
+            public string TempAppUpdateFilePath { get; private set; }
+        }
+
+        private class SilentPlayer : MediaPlayer
+        {
+            private MediaPlayerPlayState _state = MediaPlayerPlayState.Stopped;
+
+            public override double GetCurrentMediaPosition() { return 0; }
+            public override double GetDurationOfCurrentMedia() { return 30; }
+            public override MediaPlayerPlayState GetPlayState() { return _state; }
+            public override void Play() { _state = MediaPlayerPlayState.Playing; }
+            public override void Stop() { _state = MediaPlayerPlayState.Stopped; }
+            public override void UnloadMedia() { _state = MediaPlayerPlayState.Stopped; }
+            public override void SetMediaUrl(string url) { }
+            public override void SkipForwardBySeconds(double seconds) { }
+        }
+
+        /// <summary>
+        /// Runs stubs/WebStandIn on a free port and sends the program's web traffic through it; when
+        /// it is made unreachable, the traffic goes to a port where nothing listens.
+        /// </summary>
+        public sealed class ServerStandIn : IDisposable
+        {
+            private readonly Process _process;
+            private readonly int _port;
+            private readonly int _deadPort;
+
+            public ServerStandIn()
+            {
+                _port = FreePort();
+                _deadPort = FreePort();
+                var root = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "SoundHound.sln")))
+                {
+                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+                }
+                var exe = Path.Combine(root, "stubs", "WebStandIn", "bin", "Debug", "net48", "WebStandIn.exe");
+                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _port)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    WorkingDirectory = Path.GetDirectoryName(exe)
+                });
+                string line;
+                while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on"))
+                {
+                }
+                // its log of requests is read and dropped, so that it never waits on a full pipe
+                new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            }
+
+            public void Reachable(bool reachable)
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + (reachable ? _port : _deadPort));
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited)
+                {
+                    _process.Kill();
+                }
+                _process.Dispose();
+            }
+
+            private static int FreePort()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return port;
+            }
+        }
+
+        #endregion
+    }
+}
