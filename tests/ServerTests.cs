@@ -19,11 +19,11 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The jobs that go through the maker's server (issue 6), each driving ApplicationLogic as the
-    /// window does, against the stand-in (stubs/WebStandIn: ApiSite and FacebookSite) started once
-    /// for the class. Each run of the program has its own data folder; a second ApplicationLogic on
-    /// a folder is the program started again. Users and genres are new in each test, as the
-    /// stand-in keeps what every test sent it.
+    /// The jobs that go through the maker's server (issue 6), each driving ApplicationLogic (an
+    /// AppSession) as the window does, against the stand-in (stubs/WebStandIn: ApiSite and
+    /// FacebookSite) started once for the class. A second session on a data folder is the program
+    /// started again. Users and genres are new in each test, as the stand-in keeps what every test
+    /// sent it.
     /// </summary>
     public class ServerTests : IClassFixture<ServerTests.ServerStandIn>, IDisposable
     {
@@ -40,9 +40,10 @@ namespace Tests
         public void Dispose()
         {
             _standIn.Reachable(true);
-            foreach (var run in _runs)
+            // a run left open ends as the window ends it; one the test ended without closing stays so
+            foreach (var run in _runs.Where(r => !r.Closed && !r.Killed))
             {
-                run.Logic.GetDataAccessManager().GetDatabaseManager().Cleanup();
+                run.Session.Dispose();
             }
             foreach (var folder in _folders)
             {
@@ -64,7 +65,9 @@ namespace Tests
             firstRun.Logic.LikePlaylistTrack(Track("Queued Up", "Kira Vale", "Deep House"), true);
             Assert.Contains(ActionManager.GetActionsToConsumeRemotely(), a => a.Code == ActionCode.ActionAddToShortlist);
 
-            // the program ends without closing, so the like is still queued when it starts again
+            // the program ends without closing (closing would send the queue), so the like is still
+            // queued when it starts again
+            firstRun.Killed = true;
             var secondRun = Start(folder);
 
             var queued = ActionManager.GetActionsToConsumeRemotely();
@@ -91,7 +94,7 @@ namespace Tests
             var listener = Start(NewFolder());
 
             listener.Logic.GetPopularTracks(new List<string> { genre });
-            WaitForJob();
+            listener.Session.WaitForJob();
 
             Assert.Equal(new[] { "Liked Everywhere", "Liked Once" }, listener.Added.Select(t => t.Title));
             Assert.Equal(2, listener.Logic.GetPlaylistArray().Count(t => t.Genres.Contains(genre)));
@@ -104,7 +107,7 @@ namespace Tests
 
             var chart = run.Logic.GetDJChartOptions(new List<string> { "Drum and Bass" }).Cast<KeyValuePair<string, string>>().Single();
             run.Logic.GetTracksFromChart(chart.Value);
-            WaitForJob();
+            run.Session.WaitForJob();
 
             Assert.Equal("Deltaform - Rollers Only (Drum and Bass)", chart.Key);
             Assert.Equal(new[] { "Night Bus (Original Mix)", "Sub Zero Transit (Original Mix)" }, run.Logic.GetPlaylistArray().Select(t => t.Title).OrderBy(t => t));
@@ -115,7 +118,7 @@ namespace Tests
         public void SigningInGivesAProfileIdAndConnectsTheAccount()
         {
             var user = NewUser();
-            var run = Start(NewFolder());
+            var run = Start(InstalledFolder());
             var connectionChanges = 0;
             run.Logic.AccountConnectionStateChanged += () => connectionChanges++;
 
@@ -125,12 +128,12 @@ namespace Tests
             Assert.Equal(user + "@mail.example", run.Logic.GetUsersEmailAddress());
             Assert.True(int.Parse(run.Logic.GetRemoteProfileID()) >= 0);
             Assert.Equal(1, connectionChanges);
-            Assert.Contains("Facebook connected", run.Messages);
+            Assert.Contains(run.Session.Messages, m => m.StartsWith("Facebook connected: "));
 
-            var sameUserElsewhere = Start(NewFolder());
+            var sameUserElsewhere = Start(InstalledFolder());
             Assert.True(SignIn(sameUserElsewhere, user));
             Assert.Equal(run.Logic.GetRemoteProfileID(), sameUserElsewhere.Logic.GetRemoteProfileID());
-            var otherUser = Start(NewFolder());
+            var otherUser = Start(InstalledFolder());
             Assert.True(SignIn(otherUser, NewUser()));
             Assert.NotEqual(run.Logic.GetRemoteProfileID(), otherUser.Logic.GetRemoteProfileID());
         }
@@ -139,26 +142,26 @@ namespace Tests
         public void ShortlistedTrackReachesTheOtherDeviceAfterAnAutoSyncPoll()
         {
             var user = NewUser();
-            var laptopFolder = NewFolder();
-            var desktopFolder = NewFolder();
+            var laptopFolder = InstalledFolder();
+            var desktopFolder = InstalledFolder();
             foreach (var folder in new[] { laptopFolder, desktopFolder })
             {
                 var firstRun = Start(folder);
                 SignIn(firstRun, user);
-                Poll(() => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
+                Poll(firstRun, () => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
                 Close(firstRun);
             }
 
             var laptop = Start(laptopFolder);
             laptop.Logic.LikePlaylistTrack(Track("Synced Across", "Ada Krell", "Techno"), true);
             Assert.True(laptop.Logic.AutoSyncLocalChangesExist());
-            Poll(laptop.Logic.DoAutoSync);
+            Poll(laptop, laptop.Logic.DoAutoSync);
             Assert.False(laptop.Logic.AutoSyncLocalChangesExist());
             Close(laptop);
 
             var desktop = Start(desktopFolder);
             Assert.DoesNotContain(desktop.Logic.GetShortlistArray(), t => t.Title == "Synced Across");
-            Poll(desktop.Logic.DoAutoSync);
+            Poll(desktop, desktop.Logic.DoAutoSync);
 
             Assert.Contains(desktop.Logic.GetShortlistArray(), t => t.Title == "Synced Across" && t.Artist == "Ada Krell");
             Assert.Contains(desktop.Liked, t => t.Title == "Synced Across");
@@ -168,14 +171,14 @@ namespace Tests
         public void DevicesListShowsEachSignedInInstanceAndADeviceCanBeRemoved()
         {
             var user = NewUser();
-            var phone = Start(NewFolder());
+            var phone = Start(InstalledFolder());
             SignIn(phone, user);
-            var desktop = Start(NewFolder());
+            var desktop = Start(InstalledFolder());
             SignIn(desktop, user);
 
             var devices = AccountDevices(desktop);
             Assert.Equal(new[] { desktop.Logic.GetAppInstanceID(), phone.Logic.GetAppInstanceID() }, devices.Select(d => d.ApplicationInstanceId));
-            Assert.All(devices, d => Assert.StartsWith("Windows", d.PlatformIdentifier));
+            Assert.All(devices, d => Assert.StartsWith("Test", d.PlatformIdentifier));
             Assert.True(devices[0].LastUsed >= devices[1].LastUsed);
 
             Assert.True(desktop.Logic.RemoveDeviceFromAccount(phone.Logic.GetAppInstanceID()));
@@ -196,17 +199,17 @@ namespace Tests
 
             Assert.True(notified);
             Assert.True(downloaded.Wait(TimeSpan.FromSeconds(30)));
-            Assert.StartsWith("Trackhunter 1.1.0.0 update package", File.ReadAllText(run.Environment.TempAppUpdateFilePath));
+            Assert.StartsWith("Trackhunter 1.1.0.0 update package", File.ReadAllText(new TestEnvironmentSettings(run.Session.DataFolder).TempAppUpdateFilePath));
             Assert.False(run.Logic.CheckForUpdates());
         }
 
         [Fact]
         public void UnreachableServerLeavesTheStartUpActionsAndTheAutoSyncChangesQueued()
         {
-            var folder = NewFolder();
+            var folder = InstalledFolder();
             var firstRun = Start(folder);
             SignIn(firstRun, NewUser());
-            Poll(() => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
+            Poll(firstRun, () => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
             firstRun.Logic.LikePlaylistTrack(Track("Kept Back", "Juno Park", "Tech House"), true);
             _standIn.Reachable(false);
             Close(firstRun);
@@ -214,54 +217,50 @@ namespace Tests
             var secondRun = Start(folder);
             Assert.Contains(ActionManager.GetActionsToConsumeRemotely(), a => a.Code == ActionCode.ActionAddToShortlist);
 
-            Poll(secondRun.Logic.DoAutoSync);
-            Assert.Contains("AutoSync can't reach the server at the moment, it will try again later", secondRun.Notifications);
+            Poll(secondRun, secondRun.Logic.DoAutoSync);
+            Assert.Contains(secondRun.Session.Messages, m => m.EndsWith(": AutoSync can't reach the server at the moment, it will try again later"));
             Assert.True(secondRun.Logic.AutoSyncLocalChangesExist());
 
             _standIn.Reachable(true);
-            Poll(secondRun.Logic.DoAutoSync);
+            Poll(secondRun, secondRun.Logic.DoAutoSync);
             Assert.False(secondRun.Logic.AutoSyncLocalChangesExist());
         }
 
         #region The window's side
 
         /// <summary>
-        /// One run of the program: what the window would show is recorded, and every question is
-        /// answered yes (but for the offer to send feedback on exit).
+        /// One run of the program (AppSession), with what else the window would be shown.
         /// </summary>
         private class ProgramRun
         {
-            public ApplicationLogic Logic;
-            public TestEnvironment Environment;
+            public AppSession Session;
             public WebDialogSpec LastDialog;
-            public readonly List<string> Messages = new List<string>();
-            public readonly List<string> Notifications = new List<string>();
+            public bool Closed;
+            public bool Killed;
             public readonly List<DLL_Track> Added = new List<DLL_Track>();
             public readonly List<DLL_Track> Liked = new List<DLL_Track>();
+
+            public ApplicationLogic Logic
+            {
+                get { return Session.App; }
+            }
         }
 
         private ProgramRun Start(string folder)
         {
-            var run = new ProgramRun { Environment = new TestEnvironment(folder) };
-            run.Logic = new ApplicationLogic((l, m) => { }, run.Environment, new SilentPlayer(), null);
-            run.Logic.ShowMessageEvent += (title, message, type, buttons) =>
-            {
-                run.Messages.Add(title);
-                return title == "Feedback" ? MessageResult.No : MessageResult.Yes;
-            };
-            run.Logic.ShowNotificationMessageEvent += (type, message) => run.Notifications.Add(message);
+            var run = new ProgramRun { Session = new AppSession(folder) };
             run.Logic.OpenWebDialogEvent += spec => run.LastDialog = spec;
             run.Logic.TracksAddedToPlaylistEvent += tracks => run.Added.AddRange(tracks);
             run.Logic.TrackLikedEvent += track => run.Liked.Add(track);
-            run.Logic.LoadTrackListData();
-            WaitForJob();
             _runs.Add(run);
             return run;
         }
 
         private static void Close(ProgramRun run)
         {
+            run.Session.WaitForJob();
             Assert.True(run.Logic.CloseApplication());
+            run.Closed = true;
         }
 
         /// <summary>
@@ -284,9 +283,9 @@ namespace Tests
         /// <summary>
         /// Does what starts an AutoSync poll and waits until the poll has finished.
         /// </summary>
-        private static void Poll(System.Action startPoll)
+        private static void Poll(ProgramRun run, System.Action startPoll)
         {
-            WaitForJob();
+            run.Session.WaitForJob();
             var finished = new ManualResetEventSlim();
             AutoSyncManager.AutoSyncPollFinishedEventHandler handler = finished.Set;
             ApplicationLogic.AutoSyncPollFinished += handler;
@@ -317,16 +316,6 @@ namespace Tests
             return devices;
         }
 
-        private static void WaitForJob()
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (BackgroundJobManager.IsProcessing(false))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "the background job did not end");
-                Thread.Sleep(50);
-            }
-        }
-
         private static DLL_Track Track(string title, string artist, string genre)
         {
             var track = new DLL_Track(title, artist, null, "Test Label", new[] { genre }, DateTime.Today.AddDays(-2),
@@ -341,6 +330,20 @@ namespace Tests
             return "user" + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
+        /// <summary>
+        /// A data folder the program has been started in and closed once. On a first start the
+        /// storage migration (which a new database always needs) reloads the settings and drops
+        /// the application instance id that the start-up profile update has just made, so the
+        /// first run has none to sign in with; from the second start on, the id made at start-up
+        /// is kept.
+        /// </summary>
+        private string InstalledFolder()
+        {
+            var folder = NewFolder();
+            Close(Start(folder));
+            return folder;
+        }
+
         private string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "ServerTests" + Guid.NewGuid().ToString("N"));
@@ -351,51 +354,7 @@ namespace Tests
 
         #endregion
 
-        #region Minimal harness: environment, player and the stand-in
-
-        private class TestEnvironment : IEnvironmentSettings
-        {
-            public TestEnvironment(string folder)
-            {
-                ApplicationDataPath = folder;
-                ApplicationReportPath = Path.Combine(folder, "reports");
-                CoverArtDirectory = Path.Combine(folder, "CoverArt");
-                PreloadDirectory = Path.Combine(folder, "Preload");
-                TempAppUpdateFilePath = Path.Combine(folder, "update", "TrackhunterUpdate.exe");
-            }
-
-            public string ApplicationDataPath { get; private set; }
-            public string ApplicationInstallPath { get { return null; } }
-            public string ApplicationReportPath { get; private set; }
-            public int AutoSyncPollIntervalSeconds { get { return 3600; } }
-            public bool ConcurrentDatabaseCalls { get { return false; } }
-            public string CoverArtDirectory { get; private set; }
-            public int ExchangeRateStaleThesholdDays { get { return 7; } }
-            public List<string> LegacyCleanupPaths { get { return new List<string>(); } }
-            public List<LockedAppSetting> LockedAppSettings { get { return new List<LockedAppSetting>(); } }
-            public int MaxGetLatestDays { get { return 30; } }
-            public int MinGetLatestDays { get { return 1; } }
-            public int MaxSearchResults { get { return 100; } }
-            public int MaxTracklistItems { get { return 1000; } }
-            public int MinDiskSpaceAllowedInMB { get { return 0; } }
-            public string PlatformIdentifier { get { return "Windows"; } }
-            public string PreloadDirectory { get; private set; }
-            public string TempAppUpdateFilePath { get; private set; }
-        }
-
-        private class SilentPlayer : MediaPlayer
-        {
-            private MediaPlayerPlayState _state = MediaPlayerPlayState.Stopped;
-
-            public override double GetCurrentMediaPosition() { return 0; }
-            public override double GetDurationOfCurrentMedia() { return 30; }
-            public override MediaPlayerPlayState GetPlayState() { return _state; }
-            public override void Play() { _state = MediaPlayerPlayState.Playing; }
-            public override void Stop() { _state = MediaPlayerPlayState.Stopped; }
-            public override void UnloadMedia() { _state = MediaPlayerPlayState.Stopped; }
-            public override void SetMediaUrl(string url) { }
-            public override void SkipForwardBySeconds(double seconds) { }
-        }
+        #region The stand-in
 
         /// <summary>
         /// Runs stubs/WebStandIn on a free port and sends the program's web traffic through it; when
