@@ -15,7 +15,8 @@
 //   GetUserShortlistedActionData  the artists or labels of the tracks shortlisted by the instance
 //                                 and the other devices of its profile, most shortlisted first
 //   LoginWithFacebook             a profile id per Facebook user id (the same one every time, even
-//                                 after a restart); the instance becomes a device of the profile
+//                                 after a restart); the instance becomes a device of the profile;
+//                                 -1 without a user id or an instance id
 //   GetAccountDevices, RemoveDevice   the profile's devices with their last call; a removed device
 //                                 has its AutoSync changes refused until it signs in again
 //   AutoSync/SendChanges, GetChanges, RequestData   each profile keeps the changes its devices
