@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,12 +23,6 @@ namespace Tests
         [Fact]
         public void GetLatestFillsThePlaylistAndTheNextTrackShortcutMovesThePlayingMark()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "SoundHound.sln")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
-
             if (String.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
                 var display = 90;
@@ -50,28 +42,7 @@ namespace Tests
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + display);
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var standIn = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs", "WebStandIn", "bin", "Debug", "net48", "WebStandIn.exe") + "\" " + port)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            var listening = new ManualResetEvent(false);
-            new Thread(() =>
-            {
-                string line;
-                while ((line = standIn.StandardOutput.ReadLine()) != null)
-                {
-                    if (line.StartsWith("listening on"))
-                        listening.Set();
-                }
-            }) { IsBackground = true }.Start();
-            listening.WaitOne(30000);
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
-
+            var standIn = new StandInFixture();
             var dataFolder = Path.Combine(Path.GetTempPath(), "soundhound-test-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable(EnvironmentSettings.DataFolderVariable, dataFolder);
 
@@ -83,8 +54,10 @@ namespace Tests
             {
                 try
                 {
-                    // the user's region gives the currency prices are shown in
+                    // the user's region gives the currency prices are shown in; the region is
+                    // cached for the process, so it is cleared here and again at the end
                     Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+                    CultureInfo.CurrentCulture.ClearCachedData();
                     gui = new MainGUI(false);
                     gui.Shown += (sender, args) => shown.Set();
                     created.Set();
@@ -154,7 +127,8 @@ namespace Tests
                     ui.Join(60000);
                 }
                 answering = false;
-                standIn.Kill();
+                standIn.Dispose();
+                CultureInfo.CurrentCulture.ClearCachedData();
             }
         }
 
