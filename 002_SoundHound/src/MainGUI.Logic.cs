@@ -58,6 +58,9 @@ namespace SoundHound
             ReportMessagesToRead(true, _applicationLogic.GetUnreadChatMessagesCount());
         }
 
+        /// <summary>
+        /// ApplicationLogic raises these from any thread; each handler marshals itself.
+        /// </summary>
         private void BindApplicationLogicEvents()
         {
             _applicationLogic.TracksAddedToPlaylistEvent += AddTracksToPlaylist;
@@ -77,29 +80,71 @@ namespace SoundHound
             _applicationLogic.OpenWebDialogEvent += HandleOpenDialogEvent;
             _applicationLogic.AccountConnectionStateChanged += UpdateAccountConnectionLabels;
             _applicationLogic.PlayNextTrackEvent += PlayNextTrack;
-
-            _applicationLogic.JobFrameUpdateEvent += (message, progress, result, showCancel) =>
-            {
-                if (message != null)
-                    SetJobLabel(message);
-                UpdateJobProgress(progress, result);
-                ShowCancelJobButton(showCancel);
-            };
+            _applicationLogic.JobFrameUpdateEvent += HandleJobFrameUpdate;
             _applicationLogic.TrackUpdateProgressEvent += UpdateJobProgress;
             _applicationLogic.RecheckPricesProgressEvent += UpdateJobProgress;
             _applicationLogic.CleanupProgressEvent += UpdateJobProgress;
-            _applicationLogic.SearchTracksProgressEvent += (progress, newTrackCount) => UpdateProgressBar(progress);
-            _applicationLogic.PreloadProgressEvent += (progress, text, result, tracks) =>
-            {
-                SetJobLabel(text);
-                UpdateJobProgress(progress, result);
-            };
+            _applicationLogic.SearchTracksProgressEvent += HandleSearchTracksProgress;
+            _applicationLogic.PreloadProgressEvent += HandlePreloadProgress;
             _applicationLogic.DownloadProgressEvent += UpdateProgressBar;
-
             ApplicationLogic.UpdateJobLabelEvent += SetJobLabel;
             ApplicationLogic.AutoSyncPollStarted += HandleAutoSyncPollStartedEvent;
             ApplicationLogic.AutoSyncPollFinished += HandleAutoSyncPollFinishedEvent;
             ApplicationLogic.AutoSyncLocalQueueChanged += HandleAutoSyncLocalQueueChanged;
+        }
+
+        /// <summary>
+        /// A closed window hears nothing more, as ApplicationLogic stays bound to static events.
+        /// </summary>
+        private void UnbindApplicationLogicEvents()
+        {
+            _applicationLogic.TracksAddedToPlaylistEvent -= AddTracksToPlaylist;
+            _applicationLogic.TrackLikedEvent -= UpdateGUIForTrackLiked;
+            _applicationLogic.TrackRemovedFromPlaylistEvent -= UpdateGUIForPlaylistTrackRemoved;
+            _applicationLogic.TracksRemovedFromPlaylistEvent -= UpdateGUIForPlaylistTracksRemoved;
+            _applicationLogic.TrackRemovedFromShortlistEvent -= UpdateGUIForShortlistTrackRemoved;
+            _applicationLogic.TrackUpdatedEvent -= ApplicationControllerTrackUpdatedEvent;
+            _applicationLogic.TrackListClearedEvent -= ApplicationControllerTrackListClearedEvent;
+            _applicationLogic.PlaylistChangedEvent -= HandleApplicationControllerPlaylistChangedEvent;
+            _applicationLogic.PreloadsChangedEvent -= ApplicationControllerPreloadsChangedEvent;
+            _applicationLogic.UpdatePlaylistUIEvent -= UpdatePlaylistGUI;
+            _applicationLogic.UpdateShortlistUIEvent -= UpdateShortlistGUI;
+            _applicationLogic.RedrawPlaylistUIEvent -= RebuildGUIPlaylist;
+            _applicationLogic.ShowMessageEvent -= HandleGUIMessage;
+            _applicationLogic.ShowNotificationMessageEvent -= HandleGUINotificationMessage;
+            _applicationLogic.OpenWebDialogEvent -= HandleOpenDialogEvent;
+            _applicationLogic.AccountConnectionStateChanged -= UpdateAccountConnectionLabels;
+            _applicationLogic.PlayNextTrackEvent -= PlayNextTrack;
+            _applicationLogic.JobFrameUpdateEvent -= HandleJobFrameUpdate;
+            _applicationLogic.TrackUpdateProgressEvent -= UpdateJobProgress;
+            _applicationLogic.RecheckPricesProgressEvent -= UpdateJobProgress;
+            _applicationLogic.CleanupProgressEvent -= UpdateJobProgress;
+            _applicationLogic.SearchTracksProgressEvent -= HandleSearchTracksProgress;
+            _applicationLogic.PreloadProgressEvent -= HandlePreloadProgress;
+            _applicationLogic.DownloadProgressEvent -= UpdateProgressBar;
+            ApplicationLogic.UpdateJobLabelEvent -= SetJobLabel;
+            ApplicationLogic.AutoSyncPollStarted -= HandleAutoSyncPollStartedEvent;
+            ApplicationLogic.AutoSyncPollFinished -= HandleAutoSyncPollFinishedEvent;
+            ApplicationLogic.AutoSyncLocalQueueChanged -= HandleAutoSyncLocalQueueChanged;
+        }
+
+        private void HandleJobFrameUpdate(string message, int progress, JobActionResult actionResult, bool showCancelButton)
+        {
+            if (message != null)
+                SetJobLabel(message);
+            UpdateJobProgress(progress, actionResult);
+            ShowCancelJobButton(showCancelButton);
+        }
+
+        private void HandleSearchTracksProgress(int progress, int newTrackCount)
+        {
+            UpdateProgressBar(progress);
+        }
+
+        private void HandlePreloadProgress(int progress, string text, JobActionResult actionResult, List<PreloadTrack> tracks)
+        {
+            SetJobLabel(text);
+            UpdateJobProgress(progress, actionResult);
         }
 
         private void ApplicationLoadHandler(ApplicationLogic l, string message)
@@ -135,11 +180,7 @@ namespace SoundHound
             }
 
             _mediaPlayer.UnloadMedia();
-
-            ApplicationLogic.UpdateJobLabelEvent -= SetJobLabel;
-            ApplicationLogic.AutoSyncPollStarted -= HandleAutoSyncPollStartedEvent;
-            ApplicationLogic.AutoSyncPollFinished -= HandleAutoSyncPollFinishedEvent;
-            ApplicationLogic.AutoSyncLocalQueueChanged -= HandleAutoSyncLocalQueueChanged;
+            UnbindApplicationLogicEvents();
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
