@@ -25,13 +25,13 @@ namespace Tests
     /// started again. Users and genres are new in each test, as the stand-in keeps what every test
     /// sent it.
     /// </summary>
-    public class ServerTests : IClassFixture<ServerTests.ServerStandIn>, IDisposable
+    public class ServerTests : IClassFixture<StandInFixture>, IDisposable
     {
-        private readonly ServerStandIn _standIn;
+        private readonly StandInFixture _standIn;
         private readonly List<string> _folders = new List<string>();
         private readonly List<ProgramRun> _runs = new List<ProgramRun>();
 
-        public ServerTests(ServerStandIn standIn)
+        public ServerTests(StandInFixture standIn)
         {
             _standIn = standIn;
             _standIn.Reachable(true);
@@ -118,7 +118,7 @@ namespace Tests
         public void SigningInGivesAProfileIdAndConnectsTheAccount()
         {
             var user = NewUser();
-            var run = Start(InstalledFolder());
+            var run = Start(NewFolder());
             var connectionChanges = 0;
             run.Logic.AccountConnectionStateChanged += () => connectionChanges++;
 
@@ -130,10 +130,10 @@ namespace Tests
             Assert.Equal(1, connectionChanges);
             Assert.Contains(run.Session.Messages, m => m.StartsWith("Facebook connected: "));
 
-            var sameUserElsewhere = Start(InstalledFolder());
+            var sameUserElsewhere = Start(NewFolder());
             Assert.True(SignIn(sameUserElsewhere, user));
             Assert.Equal(run.Logic.GetRemoteProfileID(), sameUserElsewhere.Logic.GetRemoteProfileID());
-            var otherUser = Start(InstalledFolder());
+            var otherUser = Start(NewFolder());
             Assert.True(SignIn(otherUser, NewUser()));
             Assert.NotEqual(run.Logic.GetRemoteProfileID(), otherUser.Logic.GetRemoteProfileID());
         }
@@ -142,8 +142,8 @@ namespace Tests
         public void ShortlistedTrackReachesTheOtherDeviceAfterAnAutoSyncPoll()
         {
             var user = NewUser();
-            var laptopFolder = InstalledFolder();
-            var desktopFolder = InstalledFolder();
+            var laptopFolder = NewFolder();
+            var desktopFolder = NewFolder();
             foreach (var folder in new[] { laptopFolder, desktopFolder })
             {
                 var firstRun = Start(folder);
@@ -171,9 +171,9 @@ namespace Tests
         public void DevicesListShowsEachSignedInInstanceAndADeviceCanBeRemoved()
         {
             var user = NewUser();
-            var phone = Start(InstalledFolder());
+            var phone = Start(NewFolder());
             SignIn(phone, user);
-            var desktop = Start(InstalledFolder());
+            var desktop = Start(NewFolder());
             SignIn(desktop, user);
 
             var devices = AccountDevices(desktop);
@@ -206,7 +206,7 @@ namespace Tests
         [Fact]
         public void UnreachableServerLeavesTheStartUpActionsAndTheAutoSyncChangesQueued()
         {
-            var folder = InstalledFolder();
+            var folder = NewFolder();
             var firstRun = Start(folder);
             SignIn(firstRun, NewUser());
             Poll(firstRun, () => firstRun.Logic.ToggleAutoSyncState(MessageResult.No));
@@ -330,88 +330,12 @@ namespace Tests
             return "user" + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
-        /// <summary>
-        /// A data folder the program has been started in and closed once. On a first start the
-        /// storage migration (which a new database always needs) reloads the settings and drops
-        /// the application instance id that the start-up profile update has just made, so the
-        /// first run has none to sign in with; from the second start on, the id made at start-up
-        /// is kept.
-        /// </summary>
-        private string InstalledFolder()
-        {
-            var folder = NewFolder();
-            Close(Start(folder));
-            return folder;
-        }
-
         private string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "ServerTests" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             _folders.Add(folder);
             return folder;
-        }
-
-        #endregion
-
-        #region The stand-in
-
-        /// <summary>
-        /// Runs stubs/WebStandIn on a free port and sends the program's web traffic through it; when
-        /// it is made unreachable, the traffic goes to a port where nothing listens.
-        /// </summary>
-        public sealed class ServerStandIn : IDisposable
-        {
-            private readonly Process _process;
-            private readonly int _port;
-            private readonly int _deadPort;
-
-            public ServerStandIn()
-            {
-                _port = FreePort();
-                _deadPort = FreePort();
-                var root = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(root, "SoundHound.sln")))
-                {
-                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-                }
-                var exe = Path.Combine(root, "stubs", "WebStandIn", "bin", "Debug", "net48", "WebStandIn.exe");
-                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _port)
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    WorkingDirectory = Path.GetDirectoryName(exe)
-                });
-                string line;
-                while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on"))
-                {
-                }
-                // its log of requests is read and dropped, so that it never waits on a full pipe
-                new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-            }
-
-            public void Reachable(bool reachable)
-            {
-                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + (reachable ? _port : _deadPort));
-            }
-
-            public void Dispose()
-            {
-                if (!_process.HasExited)
-                {
-                    _process.Kill();
-                }
-                _process.Dispose();
-            }
-
-            private static int FreePort()
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                return port;
-            }
         }
 
         #endregion

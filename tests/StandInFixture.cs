@@ -16,15 +16,14 @@ namespace Tests
     public sealed class StandInFixture : IDisposable
     {
         private readonly Process _process;
+        private readonly int _deadPort;
 
         public int Port { get; private set; }
 
         public StandInFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
+            _deadPort = FreePort();
 
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "SoundHound.sln")))
@@ -42,7 +41,7 @@ namespace Tests
             while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening on"))
             {
             }
-            // The stand-in logs a line per request; reading them keeps its pipe from filling.
+            // Its log of requests is read and dropped, so that it never waits on a full pipe.
             new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
             UseProxy(Port);
         }
@@ -57,6 +56,15 @@ namespace Tests
             WebRequest.DefaultWebProxy = proxy;
         }
 
+        /// <summary>
+        /// Sends the requests that go through the system's proxy (the maker's server among them)
+        /// to the stand-in, or to a port where nothing listens.
+        /// </summary>
+        public void Reachable(bool reachable)
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + (reachable ? Port : _deadPort));
+        }
+
         public void Dispose()
         {
             if (!_process.HasExited)
@@ -64,6 +72,15 @@ namespace Tests
                 _process.Kill();
             }
             _process.Dispose();
+        }
+    
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

@@ -1345,6 +1345,7 @@ namespace Core
                 var applicationInstanceEntity = new ApplicationInstanceEntity(PlatformIdentifier, coreVersion.ToString(4), StringHelper.RandomString(10));
                 _appSettings.ApplicationInstanceId = ApiUtils.GenerateApplicationInstanceIdFromEntity(applicationInstanceEntity);
                 ApplicationInstanceId = _appSettings.ApplicationInstanceId;
+                SaveApplicationSettings();
             }
 
             var actions = ActionManager.GetActionsToConsumeRemotely();
