@@ -34,6 +34,7 @@ namespace Core
 
         private static Dictionary<string, ExchangeRateFetcher> _ratesByBaseCurrency;
         private static Dictionary<string, DateTime> _refreshedByBaseCurrency;
+        private static List<RegionInfo> _regions;
 
         public static void Setup()
         {
@@ -137,7 +138,7 @@ namespace Core
         /// </summary>
         public static double ConvertPriceToCurrency(double price, string fromCurrency, string toCurrency)
         {
-            if (string.Equals(fromCurrency, toCurrency, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(fromCurrency, toCurrency, StringComparison.OrdinalIgnoreCase) || fromCurrency == null || toCurrency == null)
             {
                 return price;
             }
@@ -187,21 +188,27 @@ namespace Core
             }
         }
 
-        private static IEnumerable<RegionInfo> GetRegions()
+        /// <summary>
+        /// The regions of the machine's specific cultures, read once.
+        /// </summary>
+        private static List<RegionInfo> GetRegions()
         {
-            foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
+            if (_regions == null)
             {
-                RegionInfo region;
-                try
+                var regions = new List<RegionInfo>();
+                foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
                 {
-                    region = new RegionInfo(culture.Name);
+                    try
+                    {
+                        regions.Add(new RegionInfo(culture.Name));
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
                 }
-                catch (ArgumentException)
-                {
-                    continue;
-                }
-                yield return region;
+                _regions = regions;
             }
+            return _regions;
         }
     }
 }

@@ -9,10 +9,10 @@ namespace WebStandIn
     internal static class MediaFiles
     {
         private const int FrameLength = 417;     // MPEG-1 Layer III, 128 kbit/s, 44.1 kHz, no padding
-        private const int Frames = 12;
+        private const int Frames = 1150;     // about 30 seconds, the length of a store preview
 
         /// <summary>
-        /// About 5 KB of silent MP3 frames followed by an ID3v1 tag naming the track.
+        /// About 480 KB (30 seconds) of silent MP3 frames followed by an ID3v1 tag naming the track.
         /// </summary>
         public static StandInResponse Preview(CatalogueTrack track)
         {

@@ -77,6 +77,11 @@ namespace Core.AutoSync
         /// </summary>
         public static void Initialise(ApplicationLogic applicationLogic, DLL_Settings settings, IEnvironmentSettings environmentSettings)
         {
+            // The manager serves one ApplicationLogic at a time: an earlier one's handlers go.
+            AutoSyncPollStarted = null;
+            AutoSyncPollFinished = null;
+            AutoSyncPollError = null;
+            LocalQueueChanged = null;
             _applicationLogic = applicationLogic;
             _pollInProgress = false;
 
