@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the program under Xvfb with the stand-ins of stubs/: the web stand-in (stores and exchange
-# rates) on a free port as the HTTP proxy, the WMPLib stand-in as the player, and a new temporary
+# Starts the program under Xvfb with the stand-ins of stubs/: the web stand-in (stores, exchange
+# rates, the maker's server and the sign-in) on a free port as the HTTP proxy, the WMPLib stand-in as the player, and a new temporary
 # data folder. Prints the display, so that `DISPLAY=:N import -window root shot.png` shows the window.
 set -euo pipefail
 cd "$(dirname "$0")"

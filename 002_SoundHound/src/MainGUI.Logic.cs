@@ -47,6 +47,8 @@ namespace SoundHound
             _mediaPlayer.SetErrorHandler(_applicationLogic.MediaPlayerErrorHandler);
 
             BindApplicationLogicEvents();
+            BuildTrackJobMenus();
+            BuildAccountJobMenus();
 
             SetProgressBarMaximum(100);
             UpdateTabHeadings();
@@ -57,6 +59,16 @@ namespace SoundHound
             UpdatePreloadMenuItemStatus();
             ReportMessagesToRead(true, _applicationLogic.GetUnreadChatMessagesCount());
         }
+
+        /// <summary>
+        /// The menus and dialogs of the track jobs (MainGUI.TrackJobs.cs).
+        /// </summary>
+        partial void BuildTrackJobMenus();
+
+        /// <summary>
+        /// The menus and dialogs of the account and program jobs (MainGUI.AccountJobs.cs).
+        /// </summary>
+        partial void BuildAccountJobMenus();
 
         /// <summary>
         /// ApplicationLogic raises these from any thread; each handler marshals itself.
