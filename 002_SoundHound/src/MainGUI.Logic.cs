@@ -170,6 +170,7 @@ namespace SoundHound
         {
             SplashScreen.CloseScreen();
             Activate();
+            ShowSetUpDialogOnFirstRun();
 
             if (_applicationLogic.StorageMigrationRequired())
             {
