@@ -387,6 +387,8 @@ namespace SoundHound
         {
             if (_applicationLogic.IsAutoSyncActive())
                 _applicationLogic.DoAutoSync();
+            else
+                AutoSyncMenuItemClick(sender, e);
         }
 
         private void UpdateJobProgress(int progress, JobActionResult actionResult)
@@ -590,7 +592,7 @@ namespace SoundHound
         }
 
         /// <summary>
-        /// Shows where the web dialog would go.
+        /// Opens the web dialog (Dialogs/WebBrowserDialog.cs).
         /// </summary>
         private void HandleOpenDialogEvent(Core.WebDialog.WebDialogSpec webDialogSpec)
         {
@@ -600,7 +602,10 @@ namespace SoundHound
                 return;
             }
 
-            GUIHelper.ShowMessage(webDialogSpec.Title, webDialogSpec.URL, MessageType.Information, MessageButtons.OK);
+            using (var dialog = new Dialogs.WebBrowserDialog(_applicationLogic, webDialogSpec))
+            {
+                dialog.ShowDialog(this);
+            }
         }
 
         #endregion
