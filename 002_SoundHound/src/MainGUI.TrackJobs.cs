@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using APICommon.Common;
@@ -174,7 +173,7 @@ namespace SoundHound
             foreach (var datasource in _applicationLogic.GetAllDatasources().Where(datasource => datasource.CanPurchase()))
             {
                 var store = datasource;
-                menu.DropDownItems.Add(store.GetLabel(), null, (s, e) => OpenURL(store.GetViewCartURL()));
+                menu.DropDownItems.Add(store.GetLabel(), null, (s, e) => OpenUrlInBrowser(store.GetViewCartURL()));
             }
         }
 
@@ -306,14 +305,14 @@ namespace SoundHound
             foreach (var source in track.Sources)
             {
                 var trackSource = source;
-                seeItOn.DropDownItems.Add(trackSource.Source, null, (s, a) => OpenURL(_applicationLogic.BuildSeeItOnURL(trackSource)));
+                seeItOn.DropDownItems.Add(trackSource.Source, null, (s, a) => OpenUrlInBrowser(_applicationLogic.BuildSeeItOnURL(trackSource)));
             }
             seeItOn.Enabled = seeItOn.DropDownItems.Count > 0;
             var findItOn = new ToolStripMenuItem("Find it on");
             foreach (var link in _applicationLogic.GetCustomFindItOnLinks())
             {
                 var findItOnLink = link;
-                findItOn.DropDownItems.Add(findItOnLink.Name, null, (s, a) => OpenURL(findItOnLink.BuildURL(track)));
+                findItOn.DropDownItems.Add(findItOnLink.Name, null, (s, a) => OpenUrlInBrowser(findItOnLink.BuildURL(track)));
             }
             findItOn.Enabled = findItOn.DropDownItems.Count > 0;
             menu.Items.Add(seeItOn);
@@ -335,7 +334,7 @@ namespace SoundHound
                 return;
             }
 
-            urls.ForEach(OpenURL);
+            urls.ForEach(OpenUrlInBrowser);
         }
 
         #endregion
@@ -346,21 +345,6 @@ namespace SoundHound
         private void ShowRecheckedPrices(int progress, JobActionResult actionResult)
         {
             RebuildGUIShortlist();
-        }
-
-        /// <summary>
-        /// Opens the URL in the system browser; where there is none, the URL is shown instead.
-        /// </summary>
-        private static void OpenURL(String url)
-        {
-            try
-            {
-                Process.Start(url);
-            }
-            catch (Exception)
-            {
-                GUIHelper.ShowMessage("Open in a browser", "No browser could be started. The address is:\n" + url, MessageType.Information, MessageButtons.OK);
-            }
         }
 
         private static ToolStripMenuItem NewMenuItem(String text, EventHandler click)
