@@ -21,22 +21,12 @@ namespace APICommon.Common
         }
 
         /// <summary>
-        /// The query string's parameters, URL-decoded when asked; keys keep their order.
+        /// The query string's parameters, URL-decoded (every caller asks for that); keys keep their
+        /// order.
         /// </summary>
         public static NameValueCollection ParseQueryString(string queryString, bool decode)
         {
-            if (decode)
-            {
-                return HttpUtility.ParseQueryString(queryString ?? "");
-            }
-            var parameters = new NameValueCollection();
-            foreach (var pair in (queryString ?? "").TrimStart('?').Split('&'))
-            {
-                if (pair.Length == 0) continue;
-                var equals = pair.IndexOf('=');
-                parameters.Add(equals > -1 ? pair.Substring(0, equals) : pair, equals > -1 ? pair.Substring(equals + 1) : "");
-            }
-            return parameters;
+            return HttpUtility.ParseQueryString(queryString ?? "");
         }
 
         public static void AddGenreToTrack(DLL_Track track, string genre)
