@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace APICommon.Common
 {
@@ -55,20 +54,7 @@ namespace APICommon.Common
 
         private string Normalise(string value)
         {
-            value = value.ToLowerInvariant();
-            if (!_looseMatch)
-            {
-                return value;
-            }
-            var normalised = new StringBuilder();
-            foreach (var character in value)
-            {
-                if (char.IsLetterOrDigit(character))
-                {
-                    normalised.Append(character);
-                }
-            }
-            return normalised.ToString();
+            return _looseMatch ? TrackComparisonManager.Simplify(value) : value.ToLowerInvariant();
         }
     }
 }

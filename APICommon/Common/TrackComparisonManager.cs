@@ -129,7 +129,10 @@ namespace APICommon.Common
             return value == null ? null : Whitespace.Replace(value, " ").Trim();
         }
 
-        private static string Simplify(string value)
+        /// <summary>
+        /// Lower case, only letters and digits kept; SearchCriteria's loose match uses it too.
+        /// </summary>
+        internal static string Simplify(string value)
         {
             var simplified = new StringBuilder();
             foreach (var character in (value ?? "").ToLowerInvariant())
