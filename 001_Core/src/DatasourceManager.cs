@@ -230,8 +230,9 @@ namespace Core
         #region Prices and links
 
         /// <summary>
-        /// The track's price, in the wanted format, that costs least in the currency once tax,
-        /// the lossless charge and the exchange rate are applied; null when it has none.
+        /// The track's price, in the wanted format or with no format given, that costs least in
+        /// the currency once tax, the lossless charge and the exchange rate are applied; null when
+        /// it has none.
         /// With onlyUsersChoice only the stores the user has on for rechecking prices count.
         /// </summary>
         public DLL_TrackPrice GetCheapestAccuratePrice(DLL_Track track, bool lossless, string currencyCode, bool onlyUsersChoice)
