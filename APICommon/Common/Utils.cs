@@ -42,8 +42,9 @@ namespace APICommon.Common
         }
 
         /// <summary>
-        /// The date format of a day, month and year string such as "25-12-2013" or "2013-12-25";
-        /// null when the order can't be told from the string.
+        /// The date format of a day, month and year string such as "25-12-2013" or "2013-12-25",
+        /// day first unless the middle part is above 12; null when the string is not three parts
+        /// with the year first or last.
         /// </summary>
         public static string GetFormatFromDateString(string dateString, string separator)
         {
