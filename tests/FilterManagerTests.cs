@@ -86,7 +86,7 @@ namespace Tests
             reloaded.UpdateFilters(new List<DLL_Filter> { new DLL_Filter("artist", "exclude", "DJ Alpha", "contains") }, true);
             filterManager.ReloadFilters();
             Assert.False(filterManager.HasIncludeFilters());
-            Assert.Equal("exclude", filterManager.GetFiltersByKey("artist")[0].FilterType);
+            Assert.Empty(filterManager.GetFiltersByKey("artist"));
 
             filterManager.RemoveFilters(true);
             Assert.Empty(new FilterManager(_dataAccessManager).GetFilters());

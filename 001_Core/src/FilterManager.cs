@@ -75,11 +75,15 @@ namespace Core
             }
         }
 
+        /// <summary>
+        /// The follows on this field: its include filters. An artist or label filtered out is
+        /// not followed.
+        /// </summary>
         public List<DLL_Filter> GetFiltersByKey(string key)
         {
             lock (_filtersLock)
             {
-                return _filters.FindAll(filter => SameText(filter.Key, key));
+                return _filters.FindAll(filter => SameText(filter.Key, key) && SameText(filter.FilterType, IncludeFilterType));
             }
         }
 
