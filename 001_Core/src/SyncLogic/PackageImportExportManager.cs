@@ -227,7 +227,7 @@ namespace Core.SyncLogic
             // Copy shortlist to package
             if (synchDataTypes.Contains(SyncDataType.Shortlist))
             {
-                _jobProgressHelper.SetupFlags(50, 10);
+                _jobProgressHelper.SetupFlags(50, 60);
                 var shortlist = _trackhunterApp.GetShortlistArray();
                 LogWriter.Debug("Synching [" + shortlist.Count + "] shortlist tracks");
                 if (packageDataAccessManager.AddTracksToList(shortlist, TrackListType.Shortlist))
@@ -298,7 +298,7 @@ namespace Core.SyncLogic
             var historyCount = 0;
             if (synchDataTypes.Contains(SyncDataType.History))
             {
-                _jobProgressHelper.SetupFlags(70, 20);
+                _jobProgressHelper.SetupFlags(70, 90);
                 var appDataAccessManager = _trackhunterApp.GetDataAccessManager();
                 // These handlers are added to the app's shared data access manager and never
                 // removed, so each export adds one more subscription.
