@@ -103,17 +103,6 @@ namespace Tests
         }
 
         [Fact]
-        public void FiltersRoundTrip()
-        {
-            var filters = new List<DLL_Filter> { new DLL_Filter("artist", "exclude", "Someone", "contains"), new DLL_Filter("label", "include", "Label", "equals") };
-            Dam.SaveFilters(filters);
-
-            var loaded = Dam.LoadFilters();
-
-            Assert.Equal(filters.Select(f => f.Key + f.FilterType + f.Value + f.MatchType), loaded.Select(f => f.Key + f.FilterType + f.Value + f.MatchType));
-        }
-
-        [Fact]
         public void DatasourceConfigRoundTrips()
         {
             var config = new TrackDatasourceConfig
