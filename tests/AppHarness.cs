@@ -126,7 +126,6 @@ namespace Tests
         public void WaitForJob(int timeoutSeconds = 120)
         {
             var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
-            Thread.Sleep(100);
             while (BackgroundJobManager.IsProcessing(false))
             {
                 if (DateTime.Now > deadline)
