@@ -184,12 +184,12 @@ namespace WebStandIn
         {
             var genres = Strings(request, "Genres");
             var charts = new XElement("ArrayOfDJChartData");
-            foreach (var chart in Data("Charts", "Chart").Where(c => InGenres(Split(Attribute(c, "genres", "")), genres)))
+            foreach (var chart in Data("Charts", "Chart").Where(c => InGenres(Catalogue.List(Attribute(c, "genres", ""), ','), genres)))
             {
                 charts.Add(new XElement("DJChartData",
                     new XElement("DJ", Attribute(chart, "dj", "")),
                     new XElement("Name", Attribute(chart, "name", "")),
-                    new XElement("Genres", Split(Attribute(chart, "genres", "")).Select(g => new XElement("string", g))),
+                    new XElement("Genres", Catalogue.List(Attribute(chart, "genres", ""), ',').Select(g => new XElement("string", g))),
                     new XElement("Id", Attribute(chart, "id", ""))));
             }
             return charts;
@@ -507,7 +507,7 @@ namespace WebStandIn
                 new XElement("Artist", Attribute(track, "artist", "")),
                 new XElement("Remixer", Attribute(track, "remixer", "")),
                 new XElement("PublishingLabel", Attribute(track, "label", "")),
-                new XElement("Genres", Split(Attribute(track, "genres", "")).Select(g => new XElement("string", g))),
+                new XElement("Genres", Catalogue.List(Attribute(track, "genres", ""), ',').Select(g => new XElement("string", g))),
                 new XElement("ReleaseDate", Date(DateTime.Today.AddDays(-int.Parse(Attribute(track, "releasedDaysAgo", "0"), CultureInfo.InvariantCulture)))),
                 new XElement("PreviewURL", Attribute(track, "preview", "")),
                 new XElement("CoverURL", Attribute(track, "cover", "")),
@@ -625,11 +625,6 @@ namespace WebStandIn
         {
             var attribute = element.Attribute(name);
             return attribute != null ? attribute.Value : fallback;
-        }
-
-        private static List<string> Split(string list)
-        {
-            return list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
         }
 
         private static string Bool(bool value)

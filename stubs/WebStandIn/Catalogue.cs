@@ -323,7 +323,7 @@ namespace WebStandIn
             return double.Parse((string)element.Attribute(name), CultureInfo.InvariantCulture);
         }
 
-        private static List<string> List(string value, char separator)
+        public static List<string> List(string value, char separator)
         {
             return (value ?? "").Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
         }
