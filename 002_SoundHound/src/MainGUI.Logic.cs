@@ -623,16 +623,6 @@ namespace SoundHound
             return trackListsTabControl.SelectedTab == playlistTabPage;
         }
 
-        private bool ShortlistIsFocussed()
-        {
-            if (InvokeRequired)
-            {
-                return (bool)Invoke(new ShortlistIsFocussedCallback(ShortlistIsFocussed));
-            }
-
-            return trackListsTabControl.SelectedTab == shortlistTabPage;
-        }
-
         private void UpdateTabHeadings()
         {
             if (InvokeRequired)
@@ -897,28 +887,6 @@ namespace SoundHound
             }
 
             DrawTrackMarks(shortlistListView, PlayingTrack(TrackListType.Shortlist));
-        }
-
-        private void AlignPlaylistColumnsToFit()
-        {
-            if (InvokeRequired)
-            {
-                Invoke(new AlignPlaylistColumnsToFitCallback(AlignPlaylistColumnsToFit));
-                return;
-            }
-
-            playlistListView.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
-        }
-
-        private void AlignShortlistColumnsToFit()
-        {
-            if (InvokeRequired)
-            {
-                Invoke(new AlignShortlistColumnsToFitCallback(AlignShortlistColumnsToFit));
-                return;
-            }
-
-            shortlistListView.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
         }
 
         /// <summary>
