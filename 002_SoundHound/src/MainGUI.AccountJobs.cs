@@ -25,8 +25,6 @@ namespace SoundHound
 
         private delegate void ApplicationExitCallback();
 
-        private delegate void FixActionCallback(FixActionCode code, string message);
-
         private delegate void ShowAccountJobMessageCallback(string title, string message);
 
         private ToolStripMenuItem connectMenuItem;
@@ -468,13 +466,7 @@ namespace SoundHound
 
         private void HandleFixAction(FixActionCode code, string message)
         {
-            if (InvokeRequired)
-            {
-                Invoke(new FixActionCallback(HandleFixAction), code, message);
-                return;
-            }
-
-            GUIHelper.ShowMessage("Fix " + code, message, MessageType.Information, MessageButtons.OK);
+            ShowAccountJobMessage("Fix " + code, message);
         }
 
         private void DebugModeMenuItemClick(object sender, EventArgs e)
