@@ -260,6 +260,13 @@ namespace WebStandIn
             return items.Skip(start).Take(size).ToList();
         }
 
+        /// <summary>A page number as given, or 1 when it is absent, unreadable or below 1.</summary>
+        public static int PageNumber(string text)
+        {
+            int page;
+            return int.TryParse(text, out page) && page > 0 ? page : 1;
+        }
+
         /// <summary>A date parameter in the given format, or null when absent or unreadable.</summary>
         public static DateTime? ParseDate(string value, string format)
         {

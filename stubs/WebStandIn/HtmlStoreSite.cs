@@ -34,7 +34,7 @@ namespace WebStandIn
         {
             var segments = request.Segments;
             var first = segments.Length > 0 ? segments[0] : "";
-            var page = segments.Length == 3 && segments[1] == "page" ? PageNumber(segments[2]) : 1;
+            var page = segments.Length == 3 && segments[1] == "page" ? Catalogue.PageNumber(segments[2]) : 1;
             if (first == "latest")
             {
                 var slugs = (request.Param("genres") ?? "").Split(',');
@@ -116,12 +116,6 @@ namespace WebStandIn
         private static string PreviewPath(CatalogueTrack track)
         {
             return "/media/preview/" + track.Id + ".mp3?expires=" + (DateTime.UtcNow.AddHours(1) - new DateTime(1970, 1, 1)).Ticks / TimeSpan.TicksPerSecond;
-        }
-
-        private static int PageNumber(string text)
-        {
-            int page;
-            return int.TryParse(text, out page) && page > 0 ? page : 1;
         }
     }
 }

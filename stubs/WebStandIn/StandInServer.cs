@@ -50,8 +50,7 @@ namespace WebStandIn
 
         public int PageParam(string name)
         {
-            int page;
-            return int.TryParse(Param(name), out page) && page > 0 ? page : 1;
+            return Catalogue.PageNumber(Param(name));
         }
 
         public string Cookie(string name)

@@ -41,7 +41,7 @@ namespace WebStandIn
                 {
                     releases = releases.OrderByDescending(r => r.Tracks.Sum(t => t.Plays)).ToList();
                 }
-                return Listing(genre.Name, releases, segments.Length == 4 ? PageNumber(segments[3]) : 1);
+                return Listing(genre.Name, releases, segments.Length == 4 ? Catalogue.PageNumber(segments[3]) : 1);
             }
             if (first == "search")
             {
@@ -53,7 +53,7 @@ namespace WebStandIn
                     terms.Add(segments[2]);
                 }
                 var releases = _store.Releases.Where(r => r.Tracks.Any(t => t.Matches(terms))).ToList();
-                return Listing("Search", releases, segments.Length == 6 ? PageNumber(segments[5]) : 1);
+                return Listing("Search", releases, segments.Length == 6 ? Catalogue.PageNumber(segments[5]) : 1);
             }
             if (segments.Length >= 3 && segments[0] == "player" && segments[1] == "getJsonReleaseList")
             {
@@ -135,12 +135,6 @@ namespace WebStandIn
                 html.Append("<li><a href=\"/preview/").Append(track.Id).Append(".mp3\">").Append(Catalogue.Html(track.Artist + " - " + track.FullTitle)).Append("</a></li>\n");
             }
             return StandInResponse.Html(html.Append("</ul>\n</body></html>\n").ToString());
-        }
-
-        private static int PageNumber(string text)
-        {
-            int page;
-            return int.TryParse(text, out page) && page > 0 ? page : 1;
         }
     }
 }
