@@ -9,9 +9,10 @@ using Core;
 namespace Tests
 {
     /// <summary>
-    /// Starts the stores' stand-in (stubs/WebStandIn) on a free port for the tests of a class and
-    /// sends every fetch through it: ContentFetcher's proxy for the datasources, the default proxy
-    /// for the exchange-rate feed and cover downloads.
+    /// Starts the web stand-in (stubs/WebStandIn: the stores, the maker's server and the sign-in) on
+    /// a free port for the tests of a class and sends every fetch through it: ContentFetcher's proxy
+    /// for the datasources, the default proxy for the exchange-rate feed, cover downloads and the
+    /// maker's server.
     /// </summary>
     public sealed class StandInFixture : IDisposable
     {

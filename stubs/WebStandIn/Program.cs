@@ -1,6 +1,7 @@
-// WebStandIn: a stand-in for the music stores' web sites and the exchange-rate RSS feed, which the
-// program cannot reach here. It answers as an HTTP proxy on 127.0.0.1:<port> (point http_proxy or
-// the app's proxy setting at it), and generates every page from data/catalogue.xml:
+// WebStandIn: a stand-in for the music stores' web sites, the exchange-rate RSS feed, the maker's
+// server and the Facebook sign-in, which the program cannot reach here. It answers as an HTTP
+// proxy on 127.0.0.1:<port> (point http_proxy or the app's proxy setting at it), and generates
+// every page from data/catalogue.xml:
 //   www.trackitdown.net, preview-eu.trackitdown.net          TrackItDownSite
 //   www.whatpeopleplay.com                                    WhatPeoplePlaySite
 //   www.beatport.example, geo-samples/geo-media.beatport.example   BeatportSite

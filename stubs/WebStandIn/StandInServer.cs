@@ -1,4 +1,4 @@
-// Stand-in for the music stores' web sites and the exchange-rate RSS feed: the listener. It takes
+// Stand-in for the web hosts the program calls (Program.cs lists them): the listener. It takes
 // HTTP/1.1 requests in proxy form ("GET http://host/path HTTP/1.1") or origin form with a Host
 // header, hands each to the site group that serves the host, and answers with Content-Length and
 // "Connection: close". A new group of hosts is one more ISiteGroup passed to the constructor.
