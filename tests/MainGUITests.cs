@@ -129,6 +129,7 @@ namespace Tests
                 answering = false;
                 standIn.Dispose();
                 CultureInfo.CurrentCulture.ClearCachedData();
+                try { Directory.Delete(dataFolder, true); } catch (IOException) { }
             }
         }
 
