@@ -222,7 +222,7 @@ namespace Tests
             Assert.True(secondRun.Logic.AutoSyncLocalChangesExist());
 
             _standIn.Reachable(true);
-            Poll(secondRun, secondRun.Logic.DoAutoSync);
+            Poll(secondRun, secondRun.Logic.DoAutoSync, true);
             Assert.False(secondRun.Logic.AutoSyncLocalChangesExist());
         }
 
@@ -283,7 +283,7 @@ namespace Tests
         /// <summary>
         /// Does what starts an AutoSync poll and waits until the poll has finished.
         /// </summary>
-        private static void Poll(ProgramRun run, System.Action startPoll)
+        private static void Poll(ProgramRun run, System.Action startPoll, bool pressAgain = false)
         {
             run.Session.WaitForJob();
             var finished = new ManualResetEventSlim();
@@ -292,7 +292,17 @@ namespace Tests
             try
             {
                 startPoll();
-                Assert.True(finished.Wait(TimeSpan.FromSeconds(30)), "the AutoSync poll did not finish");
+                var deadline = DateTime.Now.AddSeconds(30);
+                while (!finished.Wait(TimeSpan.FromSeconds(1)))
+                {
+                    Assert.True(DateTime.Now < deadline, "the AutoSync poll did not finish");
+                    // Right after a poll, DoAutoSync finds the timer not yet restarted and does
+                    // nothing, so the user presses "sync now" again.
+                    if (pressAgain && !run.Logic.AutoSyncPollInProgress())
+                    {
+                        startPoll();
+                    }
+                }
             }
             finally
             {
