@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using APICommon.Common;
 using Core;
 using Core.SyncLogic;
@@ -157,19 +158,110 @@ namespace Tests
         }
 
         [Fact]
-        public void AHeardTrackIsSkippedOnTheNextGetLatest()
+        public void HeardTracksAreSkippedOnTheNextGetLatestUntilMarkedNotListened()
         {
             using (var session = StartWithLatest())
             {
-                var heard = session.App.GetPlaylistArray().First(t => t.Title == "Low Tide (Original Mix)");
-                session.App.MarkPlaylistTrackAsListened(heard, true);
+                // both artists' tracks, as each history look-up holds its track's artists
+                Func<string, DLL_Track> track = title => session.App.GetPlaylistArray().First(t => t.Title == title);
+                foreach (var heard in new[] { "Low Tide (Original Mix)", "Copper Sky (Extended Mix)", "Midnight Signal (Original Mix)", "Copper Sky (Lenny Marsh Remix)" })
+                {
+                    session.App.MarkPlaylistTrackAsListened(track(heard), true);
+                }
+                session.App.MarkPlaylistTracksAsNotListened(new List<DLL_Track> { track("Low Tide (Original Mix)"), track("Copper Sky (Extended Mix)") }, true);
                 session.App.ClearPlaylist();
 
                 session.App.GetLatestTracks(7);
                 session.WaitForJob();
 
-                Assert.Equal(4, session.App.GetPlaylistArray().Count);
-                Assert.DoesNotContain(session.App.GetPlaylistArray(), t => t.Title == heard.Title);
+                Assert.Equal("Kira Vale - Low Tide (Original Mix), Kira Vale - Midnight Signal (Dub Mix), Ostrander - Copper Sky (Extended Mix)", Names(session.App.GetPlaylistArray()));
+            }
+        }
+
+        [Fact]
+        public void ATrackIsOneShortlistRowWhicheverWayAStoreWritesItsArtists()
+        {
+            using (var session = new AppSession())
+            {
+                foreach (var listing in new[] { "Beatport|Selene Ward, Mara Quill", "JsonStore|Mara Quill feat. Selene Ward" })
+                {
+                    var store = listing.Split('|');
+                    var track = new DLL_Track("Glass Harbour (Original Mix)", store[1], null, "Northbound Audio", new[] { "House" }, DateTime.Today, null, null);
+                    track.AddPrice(store[0], "GBP", 1.29);
+                    track.AddSource(store[0], "http://" + store[0] + ".example/track/1");
+                    session.App.LikePlaylistTrack(track, true);
+                }
+
+                Assert.Equal(new[] { "Beatport", "JsonStore" }, Assert.Single(session.App.GetShortlistArray()).Prices.Select(p => p.Source));
+            }
+        }
+
+        [Fact]
+        public void AutoSyncNeedsASignedInAccount()
+        {
+            using (var session = new AppSession())
+            {
+                Assert.False(session.App.ToggleAutoSyncState());
+
+                Assert.Contains(session.Messages, m => m.StartsWith("Facebook Account Required for AutoSync"));
+            }
+        }
+
+        [Fact]
+        public void AnUnknownFixCodeIsTheJobsLastWord()
+        {
+            using (var session = new AppSession())
+            {
+                var shown = new List<string>();
+                session.App.JobFrameUpdateEvent += (message, progress, result, showCancel) => { lock (shown) { shown.Add(message); } };
+
+                Assert.True(session.App.ApplyFix("FIX-1234"));
+                session.WaitForJob();
+
+                lock (shown)
+                {
+                    Assert.Equal("Fix code not recognised", shown.Last(m => !string.IsNullOrEmpty(m)));
+                }
+            }
+        }
+
+        [Fact]
+        public void TaggingAPlainWavKeepsTheTagsInsideTheFile()
+        {
+            var wav = Path.Combine(Path.GetTempPath(), "sh-test-" + Guid.NewGuid().ToString("N") + ".wav");
+            try
+            {
+                // 16-bit mono PCM, 1000 silent samples, no tags
+                var samples = new byte[2000];
+                using (var writer = new BinaryWriter(File.Create(wav)))
+                {
+                    writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+                    writer.Write(36 + samples.Length);
+                    writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                    writer.Write(16);
+                    writer.Write((short)1);
+                    writer.Write((short)1);
+                    writer.Write(44100);
+                    writer.Write(88200);
+                    writer.Write((short)2);
+                    writer.Write((short)16);
+                    writer.Write(Encoding.ASCII.GetBytes("data"));
+                    writer.Write(samples.Length);
+                    writer.Write(samples);
+                }
+
+                Assert.True(ApplicationLogic.TagFile(wav, new TrackTAGS { Title = "Low Tide", Artist = "Kira Vale" }, null));
+
+                var bytes = File.ReadAllBytes(wav);
+                Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
+                using (var file = TagLib.File.Create(wav))
+                {
+                    Assert.Equal("Low Tide", file.Tag.Title);
+                }
+            }
+            finally
+            {
+                File.Delete(wav);
             }
         }
 

@@ -222,7 +222,7 @@ namespace Tests
             var settings = Dam.LoadApplicationSettings();
 
             Assert.Equal(ConnectionState.Closed, Dam.GetDatabaseManager().DatabaseConnection.State);
-            Assert.Equal(0, settings.ProfileId);
+            Assert.Equal(-1, settings.ProfileId);
             Assert.Equal(bytes, File.ReadAllBytes(_dbPath));
         }
     }

@@ -226,6 +226,23 @@ namespace Tests
             Assert.False(secondRun.Logic.AutoSyncLocalChangesExist());
         }
 
+        [Fact]
+        public void TheChatUsersUnreadCountIsFetchedOnEveryStart()
+        {
+            var folder = NewFolder();
+            var firstRun = Start(folder);
+            SignIn(firstRun, "chatter");
+            Close(firstRun);
+
+            // the second start finds the chat user (api.xml: 3 unread) and keeps its id, the third knows it
+            for (var start = 2; start <= 3; start++)
+            {
+                var run = Start(folder);
+                Assert.Equal(3, run.Logic.GetUnreadChatMessagesCount());
+                Close(run);
+            }
+        }
+
         #region The window's side
 
         /// <summary>

@@ -15,7 +15,24 @@ namespace Core
     {
         private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public static int UnreadMessageCount { get; set; }
+        private static int? _unreadMessageCount;
+
+        /// <summary>
+        /// The unread count of the instance's chat user. ApplicationLogic asks DoesUserExist only
+        /// until the chat user is known, so a run that has not asked yet asks here.
+        /// </summary>
+        public static int UnreadMessageCount
+        {
+            get
+            {
+                if (!_unreadMessageCount.HasValue)
+                {
+                    DoesUserExist(ApplicationLogic.ApplicationInstanceId);
+                }
+                return _unreadMessageCount ?? 0;
+            }
+            set { _unreadMessageCount = value; }
+        }
 
         /// <summary>
         /// Asks the vendor API whether the instance has a chat user, and takes its unread count;
@@ -46,7 +63,7 @@ namespace Core
 
         public static void Cleanup()
         {
-            UnreadMessageCount = 0;
+            _unreadMessageCount = null;
         }
     }
 }

@@ -1009,14 +1009,16 @@ namespace Core
 						{"Title", title}
 					};
 
-				_databaseManager.PrepareStatement("TrackInHistory", sql);
+				// The artists are in the SQL, and a prepared statement is kept by its name, so the name holds the SQL.
+				var stmtName = "TrackInHistory" + sql;
+				_databaseManager.PrepareStatement(stmtName, sql);
 				try
 				{
-					return (Int32.Parse(_databaseManager.ExecutePreparedScalar("TrackInHistory", parameters), CultureInfo.InvariantCulture) > 0);
+					return (Int32.Parse(_databaseManager.ExecutePreparedScalar(stmtName, parameters), CultureInfo.InvariantCulture) > 0);
 				}
 				finally
 				{
-					_databaseManager.ClearPreparedStatements(new[] { "TrackInHistory" });
+					_databaseManager.ClearPreparedStatements(new[] { stmtName });
 				}
 			}
 			catch (Exception e)
@@ -1044,14 +1046,16 @@ namespace Core
 						{"Title", title}
 					};
 
-				_databaseManager.PrepareStatement("GetTrackHistoryId", sql);
+				// The artists are in the SQL, and a prepared statement is kept by its name, so the name holds the SQL.
+				var stmtName = "GetTrackHistoryId" + sql;
+				_databaseManager.PrepareStatement(stmtName, sql);
 				try
 				{
-					return Int32.Parse(_databaseManager.ExecutePreparedScalar("GetTrackHistoryId", parameters), CultureInfo.InvariantCulture);
+					return Int32.Parse(_databaseManager.ExecutePreparedScalar(stmtName, parameters), CultureInfo.InvariantCulture);
 				}
 				finally
 				{
-					_databaseManager.ClearPreparedStatements(new[] { "GetTrackHistoryId" });
+					_databaseManager.ClearPreparedStatements(new[] { stmtName });
 				}
 			}
 			catch (Exception e)

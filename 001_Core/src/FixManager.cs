@@ -32,6 +32,8 @@ namespace Core
                     {
                         FixActionEvent(fix, message);
                     }
+
+                    BackgroundJobManager.ShowJobFinished();
                 }
                 catch (Exception e)
                 {
@@ -45,7 +47,6 @@ namespace Core
                 BackgroundJobManager.UpdateGUIForJobState("Fix code not recognised", 100, false);
             }
 
-            BackgroundJobManager.ShowJobFinished();
             BackgroundJobManager.Pause();
             BackgroundJobManager.CleanupJob();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using log4net;
 
 namespace Core
@@ -74,6 +75,17 @@ namespace Core
                 }
 
                 file.Save();
+            }
+
+            // TagLib# appends the tag chunk of a RIFF (WAV) file without updating the RIFF size in
+            // its header, and readers stop at that size: it is the file's length less 8.
+            using (var stream = new FileStream(pathToFile, FileMode.Open, FileAccess.ReadWrite))
+            {
+                var header = new byte[4];
+                if (stream.Read(header, 0, 4) == 4 && Encoding.ASCII.GetString(header) == "RIFF")
+                {
+                    new BinaryWriter(stream).Write((uint)(stream.Length - 8));
+                }
             }
 
             LogWriter.Debug("Tagged file [" + pathToFile + "]");

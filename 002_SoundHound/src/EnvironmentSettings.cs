@@ -59,6 +59,6 @@ namespace SoundHound
 
         public string PreloadDirectory { get { return Path.Combine(_dataPath, "preloads"); } }
 
-        public string TempAppUpdateFilePath { get { return Path.Combine(_dataPath, "update.tmp"); } }
+        public string TempAppUpdateFilePath { get { return Path.Combine(_dataPath, "update.exe"); } }
     }
 }

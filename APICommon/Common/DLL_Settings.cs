@@ -11,7 +11,7 @@ namespace APICommon.Common
     public class DLL_Settings
     {
         public string ApplicationInstanceId;
-        public int ProfileId;
+        public int ProfileId = -1;
         public string ChatUserId;
         public string LastActiveVersion;
         public string PreviousVersion;

@@ -41,12 +41,14 @@ namespace APICommon.Common
         }
 
         /// <summary>
-        /// One key per track: title and artist lower-cased, "(Original Mix)" dropped and only
-        /// letters and digits kept.
+        /// One key per track: title and artists lower-cased, "(Original Mix)" dropped and only
+        /// letters and digits kept; the artists in order, so their order and separators don't matter.
         /// </summary>
         public static string BuildComparisonTrackKey(DLL_Track track)
         {
-            return Simplify(OriginalMixSuffix.Replace(track.Title ?? "", "")) + "|" + Simplify(track.Artist);
+            var artists = Array.ConvertAll(GetListOfArtistsFromString(track.Artist), Simplify);
+            Array.Sort(artists, StringComparer.Ordinal);
+            return Simplify(OriginalMixSuffix.Replace(track.Title ?? "", "")) + "|" + string.Join(",", artists);
         }
 
         /// <summary>

@@ -26,6 +26,9 @@
 //   Chat/UserExists               an instance, or the e-mail address it signed in with, in api.xml
 //   CheckForUpdate                api.xml's version and the URL of its package
 //   ApplicationReport             the report is saved as received
+// On www.vendor-site.example, the pages the web dialog opens posting AppInstanceID: GetFeedback and
+// NewsletterSignup show a form; posting it keeps its fields in <dataFolder>/feedback/ or
+// newsletter/ and moves on to /Thanks.
 // An unknown path gets 404, a body that is not the expected XML 400.
 using System;
 using System.Collections.Generic;
@@ -41,10 +44,12 @@ namespace WebStandIn
     internal class ApiSite : ISiteGroup
     {
         private const string Host = "api.vendor-site.example";
+        private const string WebHost = "www.vendor-site.example";
         private const string UpdatePath = "/Updates/";
         private const string ShortlistActionCode = "ActionAddToShortlist";
 
         private readonly object _stateLock = new object();
+        private readonly string _dataFolder;
         private readonly string _reportFolder;
         private readonly XElement _data;
         private readonly Dictionary<string, ApiInstance> _instances = new Dictionary<string, ApiInstance>();
@@ -55,16 +60,21 @@ namespace WebStandIn
         public ApiSite(string dataFolder)
         {
             _data = XDocument.Load(Path.Combine(dataFolder, "api.xml")).Root;
+            _dataFolder = dataFolder;
             _reportFolder = Path.Combine(dataFolder, "reports");
         }
 
         public bool ServesHost(string host)
         {
-            return host == Host;
+            return host == Host || host == WebHost;
         }
 
         public StandInResponse Handle(StandInRequest request)
         {
+            if (request.Host == WebHost)
+            {
+                return WebPage(request);
+            }
             if (request.Method == "GET" && request.Path.StartsWith(UpdatePath))
             {
                 return Package(request.Path.Substring(UpdatePath.Length));
@@ -404,6 +414,45 @@ namespace WebStandIn
                 return StandInResponse.NotFound(UpdatePath + file);
             }
             return StandInResponse.Bytes("application/octet-stream", Encoding.UTF8.GetBytes(update.Value.Trim()));
+        }
+
+        #endregion
+
+        #region Web pages
+
+        private StandInResponse WebPage(StandInRequest request)
+        {
+            var page = request.Path.Trim('/');
+            if (page == "Thanks")
+            {
+                return FacebookSite.Page("Thank you", "<p>Thank you, it has been received.</p>\n");
+            }
+            if (page != "GetFeedback" && page != "NewsletterSignup")
+            {
+                return StandInResponse.NotFound(request.Path);
+            }
+            var feedback = page == "GetFeedback";
+            if (request.Param("Sent") == null)
+            {
+                var field = feedback ? "Message" : "EmailAddress";
+                var form = new StringBuilder("<form method=\"post\" action=\"/" + page + "\">\n");
+                foreach (var parameter in request.Parameters.Where(p => p.Key != field))
+                {
+                    form.Append("<input type=\"hidden\" name=\"" + Catalogue.Html(parameter.Key) + "\" value=\"" + Catalogue.Html(parameter.Value[0]) + "\"/>\n");
+                }
+                form.Append("<label>" + (feedback ? "Your feedback" : "Your e-mail address") + " <input type=\"text\" name=\"" + field + "\"/></label>\n");
+                form.Append("<input type=\"hidden\" name=\"Sent\" value=\"1\"/>\n<input type=\"submit\" value=\"Send\"/>\n</form>\n");
+                return FacebookSite.Page(feedback ? "Feedback" : "Newsletter", form.ToString());
+            }
+            lock (_stateLock)
+            {
+                var folder = Path.Combine(_dataFolder, feedback ? "feedback" : "newsletter");
+                Directory.CreateDirectory(folder);
+                var path = Path.Combine(folder, page + "_" + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + "_" + (++_reportCount) + ".txt");
+                File.WriteAllLines(path, request.Parameters.Select(p => p.Key + "=" + string.Join(",", p.Value)), new UTF8Encoding(false));
+                Console.WriteLine(page + " saved to " + path);
+            }
+            return FacebookSite.MoveOn("Sent", "http://" + WebHost + "/Thanks");
         }
 
         #endregion

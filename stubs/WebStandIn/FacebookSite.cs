@@ -143,13 +143,13 @@ namespace WebStandIn
             return path + "?" + string.Join("&", request.Parameters.Select(p => Catalogue.Url(p.Key) + "=" + Catalogue.Url(p.Value[0])).Concat(new[] { name + "=" + value }));
         }
 
-        private static StandInResponse MoveOn(string title, string url)
+        internal static StandInResponse MoveOn(string title, string url)
         {
             var link = Catalogue.Html(url);
             return Page(title, "<p><a id=\"continue\" href=\"" + link + "\">Continue</a></p>", "<meta http-equiv=\"refresh\" content=\"0;url=" + link + "\"/>");
         }
 
-        private static StandInResponse Page(string title, string body, string head = "")
+        internal static StandInResponse Page(string title, string body, string head = "")
         {
             return StandInResponse.Html("<!DOCTYPE html>\n<html><head><title>" + Catalogue.Html(title) + "</title>" + head + "</head><body>\n<h1>" +
                                         Catalogue.Html(title) + "</h1>\n" + body + "</body></html>\n");

@@ -8,7 +8,7 @@
 //   html-store.example                                        HtmlStoreSite
 //   json-store.example                                        JsonStoreSite
 //   <country code>.fxexchangerate.com                         ExchangeRateFeed
-//   api.vendor-site.example (the maker's server)              ApiSite, from data/api.xml
+//   api.vendor-site.example, www.vendor-site.example (the maker's server)   ApiSite, from data/api.xml
 //   www.facebook.com, graph.facebook.com (the sign-in)        FacebookSite
 // Any other host gets 404; https (CONNECT) gets 501.
 //
