@@ -18,8 +18,9 @@ namespace Core
         private static int? _unreadMessageCount;
 
         /// <summary>
-        /// The unread count of the instance's chat user. ApplicationLogic asks DoesUserExist only
-        /// until the chat user is known, so a run that has not asked yet asks here.
+        /// The unread count of the instance's chat user, asked once a run (0 when that fails).
+        /// ApplicationLogic asks DoesUserExist only until the chat user is known, so a run that has
+        /// not asked yet asks here.
         /// </summary>
         public static int UnreadMessageCount
         {
@@ -49,6 +50,7 @@ namespace Core
             catch (Exception e)
             {
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed checking chat user", false));
+                UnreadMessageCount = 0;
                 return false;
             }
         }
