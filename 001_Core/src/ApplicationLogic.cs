@@ -2126,6 +2126,14 @@ namespace Core
             return availableGenreNames;
         }
 
+        /// <summary>
+        /// A store's genre key as GetAvailableGenresForSpecifiedDatasources names the genre.
+        /// </summary>
+        public String GetNormalisedGenreName(String genreKey)
+        {
+            return GenreManager.GetNormalisedGenreKey(genreKey);
+        }
+
         internal Dictionary<String, String> GetAvailableGenreDataForAllDatasources()
         {
             var availableGenreData = new Dictionary<String, String>();

@@ -865,7 +865,7 @@ namespace SoundHound
         }
 
         /// <summary>
-        /// Redraws the marks of the playlist's tracks: listened and playing.
+        /// Refills the playlist's rows, as a later store may have added to their tracks, and their marks.
         /// </summary>
         private void UpdatePlaylistGUI()
         {
@@ -875,7 +875,7 @@ namespace SoundHound
                 return;
             }
 
-            DrawTrackMarks(playlistListView, PlayingTrack(TrackListType.Playlist));
+            FillTrackItems(playlistListView, PlayingTrack(TrackListType.Playlist));
         }
 
         private void UpdateShortlistGUI()
@@ -886,7 +886,7 @@ namespace SoundHound
                 return;
             }
 
-            DrawTrackMarks(shortlistListView, PlayingTrack(TrackListType.Shortlist));
+            FillTrackItems(shortlistListView, PlayingTrack(TrackListType.Shortlist));
         }
 
         /// <summary>
@@ -929,12 +929,12 @@ namespace SoundHound
             DrawTrackMark(item, playingTrack);
         }
 
-        private static void DrawTrackMarks(ListView listView, DLL_Track playingTrack)
+        private void FillTrackItems(ListView listView, DLL_Track playingTrack)
         {
             listView.BeginUpdate();
             foreach (ListViewItem item in listView.Items)
             {
-                DrawTrackMark(item, playingTrack);
+                FillTrackItem(item, playingTrack);
             }
             listView.EndUpdate();
         }

@@ -36,15 +36,19 @@ namespace SoundHound.Dialogs
             AddLabel("Stores", 10, 10);
             _storesListBox.SetBounds(10, 30, 200, 220);
             _storesListBox.CheckOnClick = true;
+            var datasourceSettings = applicationLogic.GetDatasourceSettings();
             foreach (var store in applicationLogic.GetAvailableDatasourceNames())
             {
-                _storesListBox.Items.Add(new DropDownOption(store.Value, store.Key));
+                _storesListBox.Items.Add(new DropDownOption(store.Value, store.Key), datasourceSettings[store.Key].ContainsValue(true));
             }
-            _storesListBox.ItemCheck += (s, e) => BeginInvoke(new MethodInvoker(FillGenres));
+            _storesListBox.ItemCheck += (s, e) => BeginInvoke(new MethodInvoker(() => FillGenres(CheckedValues(_genresListBox))));
 
             AddLabel("Genres", 230, 10);
             _genresListBox.SetBounds(230, 30, 200, 220);
             _genresListBox.CheckOnClick = true;
+            var supressedGenres = applicationLogic.GetSupressedGenresState();
+            FillGenres(CheckedValues(_storesListBox).SelectMany(store => supressedGenres[store]).Where(genre => !genre.Value)
+                .Select(genre => applicationLogic.GetNormalisedGenreName(genre.Key)).ToList());
 
             AddLabel("Recording quality", 10, 262);
             _qualityComboBox.SetBounds(140, 260, 200, 21);
@@ -87,9 +91,8 @@ namespace SoundHound.Dialogs
             applicationLogic.SetPreferredFetchTimespan(fetchTimespan);
         }
 
-        private void FillGenres()
+        private void FillGenres(List<String> checkedGenres)
         {
-            var checkedGenres = CheckedValues(_genresListBox);
             _genresListBox.Items.Clear();
             foreach (var genre in _applicationLogic.GetAvailableGenresForSpecifiedDatasources(CheckedValues(_storesListBox)))
             {
