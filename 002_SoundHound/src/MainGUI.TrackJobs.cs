@@ -141,7 +141,7 @@ namespace SoundHound
             foreach (var genre in AllGenres())
             {
                 var genreName = genre;
-                menu.DropDownItems.Add(genreName.Replace("&", "&&"), null, (s, e) => _applicationLogic.GetPopularTracks(new List<String> { genreName }));
+                menu.DropDownItems.Add(MenuText(genreName), null, (s, e) => _applicationLogic.GetPopularTracks(new List<String> { genreName }));
             }
         }
 
@@ -150,7 +150,7 @@ namespace SoundHound
             foreach (KeyValuePair<String, String> chart in _applicationLogic.GetDJChartOptions(AllGenres()))
             {
                 var djId = chart.Value;
-                menu.DropDownItems.Add(chart.Key.Replace("&", "&&"), null, (s, e) => _applicationLogic.GetTracksFromChart(djId));
+                menu.DropDownItems.Add(MenuText(chart.Key), null, (s, e) => _applicationLogic.GetTracksFromChart(djId));
             }
         }
 
@@ -164,7 +164,7 @@ namespace SoundHound
             foreach (var option in options)
             {
                 var name = option.Name;
-                menu.DropDownItems.Add((name + " (" + option.Count + ")").Replace("&", "&&"), null, (s, e) => getMoreBy(name));
+                menu.DropDownItems.Add(MenuText(name + " (" + option.Count + ")"), null, (s, e) => getMoreBy(name));
             }
         }
 
@@ -186,7 +186,7 @@ namespace SoundHound
             foreach (var count in counts)
             {
                 var key = count.Key;
-                menu.DropDownItems.Add((key + " (" + count.Value + ")").Replace("&", "&&"), null, (s, e) => removeBy(key));
+                menu.DropDownItems.Add(MenuText(key + " (" + count.Value + ")"), null, (s, e) => removeBy(key));
             }
         }
 
@@ -287,19 +287,19 @@ namespace SoundHound
             menu.Items.Add(new ToolStripSeparator());
 
             if (_applicationLogic.GetFollowedArtists().Contains(track.Artist))
-                menu.Items.Add(("Unfollow " + track.Artist).Replace("&", "&&"), null, (s, a) => _applicationLogic.UnFollowArtist(track.Artist));
+                menu.Items.Add(MenuText("Unfollow " + track.Artist), null, (s, a) => _applicationLogic.UnFollowArtist(track.Artist));
             else
-                menu.Items.Add(("Follow " + track.Artist).Replace("&", "&&"), null, (s, a) => _applicationLogic.FollowArtist(track.Artist));
+                menu.Items.Add(MenuText("Follow " + track.Artist), null, (s, a) => _applicationLogic.FollowArtist(track.Artist));
             if (!String.IsNullOrEmpty(track.PublishingLabel))
             {
                 if (_applicationLogic.GetFollowedPublishingLabels().Contains(track.PublishingLabel))
-                    menu.Items.Add(("Unfollow " + track.PublishingLabel).Replace("&", "&&"), null, (s, a) => _applicationLogic.UnFollowPublishingLabel(track.PublishingLabel));
+                    menu.Items.Add(MenuText("Unfollow " + track.PublishingLabel), null, (s, a) => _applicationLogic.UnFollowPublishingLabel(track.PublishingLabel));
                 else
-                    menu.Items.Add(("Follow " + track.PublishingLabel).Replace("&", "&&"), null, (s, a) => _applicationLogic.FollowPublishingLabel(track.PublishingLabel));
+                    menu.Items.Add(MenuText("Follow " + track.PublishingLabel), null, (s, a) => _applicationLogic.FollowPublishingLabel(track.PublishingLabel));
             }
-            menu.Items.Add(("Get more by " + track.Artist).Replace("&", "&&"), null, (s, a) => _applicationLogic.GetMoreByArtist(track.Artist));
+            menu.Items.Add(MenuText("Get more by " + track.Artist), null, (s, a) => _applicationLogic.GetMoreByArtist(track.Artist));
             if (!String.IsNullOrEmpty(track.PublishingLabel))
-                menu.Items.Add(("Get more on " + track.PublishingLabel).Replace("&", "&&"), null, (s, a) => _applicationLogic.GetMoreByPublishingLabel(track.PublishingLabel));
+                menu.Items.Add(MenuText("Get more on " + track.PublishingLabel), null, (s, a) => _applicationLogic.GetMoreByPublishingLabel(track.PublishingLabel));
 
             var seeItOn = new ToolStripMenuItem("See it on");
             foreach (var source in track.Sources)
@@ -369,6 +369,14 @@ namespace SoundHound
                     item.DropDownItems.Add(new ToolStripMenuItem("(none)") { Enabled = false });
             };
             return item;
+        }
+
+        /// <summary>
+        /// A menu's text made from track data: a menu takes an ampersand as a mnemonic, so it is doubled.
+        /// </summary>
+        private static String MenuText(String text)
+        {
+            return text.Replace("&", "&&");
         }
     }
 }
