@@ -27,7 +27,7 @@
 //   CheckForUpdate                api.xml's version and the URL of its package
 //   ApplicationReport             the report is saved as received
 // On www.vendor-site.example, the pages the web dialog opens posting AppInstanceID: GetFeedback and
-// NewsletterSignup show a form; posting it keeps its fields in <dataFolder>/feedback/ or
+// NewsletterSignup show a form; sending it keeps its fields in <dataFolder>/feedback/ or
 // newsletter/ and moves on to /Thanks.
 // An unknown path gets 404, a body that is not the expected XML 400.
 using System;
@@ -432,17 +432,10 @@ namespace WebStandIn
                 return StandInResponse.NotFound(request.Path);
             }
             var feedback = page == "GetFeedback";
-            if (request.Param("Sent") == null)
+            var field = feedback ? "Message" : "EmailAddress";
+            if (request.Param(field) == null)
             {
-                var field = feedback ? "Message" : "EmailAddress";
-                var form = new StringBuilder("<form method=\"post\" action=\"/" + page + "\">\n");
-                foreach (var parameter in request.Parameters.Where(p => p.Key != field))
-                {
-                    form.Append("<input type=\"hidden\" name=\"" + Catalogue.Html(parameter.Key) + "\" value=\"" + Catalogue.Html(parameter.Value[0]) + "\"/>\n");
-                }
-                form.Append("<label>" + (feedback ? "Your feedback" : "Your e-mail address") + " <input type=\"text\" name=\"" + field + "\"/></label>\n");
-                form.Append("<input type=\"hidden\" name=\"Sent\" value=\"1\"/>\n<input type=\"submit\" value=\"Send\"/>\n</form>\n");
-                return FacebookSite.Page(feedback ? "Feedback" : "Newsletter", form.ToString());
+                return FacebookSite.Page(feedback ? "Feedback" : "Newsletter", FacebookSite.Form("/" + page, request, field, feedback ? "Your feedback" : "Your e-mail address"));
             }
             lock (_stateLock)
             {

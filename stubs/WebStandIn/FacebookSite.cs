@@ -125,7 +125,7 @@ namespace WebStandIn
         }
 
         // a form that repeats the dialog's parameters and adds one text field
-        private static string Form(string action, StandInRequest request, string field, string label)
+        internal static string Form(string action, StandInRequest request, string field, string label)
         {
             var html = new StringBuilder();
             html.Append("<form method=\"").Append(action == "/dialog/feed" ? "post" : "get").Append("\" action=\"").Append(action).Append("\">\n");
