@@ -226,9 +226,10 @@ namespace Tests
         }
 
         [Fact]
-        public void TaggingAPlainWavKeepsTheTagsInsideTheFile()
+        public void TaggingAPlainWavOrAiffKeepsTheTagsInsideTheFile()
         {
             var wav = Path.Combine(Path.GetTempPath(), "sh-test-" + Guid.NewGuid().ToString("N") + ".wav");
+            var aiff = Path.ChangeExtension(wav, ".aiff");
             try
             {
                 // 16-bit mono PCM, 1000 silent samples, no tags
@@ -249,19 +250,30 @@ namespace Tests
                     writer.Write(samples.Length);
                     writer.Write(samples);
                 }
+                new SoundHound.AudioConverter().ConvertWavToAiff(wav, aiff);
 
-                Assert.True(ApplicationLogic.TagFile(wav, new TrackTAGS { Title = "Low Tide", Artist = "Kira Vale" }, null));
-
-                var bytes = File.ReadAllBytes(wav);
-                Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
-                using (var file = TagLib.File.Create(wav))
+                foreach (var path in new[] { wav, aiff })
                 {
-                    Assert.Equal("Low Tide", file.Tag.Title);
+                    Assert.True(ApplicationLogic.TagFile(path, new TrackTAGS { Title = "Low Tide", Artist = "Kira Vale" }, null));
+
+                    // the size in the header: little-endian in RIFF (WAV), big-endian in FORM (AIFF)
+                    var bytes = File.ReadAllBytes(path);
+                    var size = bytes.Skip(4).Take(4).ToArray();
+                    if (path == aiff)
+                    {
+                        Array.Reverse(size);
+                    }
+                    Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(size, 0));
+                    using (var file = TagLib.File.Create(path))
+                    {
+                        Assert.Equal("Low Tide", file.Tag.Title);
+                    }
                 }
             }
             finally
             {
                 File.Delete(wav);
+                File.Delete(aiff);
             }
         }
 

@@ -77,14 +77,21 @@ namespace Core
                 file.Save();
             }
 
-            // TagLib# appends the tag chunk of a RIFF (WAV) file without updating the RIFF size in
-            // its header, and readers stop at that size: it is the file's length less 8.
+            // TagLib# appends the tag chunk of a RIFF (WAV) or FORM (AIFF) file without updating the
+            // size in its header, and readers stop at that size: it is the file's length less 8,
+            // little-endian in RIFF and big-endian in FORM.
             using (var stream = new FileStream(pathToFile, FileMode.Open, FileAccess.ReadWrite))
             {
                 var header = new byte[4];
-                if (stream.Read(header, 0, 4) == 4 && Encoding.ASCII.GetString(header) == "RIFF")
+                var id = stream.Read(header, 0, 4) == 4 ? Encoding.ASCII.GetString(header) : "";
+                if (id == "RIFF" || id == "FORM")
                 {
-                    new BinaryWriter(stream).Write((uint)(stream.Length - 8));
+                    var size = BitConverter.GetBytes((uint)(stream.Length - 8));
+                    if (id == "FORM")
+                    {
+                        Array.Reverse(size);
+                    }
+                    stream.Write(size, 0, 4);
                 }
             }
 

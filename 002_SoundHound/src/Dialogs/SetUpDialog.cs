@@ -36,17 +36,16 @@ namespace SoundHound.Dialogs
             AddLabel("Stores", 10, 10);
             _storesListBox.SetBounds(10, 30, 200, 220);
             _storesListBox.CheckOnClick = true;
-            var datasourceSettings = applicationLogic.GetDatasourceSettings();
+            var supressedGenres = applicationLogic.GetSupressedGenresState();
             foreach (var store in applicationLogic.GetAvailableDatasourceNames())
             {
-                _storesListBox.Items.Add(new DropDownOption(store.Value, store.Key), datasourceSettings[store.Key].ContainsValue(true));
+                _storesListBox.Items.Add(new DropDownOption(store.Value, store.Key), supressedGenres[store.Key].ContainsValue(false));
             }
             _storesListBox.ItemCheck += (s, e) => BeginInvoke(new MethodInvoker(() => FillGenres(CheckedValues(_genresListBox))));
 
             AddLabel("Genres", 230, 10);
             _genresListBox.SetBounds(230, 30, 200, 220);
             _genresListBox.CheckOnClick = true;
-            var supressedGenres = applicationLogic.GetSupressedGenresState();
             FillGenres(CheckedValues(_storesListBox).SelectMany(store => supressedGenres[store]).Where(genre => !genre.Value)
                 .Select(genre => applicationLogic.GetNormalisedGenreName(genre.Key)).ToList());
 
@@ -93,11 +92,13 @@ namespace SoundHound.Dialogs
 
         private void FillGenres(List<String> checkedGenres)
         {
+            _genresListBox.BeginUpdate();
             _genresListBox.Items.Clear();
             foreach (var genre in _applicationLogic.GetAvailableGenresForSpecifiedDatasources(CheckedValues(_storesListBox)))
             {
                 _genresListBox.Items.Add(genre, checkedGenres.Contains(genre));
             }
+            _genresListBox.EndUpdate();
         }
 
         private void OkButtonClick(object sender, EventArgs e)
