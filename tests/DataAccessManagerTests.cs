@@ -7,6 +7,7 @@ using APICommon.ActionTracking;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 using Core;
+using Mono.Data.Sqlite;
 using Xunit;
 using Action = APICommon.ActionTracking.Action;
 
@@ -161,6 +162,48 @@ namespace Tests
             Assert.True(Dam.RemoveTrackFromHistory(track));
             Assert.False(Dam.TrackInHistory(track));
             Assert.Empty(Dam.GetItemsFromHistory());
+        }
+
+        [Fact]
+        public void FailedStatementsAreReportedAndRunOnce()
+        {
+            var db = Dam.GetDatabaseManager();
+            db.ExecuteNonQuery("create table Once (X int unique); create table Runs (X int); insert into Once values (1);");
+
+            Assert.Equal(0, db.ExecuteNonQuery("delete from Runs;"));
+            Assert.Equal(-1, db.ExecuteNonQuery("insert into Runs values (1); insert into Once values (1);"));
+            Assert.Equal("1", db.ExecuteScalar("select count(*) from Runs;"));
+            Assert.False(db.Delete("Missing", "X = 1"));
+            Assert.False(db.ClearTable("Missing"));
+            Assert.Throws<SqliteException>(() => db.GetDataTable("select X from Missing;"));
+        }
+
+        [Fact]
+        public void FailedCommitIsReportedAndTheNextCommitSaves()
+        {
+            var db = Dam.GetDatabaseManager();
+            db.ExecuteNonQuery("pragma foreign_keys = on; create table Parent (X int primary key); " +
+                "create table Child (X int references Parent (X) deferrable initially deferred);");
+            Assert.True(db.StartTransaction());
+            db.ExecuteNonQuery("insert into Child values (1);");
+            Assert.False(db.CommitTransaction());
+
+            Assert.True(db.StartTransaction());
+            db.ExecuteNonQuery("insert into Parent values (2); insert into Child values (2);");
+            Assert.True(db.CommitTransaction());
+            db.Cleanup();
+            Assert.Equal("2", db.ExecuteScalar("select group_concat(X) from Child;"));
+        }
+
+        [Fact]
+        public void PreparedStatementRunsAgainAfterCleanup()
+        {
+            var db = Dam.GetDatabaseManager();
+            Assert.True(db.PrepareStatement("One", "select 1;"));
+            db.Cleanup();
+
+            Assert.True(db.PrepareStatement("One", "select 1;"));
+            Assert.Equal("1", db.ExecutePreparedScalar("One", new Dictionary<string, object>()));
         }
 
         [Fact]

@@ -47,13 +47,16 @@ namespace Core
             // keeping a dead entry.
             get
             {
-                // Add a new connection if necessary
-                if (!DatabaseConnections.ContainsKey(_managerName) || DatabaseConnections[_managerName] == null)
+                // Add a new connection if necessary; the map is locked, as threads share it
+                lock (DatabaseConnections)
                 {
-                    LogWriter.Debug("Connecting to database [" + _dbConnectionString + "]");
-                    DatabaseConnections[_managerName] = CreateConnection(_dbConnectionString);
+                    if (!DatabaseConnections.ContainsKey(_managerName) || DatabaseConnections[_managerName] == null)
+                    {
+                        LogWriter.Debug("Connecting to database [" + _dbConnectionString + "]");
+                        DatabaseConnections[_managerName] = CreateConnection(_dbConnectionString);
+                    }
+                    return DatabaseConnections[_managerName];
                 }
-                return DatabaseConnections[_managerName];
             }
         }
 
@@ -123,9 +126,12 @@ namespace Core
         {
             // Only drops the map entry; the connection object is not disposed here, so Cleanup
             // closes it first through Disconnect.
-            if (DatabaseConnections.ContainsKey(_managerName))
+            lock (DatabaseConnections)
             {
-               DatabaseConnections.Remove(_managerName);
+                if (DatabaseConnections.ContainsKey(_managerName))
+                {
+                   DatabaseConnections.Remove(_managerName);
+                }
             }
         }
 
@@ -148,9 +154,15 @@ namespace Core
         public void Cleanup()
         {
             // Order matters: closing needs the map entry, which RemoveConnection then deletes so
-            // the next access opens a fresh connection.
+            // the next access opens a fresh connection. Prepared statements belong to the closed
+            // connection, so they are disposed and cleared and are prepared again on the new one.
             Disconnect();
             RemoveConnection();
+            lock (_preparedStatements)
+            {
+                foreach (var command in _preparedStatements.Values) command.Dispose();
+                _preparedStatements.Clear();
+            }
         }
 
         /// <summary>
@@ -193,7 +205,7 @@ namespace Core
         /// <summary>
         /// Commits the current transaction
         /// </summary>
-        /// <returns>true if committed, false if no transaction to commit</returns>
+        /// <returns>true if committed, false if no transaction to commit or the commit failed</returns>
         public bool CommitTransaction()
         {
             if (_activeTransaction != null)
@@ -201,12 +213,12 @@ namespace Core
                 lock (DatabaseConnection)
                 {
                     LogWriter.Info("Committed Transaction");
+                    var committed = false;
                     try
                     {
-                        // A failed commit is logged but the transaction is still cleared and true
-                        // is returned, so callers cannot tell from the result whether the commit
-                        // succeeded.
+                        // A failed commit is logged and false is returned.
                         _activeTransaction.Commit();
+                        committed = true;
                     }
                     catch (SqliteException e)
                     {
@@ -219,10 +231,12 @@ namespace Core
                     {
                         LogWriter.Error("Failed committing transaction: " + ErrorHandler.ExtractExceptionInfo(e));
                     }
-                    // Cleared in every case so a new transaction can always be started after a
-                    // commit attempt.
+                    // A failed commit leaves the transaction open on the connection; disposing
+                    // rolls it back. Then it is cleared, so a new transaction can always be
+                    // started after a commit attempt.
+                    _activeTransaction.Dispose();
                     _activeTransaction = null;
-                    return true;
+                    return committed;
                 }
             }
 
@@ -282,9 +296,11 @@ namespace Core
             }
             catch (SqliteException e)
             {
+                // Rethrown, so a failed query is not taken for an empty or partial result.
                 if (e.ErrorCode.Equals(SQLiteErrorCode.Corrupt)) HandleCorruption(e);
                 else
                     LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
+                throw;
             }
             catch (Exception e)
             {
@@ -307,9 +323,10 @@ namespace Core
         /// <param name="dt"></param>
         private static void FillDatatable(SqliteCommand command, DataTable dt)
         {
+            SqliteDataReader rdr = null;
             try
             {
-                var rdr = command.ExecuteReader();
+                rdr = command.ExecuteReader();
                 int fCount = rdr.FieldCount;
                 // Columns are built from the reader's field types and names, so column order in
                 // the DataTable always matches the select list; a later index i refers to the same
@@ -384,13 +401,18 @@ namespace Core
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e));
                 throw;
             }
+            finally
+            {
+                // Also closes the reader after an error, so it does not hold the connection.
+                if (rdr != null) rdr.Dispose();
+            }
         }
         
         /// <summary>
         /// Executes the sql command returning the number of rows effected
         /// </summary>
         /// <param name="sql"></param>
-        /// <returns></returns>
+        /// <returns>the number of rows effected, or -1 if the statement failed</returns>
         public int ExecuteNonQuery(string sql, bool ignoreInitialisedState = false)
         {
             LogWriter.Info(string.Format("ExecuteNonQuery[{0}][{1}]", Thread.CurrentThread.ManagedThreadId, sql));
@@ -426,8 +448,9 @@ namespace Core
                 catch (Exception e)
                 {
                     // Only one repair and retry is made per call; a second failure of the same
-                    // kind, or any other failure, is logged and the method returns the last result
-                    // (0 if nothing ran).
+                    // kind, or any other failure, is logged and the method returns -1, so a
+                    // failure is not taken for 0 rows.
+                    result = -1;
                     if (CheckExceptionForCorruptImage(e) && retried < 1)
                     {
                         LogWriter.Error(string.Format("Corrupt Database File found while performing NonQuery [{0}]", sql));
@@ -444,7 +467,16 @@ namespace Core
         internal bool IsDatabaseIntegrityOk()
         {
             //Returns "ok" or a list of problems with index and table entries (issues with DB allocation)
-            DataTable checkDt = GetDataTable("pragma integrity_check", true);
+            DataTable checkDt;
+            try
+            {
+                checkDt = GetDataTable("pragma integrity_check", true);
+            }
+            catch (SqliteException)
+            {
+                // A file that cannot even be checked is not ok
+                return false;
+            }
 
             // A healthy database returns exactly one row with the text ok; anything else is a list
             // of problems, each logged.
@@ -459,14 +491,14 @@ namespace Core
         }
 
         /// <summary>
-        /// Matches exceptions by HResult alone, so any exception carrying this code is treated as
-        /// corruption and triggers one repair and retry in the callers.
+        /// Matches only SQLite's corruption error (database disk image is malformed), which
+        /// triggers one repair and retry in the callers.
         /// </summary>
         private static bool CheckExceptionForCorruptImage(Exception exception)
         {
-            var code = exception.HResult;
+            var sqliteException = exception as SqliteException;
 
-            return code == -2147467259;
+            return sqliteException != null && sqliteException.ErrorCode == SQLiteErrorCode.Corrupt;
 
         }
 
@@ -495,7 +527,7 @@ namespace Core
         /// <returns></returns>
         public int ExecutePreparedNonQuery(string key, Dictionary<string,object> parameters)
         {
-            LogWriter.Info(string.Format("ExecutePreparedNonQuery[{0}][{1}][{2}]", Thread.CurrentThread.ManagedThreadId, key, _preparedStatements[key].CommandText));
+            LogWriter.Info(string.Format("ExecutePreparedNonQuery[{0}][{1}][{2}]", Thread.CurrentThread.ManagedThreadId, key, _preparedStatements.ContainsKey(key) ? _preparedStatements[key].CommandText : null));
             if (!DataAccessManager.IsInitialised)
             {
                 LogWriter.Warn("Terminating, DataAccessManager not initialised");
@@ -830,9 +862,8 @@ namespace Core
             bool success = true;
             try
             {
-                // ExecuteNonQuery logs its own failures and does not throw them, so this normally
-                // reports true even when the delete failed.
-                ExecuteNonQuery(string.Format("delete from {0} where {1};", tableName, @where));
+                // ExecuteNonQuery logs its own failures and does not throw them; it returns -1.
+                success = ExecuteNonQuery(string.Format("delete from {0} where {1};", tableName, @where)) >= 0;
             }
             catch (SqliteException e)
             {
@@ -866,12 +897,14 @@ namespace Core
             try
             {
                 // Table names come from SQLITE_MASTER in name order; each is cleared through
-                // ClearTable, whose errors are logged rather than stopping the loop.
+                // ClearTable, whose errors are logged rather than stopping the loop, and make the
+                // result false.
+                var cleared = true;
                 foreach (DataRow row in GetDataTable("select NAME from SQLITE_MASTER where type='table' order by NAME;").Rows)
                 {
-                    ClearTable(row["NAME"].ToString());
+                    cleared &= ClearTable(row["NAME"].ToString());
                 }
-                return true;
+                return cleared;
             }
             catch (SqliteException e)
             {
@@ -902,10 +935,8 @@ namespace Core
 
             try
             {
-                // As with Delete, failures inside ExecuteNonQuery are logged there, so true is
-                // returned whenever no exception escapes.
-                ExecuteNonQuery(string.Format("delete from {0};", table));
-                return true;
+                // As with Delete, failures inside ExecuteNonQuery are logged there and give -1.
+                return ExecuteNonQuery(string.Format("delete from {0};", table)) >= 0;
             }
             catch (SqliteException e)
             {
