@@ -352,12 +352,22 @@ namespace Tests
                     {
                         Assert.Equal(5, command.ExecuteNonQuery());
                     }
+                    // A track without prices, in a playlist kept without the DateTimeAdded and BPM columns
+                    using (var command = new SqliteCommand("update Playlist set Prices = null where ID = (select min(ID) from Playlist); " +
+                        "create table OldPlaylist as select ID, Title, Artist, Remixer, PublishingLabel, Genres, ReleaseDate, PreviewURL, PreloadedPreviewURL, CoverURL, Listened, Prices, Sources from Playlist; " +
+                        "drop table Playlist; alter table OldPlaylist rename to Playlist", connection))
+                    {
+                        command.ExecuteNonQuery();
+                    }
                 }
 
                 using (var session = new AppSession(folder))
                 {
                     Assert.False(session.App.StorageMigrationRequired());
-                    Assert.All(session.App.GetPlaylistArray(), t => Assert.Equal("HtmlStore GBP 1.16", t.Prices.Single().Source + " " + t.Prices.Single().Currency + " " + t.Prices.Single().Price));
+                    var playlist = session.App.GetPlaylistArray();
+                    Assert.Equal(5, playlist.Count);
+                    Assert.Single(playlist, t => t.Prices.Count == 0);
+                    Assert.All(playlist.Where(t => t.Prices.Count > 0), t => Assert.Equal("HtmlStore GBP 1.16", t.Prices.Single().Source + " " + t.Prices.Single().Currency + " " + t.Prices.Single().Price));
                 }
             }
             finally

@@ -47,7 +47,7 @@ namespace Tests
             return track;
         }
 
-        private List<DLL_Track> Load(TrackListType list, string sortKey, string sortOrder)
+        private List<DLL_Track> Load(TrackListType list, string sortKey, string sortOrder, MusicFileTypes? types = null)
         {
             var loaded = new List<DLL_Track>();
             DataAccessManager.TracksLoadedToTracklistEventHandler handler = (tracks, type) =>
@@ -56,7 +56,7 @@ namespace Tests
                 loaded.AddRange(tracks);
             };
             Dam.TracksLoadedToTracklistEvent += handler;
-            Assert.True(Dam.LoadTrackList(list, sortKey, sortOrder));
+            Assert.True(types == null ? Dam.LoadTrackList(list, sortKey, sortOrder) : Dam.LoadTrackList(list, sortKey, sortOrder, types.Value));
             Dam.TracksLoadedToTracklistEvent -= handler;
             return loaded;
         }
@@ -85,6 +85,10 @@ namespace Tests
             var shortlisted = Assert.Single(Load(TrackListType.Shortlist, null, null));
             Assert.Equal("Gamma", shortlisted.Title);
             Assert.Equal(128, shortlisted.Bpm);
+
+            // A row with NULL in the nullable columns still loads in a list showing one file type
+            Assert.Equal(1, Dam.GetDatabaseManager().ExecuteNonQuery("update Playlist set Genres = null, ReleaseDate = null where Title = 'Beta'"));
+            Assert.Equal(new[] { "Beta", "Alpha" }, Load(TrackListType.Playlist, "Title", "desc", MusicFileTypes.Standard).Select(t => t.Title));
         }
 
         [Fact]
@@ -161,6 +165,12 @@ namespace Tests
             Assert.True(Dam.RemoveTrackFromHistory(track));
             Assert.False(Dam.TrackInHistory(track));
             Assert.Empty(Dam.GetItemsFromHistory());
+
+            // The same title by another artist stays when the track is removed again
+            Assert.True(Dam.AddTrackToHistory(Track("Delta", "Artist Z", 125, true)));
+            Assert.True(Dam.AddTrackToHistory(track));
+            Assert.True(Dam.RemoveTrackFromHistory(track));
+            Assert.Equal("artist z", Assert.Single(Dam.GetItemsFromHistory()).Artist);
         }
 
         [Fact]
@@ -201,6 +211,8 @@ namespace Tests
             Assert.Equal(date, ((DatasourceFetchData)loaded[9].Data).LastFetchTimes["StoreA"]);
             Assert.Equal(CustomEvent.HousekeepingIdle.ToString(), Dam.GetLastCustomEventActionWithName(CustomEvent.HousekeepingIdle).Data);
 
+            Assert.Equal(6, Dam.MarkSyncActionsConsumed());
+            Assert.Equal(4, Dam.GetActions(codes, ActionStatus.Pending, 0).Count);
             Assert.Equal(saved.Count, Dam.MarkActionsConsumed(loaded));
             Assert.Empty(Dam.GetActions(codes, ActionStatus.Pending, 0));
         }

@@ -794,7 +794,7 @@ namespace Core
 			var affectedRecords = 0;
 
 			_databaseManager.StartTransaction();
-			_databaseManager.PrepareStatement("MarkSyncActionsConsumed", "update ActionTracking set Status = @Status where ActionCode like 'Sync%'");
+			_databaseManager.PrepareStatement("MarkSyncActionsConsumed", "update ActionTracking set Status = @Status where ActionCode like 'ActionSync%'");
 
 			var parameters = new Dictionary<string, object>
 					{
@@ -1264,7 +1264,6 @@ namespace Core
 		/// <returns></returns>
 		public bool RemoveTrackFromHistory(DLL_Track trackToRemove)
 		{
-			_databaseManager.PrepareStatement("GetTrackIdFromHistory", "select ID from TrackHistory where Title = @Title");
 			_databaseManager.PrepareStatement("RemoveTrackFromHistory", "delete from TrackHistory where ID = @ID");
 			_databaseManager.PrepareStatement("RemoveTrackArtistsFromHistory", "delete from TrackHistoryArtists where ID = @ID");
 
@@ -1272,9 +1271,9 @@ namespace Core
 
 			try
 			{
-				var title = TrackComparisonManager.TransformStandardTitleToHistoryFormat(trackToRemove.Title);
-				var titleParameters = new Dictionary<string, object> {{"Title", title}};
-				var id = Int32.Parse(_databaseManager.ExecutePreparedScalar("GetTrackIdFromHistory", titleParameters), CultureInfo.InvariantCulture);
+				// Found by title and artist, so a track of the same title by another artist stays;
+				// -1 (not in the history) deletes nothing.
+				var id = GetTrackHistoryId(trackToRemove);
 				var parameters1 = new Dictionary<string, object> {{"ID", id}};
 
 				// Artist rows are removed only when the history row existed.
@@ -1299,7 +1298,7 @@ namespace Core
 			}
 			finally
 			{
-				_databaseManager.ClearPreparedStatements(new[] {"GetTrackIdFromHistory", "RemoveTrackFromHistory", "RemoveTrackArtistsFromHistory"});
+				_databaseManager.ClearPreparedStatements(new[] {"RemoveTrackFromHistory", "RemoveTrackArtistsFromHistory"});
 			}
 
 			return outResult;
@@ -2048,15 +2047,15 @@ namespace Core
 			var successfulTrackAdds = 0;
 			foreach (DataRow row in tracksResult.Rows)
 			{
-				List<string> genres = CommonHelper.GenresStringToList((string)row["Genres"]);
-				List<DLL_TrackPrice> prices = CommonHelper.PricesStringToList((string)row["Prices"]);
-                List<DLL_TrackSource> sources = CommonHelper.SourcesStringToList((string)row["Sources"]);
+				List<string> genres = CommonHelper.GenresStringToList(DatabaseManager.SafeCastToString(row["Genres"]));
+				List<DLL_TrackPrice> prices = CommonHelper.PricesStringToList(DatabaseManager.SafeCastToString(row["Prices"]));
+                List<DLL_TrackSource> sources = CommonHelper.SourcesStringToList(DatabaseManager.SafeCastToString(row["Sources"]));
 				var convertedTrack = new DLL_Track(DatabaseManager.SafeCastToString(row["Title"]),
 												   DatabaseManager.SafeCastToString(row["Artist"]),
 												   DatabaseManager.SafeCastToString(row["Remixer"]),
 												   DatabaseManager.SafeCastToString(row["PublishingLabel"]),
 												   genres,
-												   (DateTime)row["ReleaseDate"],
+												   DatabaseManager.SafeCastToDateTime(row["ReleaseDate"]),
 												   DatabaseManager.SafeCastToString(row["PreviewURL"]),
 												   DatabaseManager.SafeCastToString(row["PreloadedPreviewURL"]),
 												   prices,
@@ -2244,6 +2243,8 @@ namespace Core
 				else
 				{
 					LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Problem with SQLite database, failed saving application settings"));
+					_databaseManager.RollbackTransaction();
+					_databaseManager.ClearPreparedStatements(new[] { "InsertMainApplicationSettings" });
 				}
 			}
 		}

@@ -83,20 +83,6 @@ namespace Core
         public bool MigrateStorage()
         {
            
-            // The rebuild copies DateTimeAdded from the current Playlist table, so that column has
-            // to be present when this runs.
-            if (BpmMigrationRequired(TrackListType.Playlist))
-            {
-                LogWriter.Debug("Migrating Playlist to record Bpm..");
-                MigratePlaylistForBpm();
-            }
-
-            if (BpmMigrationRequired(TrackListType.Shortlist))
-            {
-                LogWriter.Debug("Migrating Shortlist to record Bpm..");
-                MigrateShortlistForBpm();
-            }
-
             if (DateTimeAddedMigrationRequired(TrackListType.Playlist))
             {
                 LogWriter.Debug("Migrating Playlist to record DateTimeAdded..");
@@ -107,6 +93,20 @@ namespace Core
             {
                 LogWriter.Debug("Migrating Shortlist to record DateTimeAdded..");
                 MigrateShortlistForDateTimeAdded();
+            }
+
+            // The rebuild copies DateTimeAdded from the current Playlist table, so it runs after
+            // the DateTimeAdded rebuild above has added that column.
+            if (BpmMigrationRequired(TrackListType.Playlist))
+            {
+                LogWriter.Debug("Migrating Playlist to record Bpm..");
+                MigratePlaylistForBpm();
+            }
+
+            if (BpmMigrationRequired(TrackListType.Shortlist))
+            {
+                LogWriter.Debug("Migrating Shortlist to record Bpm..");
+                MigrateShortlistForBpm();
             }
 
             // Track history is never imported, only removed; see MigrateTrackHistory.
@@ -315,7 +315,7 @@ namespace Core
 
             foreach (DataRow dataRow in tracks.Rows)
             {
-                List<DLL_LegacyTrackPrice> legacyPrices = StringHelper.LegacyPricesStringToList((string)dataRow["Prices"]);
+                List<DLL_LegacyTrackPrice> legacyPrices = StringHelper.LegacyPricesStringToList(DatabaseManager.SafeCastToString(dataRow["Prices"]));
                 List<DLL_TrackPrice> currencyPrices = new List<DLL_TrackPrice>();
 
                 foreach (DLL_LegacyTrackPrice legacyPrice in legacyPrices)
@@ -861,8 +861,12 @@ namespace Core
                 totalSteps++;
             }
 
-            // Counted as one step when either list needs BPM.
-            if (BpmMigrationRequired(TrackListType.Playlist) || BpmMigrationRequired(TrackListType.Shortlist))
+            if (BpmMigrationRequired(TrackListType.Playlist))
+            {
+                totalSteps++;
+            }
+
+            if (BpmMigrationRequired(TrackListType.Shortlist))
             {
                 totalSteps++;
             }
