@@ -52,6 +52,31 @@ namespace Tests
 
             Assert.Equal(StringHelper.GetTrackID(one), StringHelper.GetTrackID(two));
             Assert.NotEqual(StringHelper.GetTrackID(one), StringHelper.GetTrackID(other));
+            one.Title = "Café";
+            two.Title = "Cafè";
+            Assert.NotEqual(StringHelper.GetTrackID(one), StringHelper.GetTrackID(two));
+        }
+
+        [Fact]
+        public void UrlHelpersKeepAnHttpsSchemeAndAnExistingQuery()
+        {
+            Assert.Equal("https://proxy.example:8080", StringHelper.EnsureUrlHasHttpProtocol("https://proxy.example:8080"));
+            Assert.Equal("https://cdn.example/a.jpg", StringHelper.EnsureUrlHasDomain("https://cdn.example/a.jpg", "http://store.example"));
+            Assert.Equal("http://store.example/new?page=2&per=50", StringHelper.AddQueryParametersToUrl("http://store.example/new?page=2", "per=50"));
+        }
+
+        [Fact]
+        public void ABareFileNameIsCheckedInTheCurrentDirectory()
+        {
+            Assert.Equal("Low Tide.aiff", StringHelper.MakeFilepathSafe("Low Tide.aiff"));
+        }
+
+        [Fact]
+        public void ACookieValueMayContainEqualsSigns()
+        {
+            var cookies = StringHelper.GetCookiesFromString("/", "store.example", "session=YWJjZA==; lang=en");
+
+            Assert.Equal(new[] { "session=YWJjZA==", "lang=en" }, System.Array.ConvertAll(cookies, c => c.Name + "=" + c.Value));
         }
     }
 

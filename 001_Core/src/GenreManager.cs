@@ -11,16 +11,20 @@ namespace Core
     internal static class GenreManager
     {
         private static Dictionary<string, List<string>> _genreMappings;
+        private static readonly object MappingsLock = new object();
 
         public static Dictionary<string, List<string>> GenreMappings
         {
             get
             {
-                if (_genreMappings == null)
+                lock (MappingsLock)
                 {
-                    // Built lazily on first access without locking, so concurrent first calls may
-                    // each build the table.
-                    SetMappings();
+                    if (_genreMappings == null)
+                    {
+                        // Built lazily on first access; the lock makes concurrent first calls
+                        // wait until the table is full.
+                        SetMappings();
+                    }
                 }
                 return _genreMappings;
             }

@@ -78,7 +78,7 @@ namespace Core
             var returnUrl = url;
             if (!String.IsNullOrEmpty(queryParameters) && url != null)
             {
-                if (!returnUrl.EndsWith("?") && !queryParameters.StartsWith("?")) { returnUrl += "?"; }
+                if (!returnUrl.EndsWith("?") && !queryParameters.StartsWith("?")) { returnUrl += returnUrl.Contains("?") ? "&" : "?"; }
                 returnUrl += queryParameters;
             }
             return returnUrl;
@@ -201,7 +201,7 @@ namespace Core
 
         public static string EnsureUrlHasDomain(string url, string domain)
         {
-            if (!string.IsNullOrEmpty(url) && url.IndexOf("http://", StringComparison.Ordinal) == -1)
+            if (!string.IsNullOrEmpty(url) && url.IndexOf("http://", StringComparison.Ordinal) == -1 && url.IndexOf("https://", StringComparison.Ordinal) == -1)
             {
                 return domain + url;
             }
@@ -210,7 +210,7 @@ namespace Core
 
         public static string EnsureUrlHasHttpProtocol(string url)
         {
-            if (!string.IsNullOrEmpty(url) && url.IndexOf("http://", StringComparison.Ordinal) == -1)
+            if (!string.IsNullOrEmpty(url) && url.IndexOf("http://", StringComparison.Ordinal) == -1 && url.IndexOf("https://", StringComparison.Ordinal) == -1)
             {
                 return "http://" + url;
             }
@@ -226,11 +226,12 @@ namespace Core
 
         public static string MakeFilepathSafe(string path)
         {
-            // For a path with no directory part the result starts with a bare separator.
-            var directory = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
+            // A path with no directory part stays relative, so it is checked in the current
+            // directory.
+            var directory = Path.GetDirectoryName(path);
             var filename = Path.GetFileNameWithoutExtension(path);
             var extension = Path.GetExtension(path);
-            var pathForCheck = directory + filename;
+            var pathForCheck = Path.Combine(directory, filename);
             var countExtension = "";
             // Tries "name.ext", then "name1.ext", "name2.ext" and so on until a file does not
             // exist; the file is not created, so another writer may take the name first.
@@ -257,8 +258,9 @@ namespace Core
         #region QueryString Shizzle
         public static string GetFileExtentionFromURL(string url)
         {
-            // Uses the last dot anywhere in the URL, so a query string after the file name can
-            // prevent an extension being found.
+            // Uses the last dot before any query string.
+            var queryStart = url.IndexOf("?", StringComparison.Ordinal);
+            if (queryStart > -1) { url = url.Substring(0, queryStart); }
             int firstDot = url.LastIndexOf(".", StringComparison.Ordinal);   
          
             if (firstDot > -1)
@@ -281,9 +283,9 @@ namespace Core
 			var seperateParams = queryString.Split(new [] {'&'});
             foreach (var eachParam in seperateParams)
             {
-				// Values containing '=' are cut at the first one; parameters without '=' are
-				// dropped. Nothing is URL-decoded.
-				var seperateValues = eachParam.Split(new [] {'='});
+				// Split at the first '=' only, so values may contain '='; parameters without '='
+				// are dropped. Nothing is URL-decoded.
+				var seperateValues = eachParam.Split(new [] {'='}, 2);
                 if (seperateValues.Length >= 2) 
                 { 
                     newNameValues.Add(seperateValues[0], seperateValues[1]); 
@@ -410,14 +412,14 @@ namespace Core
         }
 
         /// <summary>
-        /// MD5 of the ASCII bytes; any non-ASCII character becomes '?' before hashing, so titles
-        /// differing only in such characters produce the same ID. The result is always 32
-        /// lower-case hex characters.
+        /// MD5 of the UTF-8 bytes (the same bytes as ASCII for plain ASCII text), so titles
+        /// differing only in accented or non-Latin characters produce different IDs. The result
+        /// is always 32 lower-case hex characters.
         /// </summary>
         public static string HashString(string value)
         {
             var par = new MD5CryptoServiceProvider();
-            byte[] bytes = Encoding.ASCII.GetBytes(value);
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
             bytes = par.ComputeHash(bytes);
             string s = "";
             for (int i = 0; i < bytes.Length; i++)
@@ -882,9 +884,9 @@ namespace Core
                 foreach (var indCookie in indCookies)
                 {
                     LogWriter.Debug("Extracting cookie from CookieString");
-                    // A value that itself contains '=' fails the pair check and that cookie is
-                    // skipped.
-                    var indCookieElements = indCookie.Split('=');
+                    // Split at the first '=' only, so a value that itself contains '=' is kept
+                    // whole.
+                    var indCookieElements = indCookie.Split(new[] {'='}, 2);
                     if (indCookieElements.Length == 2)
                     {
                         var cookieName = indCookieElements[0].Trim();
