@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using APICommon.ActionTracking;
 using APICommon.Common;
+using APICommon.TrackDatasourceConfig;
 using Core;
 using Core.TrackDatasourceConfiguration;
 using Xunit;
@@ -11,8 +14,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The datasources against the stores' stand-in: get-latest, search, price rechecks, exchange
-    /// rates and fetches that end early. Catalogue facts are from stubs/WebStandIn/data/catalogue.xml.
+    /// The datasources against the stores' stand-in: get-latest, search, price rechecks, charts, cart
+    /// links, exchange rates and fetches that end early. Catalogue facts are from stubs/WebStandIn/data/catalogue.xml.
     /// </summary>
     public class DatasourceTests : IClassFixture<StandInFixture>, IDisposable
     {
@@ -115,6 +118,60 @@ namespace Tests
         }
 
         [Fact]
+        public void APriceTheConfigDividesReadsTheSameOnACommaDecimalMachine()
+        {
+            var datasource = _manager.GetRegisteredDatasourceByName("JsonStore");
+            datasource.Configuration.HtmlScrapeConfig.Price.PostProcessing = new List<PostProcess> { new PostProcess { Type = "math", Match = "divide", Value = "2" } };
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var found = datasource.SearchRecheckPricesTrackData(new DLL_Track("Low Tide (Original Mix)", "Kira Vale", "", "", new string[0], DateTime.MinValue, "", ""), false);
+
+                Assert.Equal(Math.Round(1.29 * 1.17, 2) / 2, found.Prices[0].Price, 3);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void EachChartUrlOfAGenreGivesItsTracks()
+        {
+            var datasource = _manager.GetRegisteredDatasourceByName("JsonStore");
+            datasource.Configuration.BaseChartURLs.Add(datasource.Configuration.BaseChartURLs[0] + "&list=2");
+            datasource.SetSupressedGenres(datasource.GetAllGenres().Keys.ToDictionary(g => g, g => g != "Techno"));
+
+            var charts = datasource.GetChartURLs();
+
+            Assert.Equal(new[] { "Techno", "Techno 2" }, charts.Keys);
+            Assert.All(charts, chart => Assert.NotEmpty(datasource.GetChartTracks(chart.Key, chart.Value)));
+        }
+
+        [Fact]
+        public void CartLinksTakeTheStoresCatalogueNumberInTheWantedFormat()
+        {
+            var beatport = _manager.GetRegisteredDatasourceByName("Beatport");
+            var tracks = beatport.SearchTrackData(new SearchCriteria("Ostrander", "Copper Sky"));
+            // The first track was found at another store too; the second has no MP3 price.
+            var id = tracks[0].Prices.Find(p => p.Format == "MP3").CatNumber;
+            tracks[0].Prices.Insert(0, new DLL_TrackPrice("HtmlStore", "GBP", 1.29) { Format = "MP3 320", CatNumber = "HS-1" });
+            tracks[1].Prices.RemoveAll(p => p.Format == "MP3");
+
+            Assert.Equal(beatport.AddToCartURL + "?{\"items\":[{\"type\":\"track\",\"id\":" + id + "}]}", beatport.GetAddTracksToCartURL(tracks, false));
+
+            var jsonStore = _manager.GetRegisteredDatasourceByName("JsonStore");
+            var track = jsonStore.SearchTrackData(new SearchCriteria("Kira Vale", "Low Tide"))[0];
+            Assert.EndsWith("format[0]=FLAC", jsonStore.GetAddTracksToCartURL(new List<DLL_Track> { track }, true));
+
+            var htmlStore = _manager.GetRegisteredDatasourceByName("HtmlStore");
+            htmlStore.CartIsMultiItemCapable = true;
+            track.AddPrice(new DLL_TrackPrice("HtmlStore", "GBP", 1.16) { Format = "MP3 320", CatNumber = "HS-2" });
+            Assert.Contains("catno[0]=HS-2&", htmlStore.GetAddTracksToCartURL(new List<DLL_Track> { track }, false));
+        }
+
+        [Fact]
         public void ExchangeRatesParseFromTheFeed()
         {
             var gbp = new ExchangeRateFetcher("gbp");
@@ -134,6 +191,10 @@ namespace Tests
             // The release lists this store's tracks come from are fixed to https, which the stand-in
             // does not serve, so its listing rows yield no tracks.
             Assert.Empty(GetLatest("WhatPeoplePlay", "House", 30));
+            // A reply that is not JSON, or has no track list, is a page without tracks.
+            var jsonStore = _manager.GetRegisteredDatasourceByName("JsonStore");
+            Assert.Empty(jsonStore.ExtractTrackDataFromResponse("http://json-store.example/api/v1/search?page=1", "{\"error\":\"busy\"}", false, true).GetTracksFound());
+            Assert.Empty(jsonStore.ExtractTrackDataFromResponse("http://json-store.example/api/v1/search?page=1", "<error />", false, true).GetTracksFound());
 
             StandInFixture.UseProxy(1);
             try

@@ -164,8 +164,8 @@ namespace Core
     {
       var urlsForCharts = new Dictionary<string, string>();
 
-      // Each base URL is expanded per unsuppressed genre, keyed by genre key, so two base URLs
-      // give the same key twice and Add throws on the second.
+      // Each base URL is expanded per unsuppressed genre, keyed by genre key; the charts of a
+      // second or later base URL are keyed with their number as well, e.g. "House 2".
       foreach (string chartUrlBase in Configuration.BaseChartURLs)
       {
         foreach (KeyValuePair<string, string> genre in GetUnsupressedGenres())
@@ -186,7 +186,8 @@ namespace Core
           {
             chartUrl = chartUrl.Replace("__GenreValue__", genre.Value);
           }
-          urlsForCharts.Add(genre.Key, chartUrl);
+          var chartNumber = Configuration.BaseChartURLs.IndexOf(chartUrlBase) + 1;
+          urlsForCharts.Add(chartNumber > 1 ? genre.Key + " " + chartNumber : genre.Key, chartUrl);
         }
       }
       return urlsForCharts;
@@ -801,9 +802,9 @@ namespace Core
       switch (functionToPerform.ToLower())
       {
         case "divide":
-          // decimal.Parse uses the current culture, so a "0.5" divisor can fail where the decimal
-          // separator is a comma.
-          decimal outputInt = (decimal.Parse(sourceToConvert)/decimal.Parse(valueString));
+          // Both numbers are read in invariant culture, so "1.29" and a "0.5" divisor read the
+          // same where the decimal separator is a comma.
+          decimal outputInt = (decimal.Parse(sourceToConvert, CultureInfo.InvariantCulture)/decimal.Parse(valueString, CultureInfo.InvariantCulture));
           output = outputInt.ToString(CultureInfo.InvariantCulture);
           break;
         case "currency-divide":
@@ -814,7 +815,7 @@ namespace Core
             // track's price; the currency symbol is put back in front of the result.
             if (convertedPriceData.Price > 0)
             {
-              var newPrice = (convertedPriceData.Price / double.Parse(valueString));
+              var newPrice = (convertedPriceData.Price / double.Parse(valueString, CultureInfo.InvariantCulture));
               output = convertedPriceData.CurrencyIndicator + newPrice.ToString(CultureInfo.InvariantCulture);
             }
           }

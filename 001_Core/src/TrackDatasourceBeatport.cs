@@ -20,9 +20,9 @@ namespace Core
                 var catNumber = "";
                 foreach (DLL_TrackPrice trackPrice in tracks[i].Prices)
                 {
-                    // The first price of the wanted format supplies the id; tracks with no such
-                    // price are left out of the list.
-                    if ((!lossless && trackPrice.Format.Contains("MP3")) || (lossless && trackPrice.Format.Contains("WAV")))
+                    // The first price of this store in the wanted format supplies the id; tracks
+                    // with no such price are left out of the list.
+                    if (trackPrice.Source.Equals(Name) && ((!lossless && trackPrice.Format.Contains("MP3")) || (lossless && trackPrice.Format.Contains("WAV"))))
                     {
                         catNumber = trackPrice.CatNumber;
                         break;
@@ -30,13 +30,13 @@ namespace Core
                 }
                 if (!string.IsNullOrEmpty(catNumber))
                 {
-                    json = json + "{\"type\":\"track\",\"id\":" + catNumber + "}";
-                    // The comma is placed before a following index, not a following item. If a
-                    // later track has no id, the list ends in a trailing comma, as in [{...},].
-                    if (i + 1 < tracks.Count)
+                    // The comma is placed before every item but the first, so tracks left out
+                    // leave no stray comma.
+                    if (!json.EndsWith("["))
                     {
                         json += ",";
                     }
+                    json = json + "{\"type\":\"track\",\"id\":" + catNumber + "}";
                 }
             }
             json += "]}";

@@ -396,8 +396,8 @@ namespace Core
             string finalAddToCartURL;
             // A multi-item cart repeats every query parameter of the template once per track, with
             // an index. For example, template "?id=__CATNO__" with two tracks becomes
-            // "id[0]=A1&id[1]=B2". Each track's first price supplies the tokens, so every track
-            // needs at least one price.
+            // "id[0]=A1&id[1]=B2". Each track's price from this store in the wanted format, else
+            // its first price from this store, supplies the tokens.
             if (CartIsMultiItemCapable)
             {
                 var urlConstruct = Utils.GetStructureFromURL(AddToCartURL);
@@ -406,11 +406,12 @@ namespace Core
                 var combinedQueryString = "";
                 for (int i = 0; i < tracks.Count; i++)
                 {
+                    var price = tracks[i].Prices.Find(p => p.Source.Equals(Name) && Utils.TrackFormatMatches(p.Format, lossless, true)) ?? tracks[i].Prices.Find(p => p.Source.Equals(Name));
                     foreach (string parmKey in queryParms.AllKeys)
                     {
                         var value = queryParms[parmKey];
-                        value = value.Replace("__CATNO__", tracks[i].Prices[0].CatNumber);
-                        value = value.Replace("__FORMAT__", tracks[i].Prices[0].Format);
+                        value = value.Replace("__CATNO__", price.CatNumber);
+                        value = value.Replace("__FORMAT__", price.Format);
                         if (!String.IsNullOrEmpty(combinedQueryString))
                         {
                             combinedQueryString += "&";

@@ -112,13 +112,11 @@ namespace Core
             }
             catch (Exception e)
             {
-                // jsonData is read again here for its length, so a null jsonData turns this error
-                // log into a second exception.
+                // A null jsonData is logged with length 0, as it was parsed as an empty string.
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("[{0}] Failed loading json value from ResponseLength[{1}] of URL[{2}]",
-                    Name, jsonData.Length, sourceUrl), false));
-                // The fallback parses an empty string again, so if that also throws, the exception
-                // leaves this method uncaught.
-                jsonResponseValue = JsonValue.Load(new MemoryStream(Encoding.UTF8.GetBytes(""))); // create a blank
+                    Name, (jsonData ?? "").Length, sourceUrl), false));
+                // The fallback is an empty object, so the page gives no tracks and no next page.
+                jsonResponseValue = new JsonObject(); // create a blank
             }
 
             JsonArray jsonTrackItems;
@@ -143,7 +141,7 @@ namespace Core
                 catch (Exception e)
                 {
                     LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, string.Format("[{0}] Failed loading json value from trackData", Name), false));
-                    jsonTrackItems = JsonValue.Load(new MemoryStream(Encoding.UTF8.GetBytes(""))) as JsonArray; // create a blank 
+                    jsonTrackItems = new JsonArray(); // create a blank 
                 }
             }
             var targetDateHit = false;
@@ -437,8 +435,8 @@ namespace Core
             string url;
 
             // Each track repeats every query key of the template with an index suffix, e.g. key
-            // "id" for two tracks gives "id[0]=A&id[1]=B". Only the first price's catalogue number
-            // and format are used.
+            // "id" for two tracks gives "id[0]=A&id[1]=B". The catalogue number and format come
+            // from the track's price at this store in the wanted format, else its first price here.
             if (CartIsMultiItemCapable)           // add to cart url template has to supply parameters for CATNO__ and FORMAT__
             {
                 var structure = Utils.GetStructureFromURL(AddToCartURL);
@@ -446,11 +444,12 @@ namespace Core
                 var newQueryString = "";
                 for (var i = 0; i < tracks.Count; i++)
                 {
+                    var price = tracks[i].Prices.Find(p => p.Source.Equals(Name) && Utils.TrackFormatMatches(p.Format, lossless, true)) ?? tracks[i].Prices.Find(p => p.Source.Equals(Name));
                     foreach (string queryKey in existingQueryKeys.AllKeys)
                     {
                         var queryValRaw = existingQueryKeys[queryKey];
-                        var queryVal = queryValRaw.Replace("__CATNO__", tracks[i].Prices[0].CatNumber);
-                        queryVal = queryVal.Replace("__FORMAT__", tracks[i].Prices[0].Format);
+                        var queryVal = queryValRaw.Replace("__CATNO__", price.CatNumber);
+                        queryVal = queryVal.Replace("__FORMAT__", price.Format);
                         if (!string.IsNullOrEmpty(newQueryString)) newQueryString += "&";
                         newQueryString += queryKey + "[" + i + "]=" + queryVal;
                     }
