@@ -54,6 +54,10 @@ namespace Tests
                 Assert.Equal("Kira Vale - Low Tide (Original Mix), Kira Vale - Midnight Signal (Dub Mix), Kira Vale - Midnight Signal (Original Mix), Ostrander - Copper Sky (Extended Mix), Ostrander - Copper Sky (Lenny Marsh Remix)", Names(playlist));
                 Assert.All(playlist, t => Assert.Equal("GBP", t.Prices[0].Currency));
                 Assert.All(playlist, t => Assert.StartsWith("http://html-store.example/", t.PreviewURL));
+
+                // a list already over the limit (its loads take no limit) takes no more tracks
+                ApplicationLogic.MaxTracklistItems = 3;
+                Assert.Empty(session.App.AddOrUpdateTracksToPlaylist(new List<DLL_Track> { new DLL_Track("Glass Harbour", "Mara Quill", null, "Northbound Audio", new[] { "House" }, DateTime.Today, null, null) }, false));
             }
         }
 
@@ -77,6 +81,19 @@ namespace Tests
                 Assert.NotEqual(playlist[0].Artist, session.App.GetPlayingTrack().Artist);
                 // The store's previews expire, so each play asks for a freshly stamped URL.
                 Assert.Equal(new URLStructure(session.App.GetPlayingTrack().PreviewURL).GetBaseUrl(), new URLStructure(session.Player.PlayedUrls.Last()).GetBaseUrl());
+
+                // with debug logging on, as the program starts, next artist on the last track ends the list
+                log4net.Config.BasicConfigurator.Configure(new log4net.Appender.MemoryAppender());
+                try
+                {
+                    session.App.PlayFromPlaylistTrack(playlist.Last());
+                    session.App.PlayNextArtistPlaylistTrack();
+                    Assert.Null(session.App.GetPlayingTrack());
+                }
+                finally
+                {
+                    log4net.LogManager.ResetConfiguration();
+                }
             }
         }
 
@@ -90,6 +107,17 @@ namespace Tests
                 Assert.True(session.App.LikePlaylistTrack(track, true));
 
                 Assert.Equal(track.Title, Assert.Single(session.App.GetShortlistArray()).Title);
+
+                // liked again from a listing without genres, it stays one row
+                var again = new DLL_Track(track.Title, track.Artist, track.Remixer, track.PublishingLabel, new string[0], track.ReleaseDate, null, null);
+                again.AddPrice("JsonStore", "GBP", 1.29);
+                again.AddSource("JsonStore", "http://json-store.example/track/1");
+                Assert.False(session.App.LikePlaylistTrack(again, true));
+                Assert.Single(session.App.GetShortlistArray());
+
+                // the shortlist keeps no history, so unmarking one of its tracks touches none
+                session.App.GetShortlistManager().MarkTrackNotListened(track, true, false);
+                Assert.False(track.Listened);
             }
         }
 

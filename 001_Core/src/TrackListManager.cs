@@ -448,7 +448,10 @@ namespace Core
         _dataAccessManager.UpdateTrackInList(oTrackToMark, _listType, "MarkNotListened");
         // History is only updated when persisting. An in-memory-only unmark leaves the history
         // entry in place.
-        _trackHistoryManager.RemoveTrackFromHistory(oTrackToMark);
+        if (_trackHistoryManager != null)
+        {
+          _trackHistoryManager.RemoveTrackFromHistory(oTrackToMark);
+        }
       }
     }
 
@@ -465,7 +468,8 @@ namespace Core
       // This is captured before the list changes. Removing a track that sits ahead of the playing
       // one shifts the playing track down by one, so the cursor must follow it. For example, if
       // the cursor is at 5 and the track at 2 is removed, the playing track moves to 4.
-      if (GetCursorPositionOfTrack(oTrackToRemove) < _trackListCursor)
+      int iRemovePosition = GetCursorPositionOfTrack(oTrackToRemove);
+      if (iRemovePosition > 0 && iRemovePosition < _trackListCursor)
       {
         bPointerDecrement = true;
       }
@@ -575,7 +579,7 @@ namespace Core
       }
 
       // Already Added, so update track in storage with details from $oTrackToAdd
-      Utils.AddGenreToTrack(oMatch, oTrackToAdd.Genres[0]);
+      Utils.AddGenreToTrack(oMatch, oTrackToAdd.Genres.Count > 0 ? oTrackToAdd.Genres[0] : null);
       oMatch.AddPrice(oTrackToAdd.Prices[0].Source, oTrackToAdd.Prices[0].Currency, oTrackToAdd.Prices[0].Price);
       oMatch.AddSource(oTrackToAdd.Sources[0].Source, oTrackToAdd.Sources[0].URL);
       _dataAccessManager.UpdateTrackInList(oMatch, _listType, "TrackListAdd");
@@ -597,7 +601,7 @@ namespace Core
       }
 
       // Already Added, so update track with details from $oTrackToAdd
-      Utils.AddGenreToTrack(oMatch, oTrackToAdd.Genres[0]);
+      Utils.AddGenreToTrack(oMatch, oTrackToAdd.Genres.Count > 0 ? oTrackToAdd.Genres[0] : null);
       oMatch.AddPrice(oTrackToAdd.Prices[0].Source, oTrackToAdd.Prices[0].Currency, oTrackToAdd.Prices[0].Price);
       oMatch.AddSource(oTrackToAdd.Sources[0].Source, oTrackToAdd.Sources[0].URL);
     }
@@ -612,9 +616,10 @@ namespace Core
         var updateTracks = new List<DLL_Track>();
 
         // This trims from the end of the incoming list until the combined count fits
-        // MaxTracklistItems. It mutates the caller's list and counts duplicates that would only
-        // update, so fewer new tracks than the cap allows may be inserted.
-        while (oTracksToAdd.Count + _trackList.Count > ApplicationLogic.MaxTracklistItems)
+        // MaxTracklistItems, or until it is empty when the list already holds more. It mutates
+        // the caller's list and counts duplicates that would only update, so fewer new tracks
+        // than the cap allows may be inserted.
+        while (oTracksToAdd.Count > 0 && oTracksToAdd.Count + _trackList.Count > ApplicationLogic.MaxTracklistItems)
         {
           oTracksToAdd.Remove(oTracksToAdd[oTracksToAdd.Count - 1]);
         }
@@ -889,9 +894,11 @@ namespace Core
 
       try
       {
-        var webClient = new WebClientEx();
-        webClient.Headers["User-Agent"] = "Windows-Media-Player 11.0.5721.5145";
-        webClient.DownloadFile(sfileURL, sNewFile);
+        using (var webClient = new WebClientEx())
+        {
+          webClient.Headers["User-Agent"] = "Windows-Media-Player 11.0.5721.5145";
+          webClient.DownloadFile(sfileURL, sNewFile);
+        }
 
         // Some previews need truncating, so lets do it here as the player doesnt trigger an end-of-file event!
         long maxPreviewSize = _datasourceManager.GetMaxPreviewSizeFromPreviewURL(sfileURL);
@@ -1132,7 +1139,7 @@ namespace Core
             {
               LogWriter.Debug("Last played track is NULL");
             }
-            else
+            else if (_trackListCursor <= GetTrackList().Count)
             {
               LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] LabelAtCursor[" +
                               GetTrackAtPosition(_trackListCursor).PublishingLabel + "] LastPlayedTrackLabel[" + _lastPlayedTrack.PublishingLabel +
@@ -1178,7 +1185,7 @@ namespace Core
             {
               LogWriter.Debug("Last played track is NULL");
             }
-            else
+            else if (_trackListCursor <= GetTrackList().Count)
             {
               LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] ArtistAtCursor[" + GetTrackAtPosition(_trackListCursor).Artist +
                               "] LastPlayedTrackArtist[" + _lastPlayedTrack.Artist + "]");
@@ -1219,7 +1226,7 @@ namespace Core
             {
               LogWriter.Debug("Last listened track is NULL");
             }
-            else
+            else if (_trackListCursor <= GetTrackList().Count)
             {
               LogWriter.Debug("Cursor[" + _trackListCursor + "] TracklistCount[" + GetTrackList().Count + "] TrackNameWithoutMixAtCursor[" +
                               StringHelper.RemoveMixFromTrackName(GetTrackAtPosition(_trackListCursor).Title) + "] LastPlayedTrackNameWithoutMix[" +

@@ -300,11 +300,13 @@ namespace Core.SyncLogic
             {
                 _jobProgressHelper.SetupFlags(70, 90);
                 var appDataAccessManager = _trackhunterApp.GetDataAccessManager();
-                // These handlers are added to the app's shared data access manager and never
-                // removed, so each export adds one more subscription.
+                // These handlers are added to the app's shared data access manager only while
+                // the history is read, so exports do not pile up subscriptions.
                 appDataAccessManager.ProgressMessage += SynchDataAccessManagerProgressMessage;
                 appDataAccessManager.ProgressUpdate += DataAccessManagerProgressUpdate;
                 var historyItems = _trackhunterApp.GetDataAccessManager().GetItemsFromHistory();
+                appDataAccessManager.ProgressMessage -= SynchDataAccessManagerProgressMessage;
+                appDataAccessManager.ProgressUpdate -= DataAccessManagerProgressUpdate;
                 historyCount = historyItems.Count;
                 LogWriter.Debug("Synching [" + historyCount + "] tracks in history");
                 if (BackgroundJobManager.StopIsPending())
@@ -319,6 +321,7 @@ namespace Core.SyncLogic
                     // package folder stays on disk.
                     return null;
                 }
+                _jobProgressHelper.SetupFlags(0, 100);
             }
 
             UpdateProgress(null, 90);
@@ -504,6 +507,7 @@ namespace Core.SyncLogic
         //////////////////////////////////////////////////////////////////////////////////////////////////
         public SynchPackage ExtractPackage(SynchArchive archive) 
         {
+            _jobProgressHelper.SetupFlags(0, 100);
             var archivePath = archive.Path;
             // Remove existing tempLocation (if any)
             try
@@ -707,10 +711,10 @@ namespace Core.SyncLogic
                 {
                     requiredDiskSpace += NetworkHelper.GetDiskSpaceFromPathInMB(_preloadDirectory);
                 }
-                requiredDiskSpace += package.DiskSizeMb;            
-                // The check adds the free space reported for the preload directory (when one is
-                // configured) to package.DiskSizeMb. It fails only when that sum is at or below
-                // ApplicationLogic.MinDiskSpaceAllowedInMB. The SyncException thrown here is
+                requiredDiskSpace -= package.DiskSizeMb;            
+                // The check takes package.DiskSizeMb from the free space reported for the preload
+                // directory (when one is configured). It fails when what would be left is at or
+                // below ApplicationLogic.MinDiskSpaceAllowedInMB. The SyncException thrown here is
                 // logged again by the catch below before being rethrown.
                 if ( requiredDiskSpace <= ApplicationLogic.MinDiskSpaceAllowedInMB)
                 {
