@@ -699,6 +699,13 @@ namespace Core.SyncLogic
                 }
 
                 package = new SynchPackage(_tempPackageRootDirectory, storageVersion, applicationVersion, creationDate, contents);
+                // The preload folder's size is read back in the invariant culture it was written
+                // in, so the disk space check below counts it.
+                var sNode = manifest.SelectSingleNode(PackageName + "/PreloadFolderSizeMB");
+                if (sNode != null)
+                {
+                    package.DiskSizeMb = double.Parse(sNode.InnerText, CultureInfo.InvariantCulture);
+                }
 
                 if (BackgroundJobManager.StopIsPending())
                 {
