@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using APICommon.ActionTracking;
@@ -165,6 +166,14 @@ namespace Tests
 
             Assert.Contains(desktop.Logic.GetShortlistArray(), t => t.Title == "Synced Across" && t.Artist == "Ada Krell");
             Assert.Contains(desktop.Liked, t => t.Title == "Synced Across");
+
+            // switched off from the menu, AutoSync stops its timer; switched on again, starts it again
+            var timer = (System.Timers.Timer)typeof(ApplicationLogic).GetField("_autoSyncTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(desktop.Logic);
+            Assert.True(SpinWait.SpinUntil(() => timer.Enabled && timer.AutoReset, TimeSpan.FromSeconds(30)));
+            Assert.False(desktop.Logic.ToggleAutoSyncState());
+            Assert.False(timer.Enabled);
+            Poll(desktop, () => desktop.Logic.ToggleAutoSyncState(MessageResult.No));
+            Assert.True(SpinWait.SpinUntil(() => timer.Enabled && timer.AutoReset, TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
@@ -189,6 +198,15 @@ namespace Tests
         [Fact]
         public void UpdateIsFoundAndDownloaded()
         {
+            // a download that fails is not reported as downloaded
+            var failed = Start(NewFolder());
+            var failedDownloaded = new ManualResetEventSlim();
+            failed.Logic.NotifyUserOfUpdateEvent += () => _standIn.Reachable(false);
+            failed.Logic.DownloadCompleteEvent += failedDownloaded.Set;
+            Assert.True(failed.Logic.CheckForUpdates());
+            Assert.False(failedDownloaded.Wait(TimeSpan.FromSeconds(5)));
+            _standIn.Reachable(true);
+
             var run = Start(NewFolder());
             var notified = false;
             var downloaded = new ManualResetEventSlim();

@@ -293,6 +293,7 @@ namespace Core
                     // reset database
                     LogWriter.Error(ErrorHandler.ExtractExceptionInfo(exception, "SQLite Database is corrupt, resetting database", false));
                     _dataAccessManager.ResetToNewDatabase();
+                    _appSettings = new DLL_Settings();
                 }
                 else
                 {
@@ -1230,7 +1231,7 @@ namespace Core
                 AutoSyncManager.ClearLocalQueue();
             }
 
-            if (userResponse != MessageResult.Cancel)
+            if (!switchingOn || userResponse != MessageResult.Cancel)
             {
                 SetAutoSyncTimer(switchingOn);
             }
@@ -2646,6 +2647,7 @@ namespace Core
 
                 _dataAccessManager.BulkOperationProgressEvent += MarkPlaylistListenedProgressUpdate;
                 _playlistManager.MarkAllAsListened(recordForAutoSync);
+                _dataAccessManager.BulkOperationProgressEvent -= MarkPlaylistListenedProgressUpdate;
 
 
                 BackgroundJobManager.UpdateGUIForJobState(
@@ -2723,13 +2725,11 @@ namespace Core
 
         private void BackgroundDownloadUpdate()
         {
-            DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath);
-
-            if (DownloadCompleteEvent != null)
+            if (DownloadUpdate(UpdateManager.PackageUrl, _updateManager.UpdateTargetFileSystemPath) && DownloadCompleteEvent != null)
                 DownloadCompleteEvent();
         }
 
-        private void DownloadUpdate(string sourceUrl, string targetPath)
+        private Boolean DownloadUpdate(string sourceUrl, string targetPath)
         {
             try
             {
@@ -2748,14 +2748,14 @@ namespace Core
                         using (var streamLocal = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             int bytesRead;
-                            var buffer = new byte[fileSize];
+                            var buffer = new byte[8192];
                             while (streamRemote != null && (bytesRead = streamRemote.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 streamLocal.Write(buffer, 0, bytesRead);
                                 bytesSoFar += bytesRead;
 
                                 var doubleBytesSoFar = (double)bytesSoFar;
-                                var dbByteArray = (double)buffer.Length;
+                                var dbByteArray = (double)Math.Max(fileSize, bytesSoFar);
                                 int percentDone = (int)((doubleBytesSoFar / dbByteArray) * 100);
 
                                 if (DownloadProgressEvent != null)
@@ -2775,7 +2775,10 @@ namespace Core
             catch (Exception e)
             {
                 LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed downloading update", false));
+                return false;
             }
+
+            return true;
         }
 
         public void EnableFastListen(Boolean enabled)
@@ -3312,11 +3315,11 @@ namespace Core
                 totalCharts += datasource.GetChartURLs().Count;
             }
 
-            var stepSize = 100;
+            var stepSize = 100f;
 
             if (totalCharts > 0)
             {
-                stepSize = 100 / totalCharts;
+                stepSize = 100f / totalCharts;
             }
 
             var progress = 0f;
