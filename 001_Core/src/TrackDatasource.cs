@@ -1294,6 +1294,14 @@ namespace Core
       return catNumberList;
     }
 
+    /// <summary>
+    /// The track's price from this store in the wanted format, else its first price from this store
+    /// </summary>
+    internal DLL_TrackPrice GetCartPrice(DLL_Track track, bool lossless)
+    {
+      return track.Prices.Find(p => p.Source.Equals(Name) && Utils.TrackFormatMatches(p.Format, lossless, true)) ?? track.Prices.Find(p => p.Source.Equals(Name));
+    }
+
     internal virtual string GetAddTracksToCartURL(List<DLL_Track> tracks, bool lossless)
     {
       return null;

@@ -406,7 +406,7 @@ namespace Core
                 var combinedQueryString = "";
                 for (int i = 0; i < tracks.Count; i++)
                 {
-                    var price = tracks[i].Prices.Find(p => p.Source.Equals(Name) && Utils.TrackFormatMatches(p.Format, lossless, true)) ?? tracks[i].Prices.Find(p => p.Source.Equals(Name));
+                    var price = GetCartPrice(tracks[i], lossless);
                     foreach (string parmKey in queryParms.AllKeys)
                     {
                         var value = queryParms[parmKey];

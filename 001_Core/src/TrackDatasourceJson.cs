@@ -444,7 +444,7 @@ namespace Core
                 var newQueryString = "";
                 for (var i = 0; i < tracks.Count; i++)
                 {
-                    var price = tracks[i].Prices.Find(p => p.Source.Equals(Name) && Utils.TrackFormatMatches(p.Format, lossless, true)) ?? tracks[i].Prices.Find(p => p.Source.Equals(Name));
+                    var price = GetCartPrice(tracks[i], lossless);
                     foreach (string queryKey in existingQueryKeys.AllKeys)
                     {
                         var queryValRaw = existingQueryKeys[queryKey];
