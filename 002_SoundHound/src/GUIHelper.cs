@@ -23,8 +23,8 @@ namespace SoundHound
 
         public static MessageResult ShowMessageAndGetResponse(string title, string message, MessageType type, MessageButtons buttons)
         {
-            MessageBoxIcon icon = SetMessageBoxType(type);
-            MessageBoxButtons messageBoxButtons = SetMessageBoxButtons(buttons);
+            MessageBoxIcon icon = GetMessageBoxIcon(type);
+            MessageBoxButtons messageBoxButtons = GetMessageBoxButtons(buttons);
             DialogResult result = MessageBoxEx.Show(_mainGUI, message, title, messageBoxButtons, icon);
             switch (result)
             {
@@ -38,15 +38,15 @@ namespace SoundHound
                     return MessageResult.Cancel;
                 default:
                     // Only Yes, No, OK and Cancel can come back from the button sets
-                    // SetMessageBoxButtons produces, so any other result is treated as an error.
+                    // GetMessageBoxButtons produces, so any other result is treated as an error.
                     throw new System.InvalidOperationException("Unexpected dialog result: " + result);
             }
         }
 
         public static void ShowMessage(string title, string message, MessageType type, MessageButtons buttons)
         {
-            MessageBoxIcon icon = SetMessageBoxType(type);
-            MessageBoxButtons messageBoxButtons = SetMessageBoxButtons(buttons);
+            MessageBoxIcon icon = GetMessageBoxIcon(type);
+            MessageBoxButtons messageBoxButtons = GetMessageBoxButtons(buttons);
             MessageBoxEx.Show(_mainGUI, message, title, messageBoxButtons, icon);
         }
 
@@ -56,12 +56,12 @@ namespace SoundHound
         /// </summary>
         public static void ShowUnboundMessage(string title, string message, MessageType type, MessageButtons buttons)
         {
-            MessageBoxIcon icon = SetMessageBoxType(type);
-            MessageBoxButtons messageBoxButtons = SetMessageBoxButtons(buttons);
+            MessageBoxIcon icon = GetMessageBoxIcon(type);
+            MessageBoxButtons messageBoxButtons = GetMessageBoxButtons(buttons);
             MessageBoxEx.Show(message, title, messageBoxButtons, icon);
         }
 
-        private static MessageBoxIcon SetMessageBoxType(MessageType type)
+        private static MessageBoxIcon GetMessageBoxIcon(MessageType type)
         {
             switch (type)
             {    
@@ -80,7 +80,7 @@ namespace SoundHound
             }
         }
 
-        private static MessageBoxButtons SetMessageBoxButtons(MessageButtons buttons)
+        private static MessageBoxButtons GetMessageBoxButtons(MessageButtons buttons)
         {
             switch (buttons)
             {
