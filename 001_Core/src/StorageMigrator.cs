@@ -803,13 +803,10 @@ namespace Core
             RaiseMigrationProgressEvent(1);
         }
 
-        /// <summary>
-        /// The local variable holds filters despite its name.
-        /// </summary>
         private void MigrateFilters()
         {
-            List<DLL_Filter> supressedGenres = _configurationHelper.GetLegacyFilters();
-            _dataAccessManager.SaveFilters(supressedGenres);
+            List<DLL_Filter> filters = _configurationHelper.GetLegacyFilters();
+            _dataAccessManager.SaveFilters(filters);
 
             _configurationHelper.RemoveLegacyFilters();
 
