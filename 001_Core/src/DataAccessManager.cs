@@ -579,12 +579,12 @@ namespace Core
 		public List<Action> GetActions(List<ActionCode> codes, ActionStatus status, int numberToFetch)
 		{
 			// The enum names pass through BuildStringListForDb to form the IN list.
-			var codesS = (from s in codes select s.ToString()).ToArray();
+			var codeStrings = (from s in codes select s.ToString()).ToArray();
 
-			LogWriter.Debug("Loading Actions with Codes[" + StringHelper.StringArrayToString(codesS, ",") + "]");
+			LogWriter.Debug("Loading Actions with Codes[" + StringHelper.StringArrayToString(codeStrings, ",") + "]");
 			var outList = new List<Action>();
 			var loadActionsSql = "select * from ActionTracking " +
-									"where ActionCode in (" + DatabaseManager.BuildStringListForDb(codesS) + ") " +
+									"where ActionCode in (" + DatabaseManager.BuildStringListForDb(codeStrings) + ") " +
 									"and Status = '" + status + "' " +
                                     "order by ActionDate asc"
 				;
