@@ -1274,16 +1274,16 @@ namespace Core
 				// Found by title and artist, so a track of the same title by another artist stays;
 				// -1 (not in the history) deletes nothing.
 				var id = GetTrackHistoryId(trackToRemove);
-				var parameters1 = new Dictionary<string, object> {{"ID", id}};
+				var historyParameters = new Dictionary<string, object> {{"ID", id}};
 
 				// Artist rows are removed only when the history row existed.
-				if (_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", parameters1) > 0)
+				if (_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", historyParameters) > 0)
 				{
-					var parameters = new Dictionary<string, object>
+					var artistParameters = new Dictionary<string, object>
 						{
 							{"ID", id}
 						};
-					_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", parameters);
+					_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", artistParameters);
 					outResult = true;
 				}
 				else
@@ -1318,13 +1318,13 @@ namespace Core
 
 			try
 			{
-				var parameters1 = new Dictionary<string, object> {{"ID", trackHistoryId}};
-				_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", parameters1);
-				var parameters = new Dictionary<string, object>
+				var historyParameters = new Dictionary<string, object> {{"ID", trackHistoryId}};
+				_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", historyParameters);
+				var artistParameters = new Dictionary<string, object>
 					{
 						{"ID", trackHistoryId}
 					};
-				_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", parameters);
+				_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", artistParameters);
 				outResult = true;
 			}
 			catch (Exception e)
