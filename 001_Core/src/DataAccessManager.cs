@@ -1679,7 +1679,7 @@ namespace Core
                 "BPM = @BPM " +
 				"where ID = @ID");
 				
-				var secondparameters = new Dictionary<string, object>
+				var updateParameters = new Dictionary<string, object>
 						{
 							{"ID", id},
 							{"Remixer", trackToUpdate.Remixer},
@@ -1697,7 +1697,7 @@ namespace Core
 
 				try
 				{
-					rowsAffected = _databaseManager.ExecutePreparedNonQuery(updateStmtName, secondparameters);
+					rowsAffected = _databaseManager.ExecutePreparedNonQuery(updateStmtName, updateParameters);
 				}
 				catch (Exception e)
 				{
@@ -1784,7 +1784,7 @@ namespace Core
 						continue;
 					}
 					
-					var secondparameters = new Dictionary<string, object>
+					var updateParameters = new Dictionary<string, object>
 						{
 							{"ID", id},
 							{"Remixer", trackToUpdate.Remixer},
@@ -1802,7 +1802,7 @@ namespace Core
 
 					try
 					{
-						rowsAffected += _databaseManager.ExecutePreparedNonQuery(updateStmtName, secondparameters);
+						rowsAffected += _databaseManager.ExecutePreparedNonQuery(updateStmtName, updateParameters);
 					}
 					catch (Exception e)
 					{
