@@ -1907,7 +1907,7 @@ namespace Core
 		{
 			try
 			{
-				var tracksTable = new List<DLL_Track>();
+				var tracks = new List<DLL_Track>();
 				var sortedTracksQueryString = "select * from " + list;
 				if (sortKey != null && !sortKey.Equals(""))
 				{
@@ -1961,7 +1961,7 @@ namespace Core
 					if (convertedTrack.IsValid())
 					{
 						LogWriter.Debug(string.Format("Loading track [{0}][{1}]",convertedTrack.Title,convertedTrack.Artist));
-						tracksTable.Add(convertedTrack);
+						tracks.Add(convertedTrack);
 						successfulTrackAdds++;
 					}
 					else
@@ -1972,10 +1972,10 @@ namespace Core
 					// A batch fires once it passes 50 tracks, so each event carries 51 of them.
 					// The same list instance is then cleared, so a listener must copy the list
 					// before returning.
-					if (tracksTable.Count > 50)
+					if (tracks.Count > 50)
 					{
-					    RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-						tracksTable.Clear();
+					    RaiseTracksLoadedToTracklistEvent(tracks, list); 
+						tracks.Clear();
 					}
 
 					if (BackgroundJobManager.StopIsPending() && SyncManager.SynchInProgress)
@@ -1984,10 +1984,10 @@ namespace Core
 					}
 				}
 
-				if (tracksTable.Count > 0)
+				if (tracks.Count > 0)
 				{
-                    RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-					tracksTable.Clear();
+                    RaiseTracksLoadedToTracklistEvent(tracks, list); 
+					tracks.Clear();
 				}
 
 				LogWriter.Debug("Loaded [" + successfulTrackAdds + "] tracks successfully");
@@ -2010,7 +2010,7 @@ namespace Core
 		/// <returns></returns>
 		public bool LoadTrackList(TrackListType list, string sortKey, string sortOrder, MusicFileTypes typesToLoad)
 		{
-			var tracksTable = new List<DLL_Track>();
+			var tracks = new List<DLL_Track>();
 
 			// this is where we filter based upon type of file we want to supply
 			var allWhere = "";
@@ -2066,7 +2066,7 @@ namespace Core
 				if (convertedTrack.IsValid())
 				{
 					LogWriter.Debug("Loading track [" + convertedTrack.Title + "][" + convertedTrack.Artist + "]");
-					tracksTable.Add(convertedTrack);
+					tracks.Add(convertedTrack);
 					successfulTrackAdds++;
 				}
 				else
@@ -2074,10 +2074,10 @@ namespace Core
 					LogWriter.Warn("Attempt to load invalid track Title[" + convertedTrack.Title + "] Artist[" + convertedTrack.Artist + "]");
 				}
 
-				if (tracksTable.Count > 50)
+				if (tracks.Count > 50)
 				{
-					RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-					tracksTable.Clear();
+					RaiseTracksLoadedToTracklistEvent(tracks, list); 
+					tracks.Clear();
 				}
 
 				if (BackgroundJobManager.StopIsPending() && SyncManager.SynchInProgress)
@@ -2086,10 +2086,10 @@ namespace Core
 				}
 			}
 
-			if (tracksTable.Count > 0)
+			if (tracks.Count > 0)
 			{
-                RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-				tracksTable.Clear();
+                RaiseTracksLoadedToTracklistEvent(tracks, list); 
+				tracks.Clear();
 			}
 			LogWriter.Debug("Loaded [" + successfulTrackAdds + "] tracks successfully");
 			return true;
