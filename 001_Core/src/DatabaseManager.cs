@@ -222,8 +222,7 @@ namespace Core
                     }
                     catch (SqliteException e)
                     {
-                        var code = e.ErrorCode;
-                        if (code.Equals(SQLiteErrorCode.Corrupt)) HandleCorruption(e);
+                        if (e.ErrorCode.Equals(SQLiteErrorCode.Corrupt)) HandleCorruption(e);
                         else
                             LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed committing transaction"));
                     }
