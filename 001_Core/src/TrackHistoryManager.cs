@@ -64,12 +64,12 @@ namespace Core
 
         public bool RemoveTrackFromHistory(DLL_Track oTrackToRemove)
         {
-            var trackHistoryById = _oDataAccessManager.GetTrackHistoryId(oTrackToRemove);
+            var trackHistoryId = _oDataAccessManager.GetTrackHistoryId(oTrackToRemove);
             // An id of -1 means the track is not in the history, so nothing is removed and false
             // is returned.
-            if (trackHistoryById > -1)
+            if (trackHistoryId > -1)
             {
-                var returnValue = _oDataAccessManager.RemoveTrackFromHistoryById(trackHistoryById);
+                var returnValue = _oDataAccessManager.RemoveTrackFromHistoryById(trackHistoryId);
                 ObjLogging.Debug("Removed [" + returnValue + "] track [" + oTrackToRemove.Title + "] [" + oTrackToRemove.Artist + "] from history");
                 return returnValue;
             }
