@@ -661,7 +661,7 @@ namespace Core
 						// Custom event names must still be members of the CustomEvent enum. A name
 						// that was removed makes Enum.Parse throw, and the caller then consumes
 						// the row.
-						var customEvent = (CustomEvent)Enum.Parse(typeof(CustomEvent), DatabaseManager.SafeCastToString(customEventName));
+						var customEvent = (CustomEvent)Enum.Parse(typeof(CustomEvent), customEventName);
                         return new ActionCustomEvent(id, actionDate, actionStatus, customEvent);
 					case ActionCode.ActionSyncAddMultipleToPlaylist:
 						dllTracks = SerializerHelper.DeserializeFromXml<List<DLL_Track>>(strData);
@@ -899,7 +899,7 @@ namespace Core
 				var actionStatus = (ActionStatus)Enum.Parse(typeof(ActionStatus), DatabaseManager.SafeCastToString(row["Status"]));
 				var strData = DatabaseManager.SafeCastToString(row["Data"]);
 				var name = SerializerHelper.DeserializeFromXml<String>(strData);
-                var eventNameFromDb = (CustomEvent)Enum.Parse(typeof(CustomEvent), DatabaseManager.SafeCastToString(name));
+                var eventNameFromDb = (CustomEvent)Enum.Parse(typeof(CustomEvent), name);
 
 				ActionCustomEvent action = new ActionCustomEvent(id, actionDate, actionStatus, eventNameFromDb);
 				LogWriter.Debug("Loaded action [" + action.ID + "][" + action.Code + "]");
