@@ -579,12 +579,12 @@ namespace Core
 		public List<Action> GetActions(List<ActionCode> codes, ActionStatus status, int numberToFetch)
 		{
 			// The enum names pass through BuildStringListForDb to form the IN list.
-			var codesS = (from s in codes select s.ToString()).ToArray();
+			var codeStrings = (from s in codes select s.ToString()).ToArray();
 
-			LogWriter.Debug("Loading Actions with Codes[" + StringHelper.StringArrayToString(codesS, ",") + "]");
+			LogWriter.Debug("Loading Actions with Codes[" + StringHelper.StringArrayToString(codeStrings, ",") + "]");
 			var outList = new List<Action>();
 			var loadActionsSql = "select * from ActionTracking " +
-									"where ActionCode in (" + DatabaseManager.BuildStringListForDb(codesS) + ") " +
+									"where ActionCode in (" + DatabaseManager.BuildStringListForDb(codeStrings) + ") " +
 									"and Status = '" + status + "' " +
                                     "order by ActionDate asc"
 				;
@@ -661,7 +661,7 @@ namespace Core
 						// Custom event names must still be members of the CustomEvent enum. A name
 						// that was removed makes Enum.Parse throw, and the caller then consumes
 						// the row.
-						var customEvent = (CustomEvent)Enum.Parse(typeof(CustomEvent), DatabaseManager.SafeCastToString(customEventName));
+						var customEvent = (CustomEvent)Enum.Parse(typeof(CustomEvent), customEventName);
                         return new ActionCustomEvent(id, actionDate, actionStatus, customEvent);
 					case ActionCode.ActionSyncAddMultipleToPlaylist:
 						dllTracks = SerializerHelper.DeserializeFromXml<List<DLL_Track>>(strData);
@@ -899,7 +899,7 @@ namespace Core
 				var actionStatus = (ActionStatus)Enum.Parse(typeof(ActionStatus), DatabaseManager.SafeCastToString(row["Status"]));
 				var strData = DatabaseManager.SafeCastToString(row["Data"]);
 				var name = SerializerHelper.DeserializeFromXml<String>(strData);
-                var eventNameFromDb = (CustomEvent)Enum.Parse(typeof(CustomEvent), DatabaseManager.SafeCastToString(name));
+                var eventNameFromDb = (CustomEvent)Enum.Parse(typeof(CustomEvent), name);
 
 				ActionCustomEvent action = new ActionCustomEvent(id, actionDate, actionStatus, eventNameFromDb);
 				LogWriter.Debug("Loaded action [" + action.ID + "][" + action.Code + "]");
@@ -1274,16 +1274,16 @@ namespace Core
 				// Found by title and artist, so a track of the same title by another artist stays;
 				// -1 (not in the history) deletes nothing.
 				var id = GetTrackHistoryId(trackToRemove);
-				var parameters1 = new Dictionary<string, object> {{"ID", id}};
+				var historyParameters = new Dictionary<string, object> {{"ID", id}};
 
 				// Artist rows are removed only when the history row existed.
-				if (_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", parameters1) > 0)
+				if (_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", historyParameters) > 0)
 				{
-					var parameters = new Dictionary<string, object>
+					var artistParameters = new Dictionary<string, object>
 						{
 							{"ID", id}
 						};
-					_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", parameters);
+					_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", artistParameters);
 					outResult = true;
 				}
 				else
@@ -1318,13 +1318,13 @@ namespace Core
 
 			try
 			{
-				var parameters1 = new Dictionary<string, object> {{"ID", trackHistoryId}};
-				_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", parameters1);
-				var parameters = new Dictionary<string, object>
+				var historyParameters = new Dictionary<string, object> {{"ID", trackHistoryId}};
+				_databaseManager.ExecutePreparedNonQuery("RemoveTrackFromHistory", historyParameters);
+				var artistParameters = new Dictionary<string, object>
 					{
 						{"ID", trackHistoryId}
 					};
-				_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", parameters);
+				_databaseManager.ExecutePreparedNonQuery("RemoveTrackArtistsFromHistory", artistParameters);
 				outResult = true;
 			}
 			catch (Exception e)
@@ -1679,7 +1679,7 @@ namespace Core
                 "BPM = @BPM " +
 				"where ID = @ID");
 				
-				var secondparameters = new Dictionary<string, object>
+				var updateParameters = new Dictionary<string, object>
 						{
 							{"ID", id},
 							{"Remixer", trackToUpdate.Remixer},
@@ -1697,7 +1697,7 @@ namespace Core
 
 				try
 				{
-					rowsAffected = _databaseManager.ExecutePreparedNonQuery(updateStmtName, secondparameters);
+					rowsAffected = _databaseManager.ExecutePreparedNonQuery(updateStmtName, updateParameters);
 				}
 				catch (Exception e)
 				{
@@ -1784,7 +1784,7 @@ namespace Core
 						continue;
 					}
 					
-					var secondparameters = new Dictionary<string, object>
+					var updateParameters = new Dictionary<string, object>
 						{
 							{"ID", id},
 							{"Remixer", trackToUpdate.Remixer},
@@ -1802,7 +1802,7 @@ namespace Core
 
 					try
 					{
-						rowsAffected += _databaseManager.ExecutePreparedNonQuery(updateStmtName, secondparameters);
+						rowsAffected += _databaseManager.ExecutePreparedNonQuery(updateStmtName, updateParameters);
 					}
 					catch (Exception e)
 					{
@@ -1907,7 +1907,7 @@ namespace Core
 		{
 			try
 			{
-				var tracksTable = new List<DLL_Track>();
+				var tracks = new List<DLL_Track>();
 				var sortedTracksQueryString = "select * from " + list;
 				if (sortKey != null && !sortKey.Equals(""))
 				{
@@ -1961,7 +1961,7 @@ namespace Core
 					if (convertedTrack.IsValid())
 					{
 						LogWriter.Debug(string.Format("Loading track [{0}][{1}]",convertedTrack.Title,convertedTrack.Artist));
-						tracksTable.Add(convertedTrack);
+						tracks.Add(convertedTrack);
 						successfulTrackAdds++;
 					}
 					else
@@ -1972,10 +1972,10 @@ namespace Core
 					// A batch fires once it passes 50 tracks, so each event carries 51 of them.
 					// The same list instance is then cleared, so a listener must copy the list
 					// before returning.
-					if (tracksTable.Count > 50)
+					if (tracks.Count > 50)
 					{
-					    RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-						tracksTable.Clear();
+					    RaiseTracksLoadedToTracklistEvent(tracks, list); 
+						tracks.Clear();
 					}
 
 					if (BackgroundJobManager.StopIsPending() && SyncManager.SynchInProgress)
@@ -1984,10 +1984,10 @@ namespace Core
 					}
 				}
 
-				if (tracksTable.Count > 0)
+				if (tracks.Count > 0)
 				{
-                    RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-					tracksTable.Clear();
+                    RaiseTracksLoadedToTracklistEvent(tracks, list); 
+					tracks.Clear();
 				}
 
 				LogWriter.Debug("Loaded [" + successfulTrackAdds + "] tracks successfully");
@@ -2010,7 +2010,7 @@ namespace Core
 		/// <returns></returns>
 		public bool LoadTrackList(TrackListType list, string sortKey, string sortOrder, MusicFileTypes typesToLoad)
 		{
-			var tracksTable = new List<DLL_Track>();
+			var tracks = new List<DLL_Track>();
 
 			// this is where we filter based upon type of file we want to supply
 			var allWhere = "";
@@ -2066,7 +2066,7 @@ namespace Core
 				if (convertedTrack.IsValid())
 				{
 					LogWriter.Debug("Loading track [" + convertedTrack.Title + "][" + convertedTrack.Artist + "]");
-					tracksTable.Add(convertedTrack);
+					tracks.Add(convertedTrack);
 					successfulTrackAdds++;
 				}
 				else
@@ -2074,10 +2074,10 @@ namespace Core
 					LogWriter.Warn("Attempt to load invalid track Title[" + convertedTrack.Title + "] Artist[" + convertedTrack.Artist + "]");
 				}
 
-				if (tracksTable.Count > 50)
+				if (tracks.Count > 50)
 				{
-					RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-					tracksTable.Clear();
+					RaiseTracksLoadedToTracklistEvent(tracks, list); 
+					tracks.Clear();
 				}
 
 				if (BackgroundJobManager.StopIsPending() && SyncManager.SynchInProgress)
@@ -2086,10 +2086,10 @@ namespace Core
 				}
 			}
 
-			if (tracksTable.Count > 0)
+			if (tracks.Count > 0)
 			{
-                RaiseTracksLoadedToTracklistEvent(tracksTable, list); 
-				tracksTable.Clear();
+                RaiseTracksLoadedToTracklistEvent(tracks, list); 
+				tracks.Clear();
 			}
 			LogWriter.Debug("Loaded [" + successfulTrackAdds + "] tracks successfully");
 			return true;
