@@ -586,10 +586,10 @@ namespace Core
             source = source.Replace(match, newValue);
             break;
           case "takebefore":
-            var tbefore = source.IndexOf(match, StringComparison.Ordinal);
-            if (tbefore > -1)
+            var takeBeforePosition = source.IndexOf(match, StringComparison.Ordinal);
+            if (takeBeforePosition > -1)
             {
-              var startPosition = tbefore;
+              var startPosition = takeBeforePosition;
               // "include" keeps the match in the result: "take before" of " - " in "A - B" gives
               // "A" without it and "A - " with it.
               if (!String.IsNullOrEmpty(newValue) && newValue.Equals("include"))
@@ -600,10 +600,10 @@ namespace Core
             }
             break;
           case "takebeforelast":
-            var tblast = source.LastIndexOf(match, StringComparison.Ordinal);
-            if (tblast > -1)
+            var takeBeforeLastPosition = source.LastIndexOf(match, StringComparison.Ordinal);
+            if (takeBeforeLastPosition > -1)
             {
-              var startPosition = tblast;
+              var startPosition = takeBeforeLastPosition;
               if (!String.IsNullOrEmpty(newValue) && newValue.Equals("include"))
               {
                 startPosition += match.Length;
