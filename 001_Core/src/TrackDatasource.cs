@@ -804,8 +804,8 @@ namespace Core
         case "divide":
           // Both numbers are read in invariant culture, so "1.29" and a "0.5" divisor read the
           // same where the decimal separator is a comma.
-          decimal outputInt = (decimal.Parse(sourceToConvert, CultureInfo.InvariantCulture)/decimal.Parse(valueString, CultureInfo.InvariantCulture));
-          output = outputInt.ToString(CultureInfo.InvariantCulture);
+          decimal quotient = (decimal.Parse(sourceToConvert, CultureInfo.InvariantCulture)/decimal.Parse(valueString, CultureInfo.InvariantCulture));
+          output = quotient.ToString(CultureInfo.InvariantCulture);
           break;
         case "currency-divide":
           var convertedPriceData = ConvertRawPriceToCurrency(sourceToConvert);
