@@ -1035,10 +1035,10 @@ namespace Core
           {
             // Every entry in the array must be an object or the cast throws and the whole value
             // comes back empty.
-            var v = (JsonObject)attributeData.Value;
-            if (v[dataName] != null && !String.IsNullOrEmpty(CleanJsonValue(((v[dataName]).ToString()))))
+            var arrayEntry = (JsonObject)attributeData.Value;
+            if (arrayEntry[dataName] != null && !String.IsNullOrEmpty(CleanJsonValue(((arrayEntry[dataName]).ToString()))))
             {
-              rawData.Add(CleanJsonValue((v[dataName]).ToString()));
+              rawData.Add(CleanJsonValue((arrayEntry[dataName]).ToString()));
             }
           }
           return String.Join(separator, rawData);
