@@ -1529,50 +1529,50 @@ namespace Core
     protected bool IsEnoughTrackData(string title, string artist, PriceData priceData, string previewURL, string moreInfoURL)
     {
       var testTitle = StringHelper.RemoveMixFromTrackName(title).Trim();
-      var result = false;
+      var dataMissing = false;
       var missingFields = "";
       // The title is checked with the mix name removed, so a title that is only a mix name counts
       // as missing.
       if (testTitle.Equals(""))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Title";
       }
       if (String.IsNullOrEmpty(artist))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Artist";
       }
       if (String.IsNullOrEmpty(priceData.CurrencyCode))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "CurrencyCode";
       }
       // A price of zero is accepted, so free tracks pass; only negative prices are treated as
       // missing.
       if (priceData.Price < 0)
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Price";
       }
       if (PreviewUrlRequired && String.IsNullOrEmpty(previewURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "PreviewURL";
       }
       // The media check runs even when no preview URL is required, unless the datasource relaxes
       // it or follows a link for extra data.
       if (!RelaxPreviewMediaRestrictions && !FollowRequired() && !StringHelper.MediaIsValidPreview(previewURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "InvalidMediaInPreviewURL";  
       }
       if (String.IsNullOrEmpty(moreInfoURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "MoreInfoURL";
       }
-      if (result)
+      if (dataMissing)
       {
         LogWriter.Warn("Critical data missing [" + GetName() + "][" + missingFields + "]");
         return (false);
