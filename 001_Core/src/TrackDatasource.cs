@@ -1882,9 +1882,9 @@ namespace Core
 
     public string BuildAccuratePriceString(DLL_TrackPrice trackPrice, bool lossless, string targetCurrency)
     {
-      var subTestPrice = BuildAccuratePrice(trackPrice, lossless, targetCurrency);
+      var accuratePrice = BuildAccuratePrice(trackPrice, lossless, targetCurrency);
       // A price of zero or less shows as " Free"; the 999999 sentinel is still shown as a price.
-      return (trackPrice.Source + "," + ((subTestPrice > 0) ? CurrencyManager.GetCurrencySymbol(targetCurrency) + subTestPrice.ToString("F2") : " Free"));
+      return (trackPrice.Source + "," + ((accuratePrice > 0) ? CurrencyManager.GetCurrencySymbol(targetCurrency) + accuratePrice.ToString("F2") : " Free"));
     }
 
 
