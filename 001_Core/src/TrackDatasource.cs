@@ -1934,14 +1934,14 @@ namespace Core
       // gives 2.49; for fixed the price becomes the weighting itself.
       if (!LosslessChargeType.Equals(LosslessChargeType.not_manually_charged))
       {
-        double lw = GetLosslessWeighting(currencyCode, price);
+        double weighting = GetLosslessWeighting(currencyCode, price);
         if (LosslessChargeType.Equals(LosslessChargeType.added))
         {
-          price = price + lw;
+          price = price + weighting;
         }
         if (LosslessChargeType.Equals(LosslessChargeType.@fixed))
         {
-          price = lw;
+          price = weighting;
         }
         if (LosslessChargeType.Equals(LosslessChargeType.not_available))
         {
