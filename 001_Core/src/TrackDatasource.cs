@@ -2310,15 +2310,13 @@ namespace Core
           {
             // Lossy stems keep the raw price; lossless stems get the same weighting as lossless
             // single tracks.
-            var lossyStemPrice = rawPriceData.Price;
-            PriceData p = new PriceData(lossyStemPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
+            PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
             priceDataWithFormatAndConversion.Add(p);
           }
           if (validFormat.Equals(ValidMusicFormat.stems_wav))
           {
             var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-            var losslessStemPrice = losslessPrice;
-            PriceData p = new PriceData(losslessStemPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
+            PriceData p = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
             priceDataWithFormatAndConversion.Add(p);
           }
         }
