@@ -2297,38 +2297,38 @@ namespace Core
           // duplicate lossy prices.
           if (validFormat.Equals(ValidMusicFormat.any) || validFormat.Equals(ValidMusicFormat.mp3) || validFormat.Equals(ValidMusicFormat.m4a))
           {
-            PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.wav))
           {
             var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-            PriceData p = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.stems_mp3))
           {
             // Lossy stems keep the raw price; lossless stems get the same weighting as lossless
             // single tracks.
-            PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.stems_wav))
           {
             var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-            PriceData p = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
         }
       }
       else
       {
         // Revert to default.. mp3 and lossless
-        PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
-        priceDataWithFormatAndConversion.Add(p);
+        PriceData lossyPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
+        priceDataWithFormatAndConversion.Add(lossyPriceData);
         var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-        PriceData pp = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
-        priceDataWithFormatAndConversion.Add(pp);
+        PriceData losslessPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
+        priceDataWithFormatAndConversion.Add(losslessPriceData);
       }
       return (priceDataWithFormatAndConversion);
     }
