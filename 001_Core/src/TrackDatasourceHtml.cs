@@ -303,7 +303,7 @@ namespace Core
                                     }
                                     else
                                     {
-                                        var pricedata = CreateFormats(price, rawCatalogueNumber);
+                                        var formatPrices = CreateFormats(price, rawCatalogueNumber);
 
                                         var coverUrl = GetValueFromConfiguredPath(trackHTML, scrapeConfig.CoverUrl, "CoverUrl");
 
@@ -312,7 +312,7 @@ namespace Core
                                         var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(rawTitle, rawArtist, rawRemixer, rawPublishingLabel, trackGenres, releaseDate, rawPreviewUrl, coverUrl));
                                         foundTrack.FromReleaseTitle = rawFromReleaseTitle;
 
-                                        foreach (var priceData in pricedata)
+                                        foreach (var priceData in formatPrices)
                                         {
                                             foundTrack.AddPrice(Name, priceData);
                                         }
@@ -322,7 +322,7 @@ namespace Core
 
                                         // Rows that fail this check are logged but not counted in
                                         // noOfRawTracks.
-                                        if (IsEnoughTrackData(rawTitle, rawArtist, pricedata, rawPreviewUrl, moreInfoPageUrl))
+                                        if (IsEnoughTrackData(rawTitle, rawArtist, formatPrices, rawPreviewUrl, moreInfoPageUrl))
                                         {
                                             tracksFound.Add(foundTrack);
                                             LogWriter.Debug("EXTRACTED " + foundTrack.DumpTrackData());
