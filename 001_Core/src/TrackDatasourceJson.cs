@@ -349,8 +349,8 @@ namespace Core
                                 {
                                     var formatPriceData = new PriceData(priceData.Price, priceData.CurrencyIndicator, priceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
                                     formatPrices.Add(formatPriceData);
-                                    var formatPriceData2 = new PriceData(AddLosslessWeighting(priceData.Price,priceData.CurrencyCode), priceData.CurrencyIndicator, priceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
-                                    formatPrices.Add(formatPriceData2);
+                                    var losslessPriceData = new PriceData(AddLosslessWeighting(priceData.Price,priceData.CurrencyCode), priceData.CurrencyIndicator, priceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
+                                    formatPrices.Add(losslessPriceData);
                                 }
                                 var coverUrl = GetValueFromConfiguredPath(jsonTrackItem, HTMLScrapeConfig.CoverUrl, "CoverUrl");
                                 var track = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(title, artist, remixer,
