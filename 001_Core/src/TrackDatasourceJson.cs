@@ -447,8 +447,7 @@ namespace Core
                     var price = GetCartPrice(tracks[i], lossless);
                     foreach (string queryKey in existingQueryKeys.AllKeys)
                     {
-                        var queryValRaw = existingQueryKeys[queryKey];
-                        var queryVal = queryValRaw.Replace("__CATNO__", price.CatNumber);
+                        var queryVal = existingQueryKeys[queryKey].Replace("__CATNO__", price.CatNumber);
                         queryVal = queryVal.Replace("__FORMAT__", price.Format);
                         if (!string.IsNullOrEmpty(newQueryString)) newQueryString += "&";
                         newQueryString += queryKey + "[" + i + "]=" + queryVal;
