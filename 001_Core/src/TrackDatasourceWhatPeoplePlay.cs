@@ -257,7 +257,7 @@ namespace Core
                 LogWriter.Debug("Missing Info Cells or basic track data");
             }
 
-            var nextPageLink = (string)null;
+            string nextPageLink = null;
             LogWriter.Debug("More pages? OlderTrackFound[" + olderTrackFound + "] noOfRawTracks[" + noOfRawTracks + "]");
 
             // Paging goes on only while no older track was seen and the page yielded at least one
