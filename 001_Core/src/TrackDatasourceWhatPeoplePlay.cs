@@ -211,18 +211,18 @@ namespace Core
                         LogWriter.Debug("PreviewURL[" + previewURL + "]");
 
                         // extract price data
-                        var pricedata = new List<PriceData>();
+                        var prices = new List<PriceData>();
                         LogWriter.Debug("RawPrice[" + track.price + "]");
                         // The euro sign is added so the price text is read as euros.
                         var price = ConvertRawPriceToCurrency("€" + track.price);
                         price.Format = "320 MP3";
                         price.CatNumber = track.track_id;
-                        pricedata.Add(price);
+                        prices.Add(price);
                         // The lossless price is derived from the MP3 price with the lossless
                         // weighting added. Its catalogue number is the MP3 one with a "w" prefix.
                         var priceLossless = new PriceData(price) { Format = "WAV", Price = AddLosslessWeighting(price.Price, price.CurrencyCode), CatNumber = "w" + price.CatNumber };
 
-                        pricedata.Add(priceLossless);
+                        prices.Add(priceLossless);
 
                         // Every track in the release counts, whether or not it passes the data
                         // check.
@@ -230,7 +230,7 @@ namespace Core
 
                         var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(trackTitle, trackName, "", label, trackGenres.ToArray(), releaseDate, previewURL, coverUrl));
                         // add price data
-                        foreach (var priceData in pricedata)
+                        foreach (var priceData in prices)
                         {
                             foundTrack.AddPrice(Name, priceData);
                         }
@@ -239,7 +239,7 @@ namespace Core
                         foundTrack.FromReleaseTitle = fromReleaseTitle;
                         foundTrack.Bpm = bpm;
 
-                        if (IsEnoughTrackData(trackTitle, trackName, pricedata, previewURL, previewUrl))
+                        if (IsEnoughTrackData(trackTitle, trackName, prices, previewURL, previewUrl))
                         {
                             tracksFound.Add(foundTrack);
                             LogWriter.Debug("EXTRACTED " + foundTrack.DumpTrackData());
