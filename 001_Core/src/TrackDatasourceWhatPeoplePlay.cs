@@ -202,7 +202,7 @@ namespace Core
                     foreach (var track in additionalData.releaselist)
                     {
                         // extract track data
-                        var trackName = track.name.Trim();
+                        var trackArtist = track.name.Trim();
                         var trackTitle = track.title.Trim();
                         var bpm = track.bpm;
 
@@ -228,7 +228,7 @@ namespace Core
                         // check.
                         noOfRawTracks++;
 
-                        var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(trackTitle, trackName, "", label, trackGenres.ToArray(), releaseDate, previewURL, coverUrl));
+                        var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(trackTitle, trackArtist, "", label, trackGenres.ToArray(), releaseDate, previewURL, coverUrl));
                         // add price data
                         foreach (var priceData in prices)
                         {
@@ -239,7 +239,7 @@ namespace Core
                         foundTrack.FromReleaseTitle = fromReleaseTitle;
                         foundTrack.Bpm = bpm;
 
-                        if (IsEnoughTrackData(trackTitle, trackName, prices, previewURL, previewUrl))
+                        if (IsEnoughTrackData(trackTitle, trackArtist, prices, previewURL, previewUrl))
                         {
                             tracksFound.Add(foundTrack);
                             LogWriter.Debug("EXTRACTED " + foundTrack.DumpTrackData());
