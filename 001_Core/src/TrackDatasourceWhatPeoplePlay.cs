@@ -78,12 +78,12 @@ namespace Core
                         break;
                     }
 
-                    // get PreviewURL
-                    var previewUrl = GetAttributeValue(trackHTML, "./div[@class='col_2']/div/p/a", "href");
-                    if (previewUrl != null)
+                    // get MoreInfoURL
+                    var moreInfoUrl = GetAttributeValue(trackHTML, "./div[@class='col_2']/div/p/a", "href");
+                    if (moreInfoUrl != null)
                     {
                         // Relative links from the page are made absolute by prefixing the domain.
-                        previewUrl = BaseDatasourceDomain + previewUrl;
+                        moreInfoUrl = BaseDatasourceDomain + moreInfoUrl;
                     }
 
                     // get Label
@@ -235,11 +235,11 @@ namespace Core
                             foundTrack.AddPrice(Name, priceData);
                         }
 
-                        foundTrack.AddSource(Name, previewUrl);
+                        foundTrack.AddSource(Name, moreInfoUrl);
                         foundTrack.FromReleaseTitle = fromReleaseTitle;
                         foundTrack.Bpm = bpm;
 
-                        if (IsEnoughTrackData(trackTitle, trackArtist, prices, previewURL, previewUrl))
+                        if (IsEnoughTrackData(trackTitle, trackArtist, prices, previewURL, moreInfoUrl))
                         {
                             tracksFound.Add(foundTrack);
                             LogWriter.Debug("EXTRACTED " + foundTrack.DumpTrackData());
