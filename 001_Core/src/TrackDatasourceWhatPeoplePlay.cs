@@ -307,9 +307,9 @@ namespace Core
             var pageIdx = sourceUrl.IndexOf("page", StringComparison.Ordinal);
             if (pageIdx > -1)
             {
-                var test = sourceUrl.Substring(pageIdx);
+                var pagePart = sourceUrl.Substring(pageIdx);
                 int parsedPage;
-                if (int.TryParse(test.Substring(test.IndexOf("/", StringComparison.Ordinal) + 1), out parsedPage))
+                if (int.TryParse(pagePart.Substring(pagePart.IndexOf("/", StringComparison.Ordinal) + 1), out parsedPage))
                 {
                     pageno = parsedPage;
                 }
@@ -345,12 +345,12 @@ namespace Core
             // At most 10 pages are fetched, whatever the configured search page limit.
             while (continueFetching && !BackgroundJobManager.StopIsPending() && pageno < 10)
             {
-                var testUrl = BuildTrackSearchURL(searchCriteria, pageno + 1, false);
+                var searchUrl = BuildTrackSearchURL(searchCriteria, pageno + 1, false);
                 var searchParms = BuildTrackSearchParameters(searchCriteria);
                 TrackFetchResult trackFetchResult = null;
                 try
                 {
-                    trackFetchResult = GetTracksFromSearchURL(testUrl, searchParms, IgnoreGenreWhenSearching, true);
+                    trackFetchResult = GetTracksFromSearchURL(searchUrl, searchParms, IgnoreGenreWhenSearching, true);
                 }
                 catch (ContentFetchException ex)
                 {
