@@ -203,9 +203,9 @@ namespace Core
                                     // separator is converted, so "A - B - C" becomes "A - B (C)".
                                     if (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) > -1)
                                     {
-                                        var set1 = sTitle.Substring(0, sTitle.LastIndexOf(" - ", StringComparison.Ordinal));
-                                        var set2 = sTitle.Substring(sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3, sTitle.Length - (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
-                                        sTitle = set1 + " (" + set2 + ")";
+                                        var titlePart = sTitle.Substring(0, sTitle.LastIndexOf(" - ", StringComparison.Ordinal));
+                                        var mixPart = sTitle.Substring(sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3, sTitle.Length - (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
+                                        sTitle = titlePart + " (" + mixPart + ")";
                                     }
                                     sTitle = sTitle.Trim();
                                     LogWriter.Debug("DEBUG Title[" + sTitle + "]");
