@@ -508,7 +508,7 @@ namespace Core
                 nextPageUrl = EnsureURLIsComplete(StringHelper.DecodeHTMLEntities(nodeAttributeCollection["href"].Value));
             }
 
-            // The four-argument constructor is used here, so OlderTrackFound() reports false even
+            // The three-argument constructor is used here, so OlderTrackFound() reports false even
             // after the threshold stops the page; a stopped page shows up only as a null next-page
             // URL.
             return new TrackFetchResult(tracks, nextPageUrl, noOfTracksFound);
