@@ -586,10 +586,10 @@ namespace Core
             source = source.Replace(match, newValue);
             break;
           case "takebefore":
-            var tbefore = source.IndexOf(match, StringComparison.Ordinal);
-            if (tbefore > -1)
+            var takeBeforePosition = source.IndexOf(match, StringComparison.Ordinal);
+            if (takeBeforePosition > -1)
             {
-              var startPosition = tbefore;
+              var startPosition = takeBeforePosition;
               // "include" keeps the match in the result: "take before" of " - " in "A - B" gives
               // "A" without it and "A - " with it.
               if (!String.IsNullOrEmpty(newValue) && newValue.Equals("include"))
@@ -600,10 +600,10 @@ namespace Core
             }
             break;
           case "takebeforelast":
-            var tblast = source.LastIndexOf(match, StringComparison.Ordinal);
-            if (tblast > -1)
+            var takeBeforeLastPosition = source.LastIndexOf(match, StringComparison.Ordinal);
+            if (takeBeforeLastPosition > -1)
             {
-              var startPosition = tblast;
+              var startPosition = takeBeforeLastPosition;
               if (!String.IsNullOrEmpty(newValue) && newValue.Equals("include"))
               {
                 startPosition += match.Length;
@@ -804,8 +804,8 @@ namespace Core
         case "divide":
           // Both numbers are read in invariant culture, so "1.29" and a "0.5" divisor read the
           // same where the decimal separator is a comma.
-          decimal outputInt = (decimal.Parse(sourceToConvert, CultureInfo.InvariantCulture)/decimal.Parse(valueString, CultureInfo.InvariantCulture));
-          output = outputInt.ToString(CultureInfo.InvariantCulture);
+          decimal quotient = (decimal.Parse(sourceToConvert, CultureInfo.InvariantCulture)/decimal.Parse(valueString, CultureInfo.InvariantCulture));
+          output = quotient.ToString(CultureInfo.InvariantCulture);
           break;
         case "currency-divide":
           var convertedPriceData = ConvertRawPriceToCurrency(sourceToConvert);
@@ -1035,10 +1035,10 @@ namespace Core
           {
             // Every entry in the array must be an object or the cast throws and the whole value
             // comes back empty.
-            var v = (JsonObject)attributeData.Value;
-            if (v[dataName] != null && !String.IsNullOrEmpty(CleanJsonValue(((v[dataName]).ToString()))))
+            var arrayEntry = (JsonObject)attributeData.Value;
+            if (arrayEntry[dataName] != null && !String.IsNullOrEmpty(CleanJsonValue(((arrayEntry[dataName]).ToString()))))
             {
-              rawData.Add(CleanJsonValue((v[dataName]).ToString()));
+              rawData.Add(CleanJsonValue((arrayEntry[dataName]).ToString()));
             }
           }
           return String.Join(separator, rawData);
@@ -1529,50 +1529,50 @@ namespace Core
     protected bool IsEnoughTrackData(string title, string artist, PriceData priceData, string previewURL, string moreInfoURL)
     {
       var testTitle = StringHelper.RemoveMixFromTrackName(title).Trim();
-      var result = false;
+      var dataMissing = false;
       var missingFields = "";
       // The title is checked with the mix name removed, so a title that is only a mix name counts
       // as missing.
       if (testTitle.Equals(""))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Title";
       }
       if (String.IsNullOrEmpty(artist))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Artist";
       }
       if (String.IsNullOrEmpty(priceData.CurrencyCode))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "CurrencyCode";
       }
       // A price of zero is accepted, so free tracks pass; only negative prices are treated as
       // missing.
       if (priceData.Price < 0)
       {
-        result = true;
+        dataMissing = true;
         missingFields += "Price";
       }
       if (PreviewUrlRequired && String.IsNullOrEmpty(previewURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "PreviewURL";
       }
       // The media check runs even when no preview URL is required, unless the datasource relaxes
       // it or follows a link for extra data.
       if (!RelaxPreviewMediaRestrictions && !FollowRequired() && !StringHelper.MediaIsValidPreview(previewURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "InvalidMediaInPreviewURL";  
       }
       if (String.IsNullOrEmpty(moreInfoURL))
       {
-        result = true;
+        dataMissing = true;
         missingFields += "MoreInfoURL";
       }
-      if (result)
+      if (dataMissing)
       {
         LogWriter.Warn("Critical data missing [" + GetName() + "][" + missingFields + "]");
         return (false);
@@ -1882,9 +1882,9 @@ namespace Core
 
     public string BuildAccuratePriceString(DLL_TrackPrice trackPrice, bool lossless, string targetCurrency)
     {
-      var subTestPrice = BuildAccuratePrice(trackPrice, lossless, targetCurrency);
+      var accuratePrice = BuildAccuratePrice(trackPrice, lossless, targetCurrency);
       // A price of zero or less shows as " Free"; the 999999 sentinel is still shown as a price.
-      return (trackPrice.Source + "," + ((subTestPrice > 0) ? CurrencyManager.GetCurrencySymbol(targetCurrency) + subTestPrice.ToString("F2") : " Free"));
+      return (trackPrice.Source + "," + ((accuratePrice > 0) ? CurrencyManager.GetCurrencySymbol(targetCurrency) + accuratePrice.ToString("F2") : " Free"));
     }
 
 
@@ -1934,14 +1934,14 @@ namespace Core
       // gives 2.49; for fixed the price becomes the weighting itself.
       if (!LosslessChargeType.Equals(LosslessChargeType.not_manually_charged))
       {
-        double lw = GetLosslessWeighting(currencyCode, price);
+        double weighting = GetLosslessWeighting(currencyCode, price);
         if (LosslessChargeType.Equals(LosslessChargeType.added))
         {
-          price = price + lw;
+          price = price + weighting;
         }
         if (LosslessChargeType.Equals(LosslessChargeType.@fixed))
         {
-          price = lw;
+          price = weighting;
         }
         if (LosslessChargeType.Equals(LosslessChargeType.not_available))
         {
@@ -2297,40 +2297,38 @@ namespace Core
           // duplicate lossy prices.
           if (validFormat.Equals(ValidMusicFormat.any) || validFormat.Equals(ValidMusicFormat.mp3) || validFormat.Equals(ValidMusicFormat.m4a))
           {
-            PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.wav))
           {
             var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-            PriceData p = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.stems_mp3))
           {
             // Lossy stems keep the raw price; lossless stems get the same weighting as lossless
             // single tracks.
-            var lossyStemPrice = rawPriceData.Price;
-            PriceData p = new PriceData(lossyStemPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyStemFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
           if (validFormat.Equals(ValidMusicFormat.stems_wav))
           {
             var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-            var losslessStemPrice = losslessPrice;
-            PriceData p = new PriceData(losslessStemPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
-            priceDataWithFormatAndConversion.Add(p);
+            PriceData formatPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessStemFormatKey, catNumber);
+            priceDataWithFormatAndConversion.Add(formatPriceData);
           }
         }
       }
       else
       {
         // Revert to default.. mp3 and lossless
-        PriceData p = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
-        priceDataWithFormatAndConversion.Add(p);
+        PriceData lossyPriceData = new PriceData(rawPriceData.Price, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LossyFormatKey, catNumber);
+        priceDataWithFormatAndConversion.Add(lossyPriceData);
         var losslessPrice = AddLosslessWeighting(rawPriceData.Price, rawPriceData.CurrencyCode);
-        PriceData pp = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
-        priceDataWithFormatAndConversion.Add(pp);
+        PriceData losslessPriceData = new PriceData(losslessPrice, rawPriceData.CurrencyIndicator, rawPriceData.CurrencyCode, Configuration.LosslessFormatKey, catNumber);
+        priceDataWithFormatAndConversion.Add(losslessPriceData);
       }
       return (priceDataWithFormatAndConversion);
     }

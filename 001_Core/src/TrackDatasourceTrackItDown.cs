@@ -203,9 +203,9 @@ namespace Core
                                     // separator is converted, so "A - B - C" becomes "A - B (C)".
                                     if (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) > -1)
                                     {
-                                        var set1 = sTitle.Substring(0, sTitle.LastIndexOf(" - ", StringComparison.Ordinal));
-                                        var set2 = sTitle.Substring(sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3, sTitle.Length - (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
-                                        sTitle = set1 + " (" + set2 + ")";
+                                        var titlePart = sTitle.Substring(0, sTitle.LastIndexOf(" - ", StringComparison.Ordinal));
+                                        var mixPart = sTitle.Substring(sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3, sTitle.Length - (sTitle.LastIndexOf(" - ", StringComparison.Ordinal) + 3));
+                                        sTitle = titlePart + " (" + mixPart + ")";
                                     }
                                     sTitle = sTitle.Trim();
                                     LogWriter.Debug("DEBUG Title[" + sTitle + "]");
@@ -508,7 +508,7 @@ namespace Core
                 nextPageUrl = EnsureURLIsComplete(StringHelper.DecodeHTMLEntities(nodeAttributeCollection["href"].Value));
             }
 
-            // The four-argument constructor is used here, so OlderTrackFound() reports false even
+            // The three-argument constructor is used here, so OlderTrackFound() reports false even
             // after the threshold stops the page; a stopped page shows up only as a null next-page
             // URL.
             return new TrackFetchResult(tracks, nextPageUrl, noOfTracksFound);

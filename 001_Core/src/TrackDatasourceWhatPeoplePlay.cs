@@ -78,12 +78,12 @@ namespace Core
                         break;
                     }
 
-                    // get PreviewURL
-                    var previewUrl = GetAttributeValue(trackHTML, "./div[@class='col_2']/div/p/a", "href");
-                    if (previewUrl != null)
+                    // get MoreInfoURL
+                    var moreInfoUrl = GetAttributeValue(trackHTML, "./div[@class='col_2']/div/p/a", "href");
+                    if (moreInfoUrl != null)
                     {
                         // Relative links from the page are made absolute by prefixing the domain.
-                        previewUrl = BaseDatasourceDomain + previewUrl;
+                        moreInfoUrl = BaseDatasourceDomain + moreInfoUrl;
                     }
 
                     // get Label
@@ -202,7 +202,7 @@ namespace Core
                     foreach (var track in additionalData.releaselist)
                     {
                         // extract track data
-                        var trackName = track.name.Trim();
+                        var trackArtist = track.name.Trim();
                         var trackTitle = track.title.Trim();
                         var bpm = track.bpm;
 
@@ -211,35 +211,35 @@ namespace Core
                         LogWriter.Debug("PreviewURL[" + previewURL + "]");
 
                         // extract price data
-                        var pricedata = new List<PriceData>();
+                        var prices = new List<PriceData>();
                         LogWriter.Debug("RawPrice[" + track.price + "]");
                         // The euro sign is added so the price text is read as euros.
                         var price = ConvertRawPriceToCurrency("€" + track.price);
                         price.Format = "320 MP3";
                         price.CatNumber = track.track_id;
-                        pricedata.Add(price);
+                        prices.Add(price);
                         // The lossless price is derived from the MP3 price with the lossless
                         // weighting added. Its catalogue number is the MP3 one with a "w" prefix.
                         var priceLossless = new PriceData(price) { Format = "WAV", Price = AddLosslessWeighting(price.Price, price.CurrencyCode), CatNumber = "w" + price.CatNumber };
 
-                        pricedata.Add(priceLossless);
+                        prices.Add(priceLossless);
 
                         // Every track in the release counts, whether or not it passes the data
                         // check.
                         noOfRawTracks++;
 
-                        var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(trackTitle, trackName, "", label, trackGenres.ToArray(), releaseDate, previewURL, coverUrl));
+                        var foundTrack = TrackComparisonManager.TransformRawTrackToStandardFormat(new DLL_Track(trackTitle, trackArtist, "", label, trackGenres.ToArray(), releaseDate, previewURL, coverUrl));
                         // add price data
-                        foreach (var priceData in pricedata)
+                        foreach (var priceData in prices)
                         {
                             foundTrack.AddPrice(Name, priceData);
                         }
 
-                        foundTrack.AddSource(Name, previewUrl);
+                        foundTrack.AddSource(Name, moreInfoUrl);
                         foundTrack.FromReleaseTitle = fromReleaseTitle;
                         foundTrack.Bpm = bpm;
 
-                        if (IsEnoughTrackData(trackTitle, trackName, pricedata, previewURL, previewUrl))
+                        if (IsEnoughTrackData(trackTitle, trackArtist, prices, previewURL, moreInfoUrl))
                         {
                             tracksFound.Add(foundTrack);
                             LogWriter.Debug("EXTRACTED " + foundTrack.DumpTrackData());
@@ -257,7 +257,7 @@ namespace Core
                 LogWriter.Debug("Missing Info Cells or basic track data");
             }
 
-            var nextPageLink = (string)null;
+            string nextPageLink = null;
             LogWriter.Debug("More pages? OlderTrackFound[" + olderTrackFound + "] noOfRawTracks[" + noOfRawTracks + "]");
 
             // Paging goes on only while no older track was seen and the page yielded at least one
@@ -307,9 +307,9 @@ namespace Core
             var pageIdx = sourceUrl.IndexOf("page", StringComparison.Ordinal);
             if (pageIdx > -1)
             {
-                var test = sourceUrl.Substring(pageIdx);
+                var pagePart = sourceUrl.Substring(pageIdx);
                 int parsedPage;
-                if (int.TryParse(test.Substring(test.IndexOf("/", StringComparison.Ordinal) + 1), out parsedPage))
+                if (int.TryParse(pagePart.Substring(pagePart.IndexOf("/", StringComparison.Ordinal) + 1), out parsedPage))
                 {
                     pageno = parsedPage;
                 }
@@ -345,12 +345,12 @@ namespace Core
             // At most 10 pages are fetched, whatever the configured search page limit.
             while (continueFetching && !BackgroundJobManager.StopIsPending() && pageno < 10)
             {
-                var testUrl = BuildTrackSearchURL(searchCriteria, pageno + 1, false);
+                var searchUrl = BuildTrackSearchURL(searchCriteria, pageno + 1, false);
                 var searchParms = BuildTrackSearchParameters(searchCriteria);
                 TrackFetchResult trackFetchResult = null;
                 try
                 {
-                    trackFetchResult = GetTracksFromSearchURL(testUrl, searchParms, IgnoreGenreWhenSearching, true);
+                    trackFetchResult = GetTracksFromSearchURL(searchUrl, searchParms, IgnoreGenreWhenSearching, true);
                 }
                 catch (ContentFetchException ex)
                 {
