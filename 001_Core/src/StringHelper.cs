@@ -261,11 +261,11 @@ namespace Core
             // Uses the last dot before any query string.
             var queryStart = url.IndexOf("?", StringComparison.Ordinal);
             if (queryStart > -1) { url = url.Substring(0, queryStart); }
-            int firstDot = url.LastIndexOf(".", StringComparison.Ordinal);   
+            int lastDot = url.LastIndexOf(".", StringComparison.Ordinal);   
          
-            if (firstDot > -1)
+            if (lastDot > -1)
             {
-                string dotFileExt = url.Substring(firstDot + 1);                
+                string dotFileExt = url.Substring(lastDot + 1);                
                 // Only 2 to 4 characters count as an extension; otherwise an empty string is
                 // returned.
                 if (dotFileExt.Length >= 2 && dotFileExt.Length <= 4)
