@@ -445,11 +445,11 @@ namespace Core
         {
             // Treats text before the first comma as the surname, e.g. "Smith, John" becomes "John
             // Smith".
-            int lastBracket = nameToChange.IndexOf(",", StringComparison.Ordinal);
-            if (lastBracket > -1)
+            int firstComma = nameToChange.IndexOf(",", StringComparison.Ordinal);
+            if (firstComma > -1)
             {
-                var surname = nameToChange.Substring(0, lastBracket);
-                var otherNames = nameToChange.Substring(lastBracket + 1, nameToChange.Length - (lastBracket + 1));
+                var surname = nameToChange.Substring(0, firstComma);
+                var otherNames = nameToChange.Substring(firstComma + 1, nameToChange.Length - (firstComma + 1));
                 return otherNames.Trim() + " " + surname.Trim();
             }
             return nameToChange;
