@@ -418,15 +418,15 @@ namespace Core
         /// </summary>
         public static string HashString(string value)
         {
-            var par = new MD5CryptoServiceProvider();
+            var md5 = new MD5CryptoServiceProvider();
             byte[] bytes = Encoding.UTF8.GetBytes(value);
-            bytes = par.ComputeHash(bytes);
-            string s = "";
+            bytes = md5.ComputeHash(bytes);
+            string hexHash = "";
             for (int i = 0; i < bytes.Length; i++)
             {
-                s += bytes[i].ToString("x2").ToLower();
+                hexHash += bytes[i].ToString("x2").ToLower();
             }
-            return s;
+            return hexHash;
         }
 
         #region stringmanipulation
