@@ -788,16 +788,14 @@ namespace Core.SyncLogic
                         throw new SyncException("Synch cancelled");
                     }
 
-                    var argDataType = action.DataType;
-                    if (argDataType.Equals(SyncDataType.Playlist))
+                    if (action.DataType.Equals(SyncDataType.Playlist))
                     {
                         UpdateProgress("Importing Playlist..", progressCounter);
                         // Each action gets an equal integer share of the 0..100 range. With 3
                         // actions the share is 100 / 3 = 33, so the bands are 0-33, 33-66 and
                         // 66-99, and the loop ends at 99 rather than 100.
                         _jobProgressHelper.SetupFlags(progressCounter, progressCounter + (100 / importActions.Count));
-                        var argWriteAction = action.WriteAction;
-                        if (argWriteAction.Equals(SynchWriteAction.Overwrite))
+                        if (action.WriteAction.Equals(SynchWriteAction.Overwrite))
                         {
                             // If the import also needs to overwrite preloads
                             if (SynchDataTypeInImportActions(SyncDataType.Preload, importActions))
@@ -869,13 +867,11 @@ namespace Core.SyncLogic
                         }
 
                     }
-                    argDataType = action.DataType;
-                    if (argDataType.Equals(SyncDataType.Shortlist))
+                    if (action.DataType.Equals(SyncDataType.Shortlist))
                     {
                         UpdateProgress("Importing Shortlist..", progressCounter);
                         _jobProgressHelper.SetupFlags(progressCounter, progressCounter + (100 / importActions.Count));
-                        var argWriteAction = action.WriteAction;
-                        if (argWriteAction.Equals(SynchWriteAction.Overwrite))
+                        if (action.WriteAction.Equals(SynchWriteAction.Overwrite))
                         {
                             // If the import also needs to overwrite preloads
                             if (SynchDataTypeInImportActions(SyncDataType.Preload, importActions))
@@ -934,13 +930,11 @@ namespace Core.SyncLogic
                             }
                         }
                     }
-                    argDataType = action.DataType;
-                    if (argDataType.Equals(SyncDataType.History))
+                    if (action.DataType.Equals(SyncDataType.History))
                     {
                         UpdateProgress("Importing History..", progressCounter);
                         _jobProgressHelper.SetupFlags(progressCounter, progressCounter + (100 / importActions.Count));
-                        var argWriteAction = action.WriteAction;
-                        if (argWriteAction.Equals(SynchWriteAction.Overwrite))
+                        if (action.WriteAction.Equals(SynchWriteAction.Overwrite))
                         {
                             // Overwrite clears the local history before the package items are
                             // added. Merge adds them alongside the existing items.
@@ -973,8 +967,7 @@ namespace Core.SyncLogic
                         }
 
                     }
-                    argDataType = action.DataType;
-                    if (argDataType.Equals(SyncDataType.Filters))
+                    if (action.DataType.Equals(SyncDataType.Filters))
                     {
                         UpdateProgress("Importing History..", progressCounter);
                         if (BackgroundJobManager.StopIsPending())
@@ -983,10 +976,9 @@ namespace Core.SyncLogic
                             throw new SyncException("Synch cancelled");
                         }
                         var filters = packageDataAccessManager.LoadFilters();
-                        var argWriteAction1 = action.WriteAction;
                         // Overwrite replaces all filters. Merge adds only the filters FilterExists
                         // does not already report, then persists in both cases.
-                        if (argWriteAction1.Equals(SynchWriteAction.Overwrite))
+                        if (action.WriteAction.Equals(SynchWriteAction.Overwrite))
                         {
                             _trackhunterApp.SetFilters(filters);
                             _trackhunterApp.PersistFilters();
@@ -1004,8 +996,7 @@ namespace Core.SyncLogic
                             _trackhunterApp.PersistFilters();
                         }
                     }
-                    argDataType = action.DataType;
-                    if (argDataType.Equals(SyncDataType.Settings))
+                    if (action.DataType.Equals(SyncDataType.Settings))
                     {
                         UpdateProgress("Importing Settings..", progressCounter);
                         if (BackgroundJobManager.StopIsPending())
