@@ -533,10 +533,10 @@ namespace Core.SyncLogic
             // Unzip package to temp dir
             try
             {
-                var fz = new FastZip();
+                var fastZip = new FastZip();
                 // A null filter passes every entry, so the whole archive is unpacked into the temp
                 // root.
-                fz.ExtractZip(archivePath, _tempPackageRootDirectory, null);
+                fastZip.ExtractZip(archivePath, _tempPackageRootDirectory, null);
             }
             catch (Exception ex)
             {
@@ -552,10 +552,10 @@ namespace Core.SyncLogic
             {
                 try
                 {
-                    var fz = new FastZip();
+                    var fastZip = new FastZip();
                     // A nested Preload.zip is unpacked into its own Preload folder. It is deleted
                     // afterwards so it is not mistaken for package data later.
-                    fz.ExtractZip(preloadArchive, Path.Combine(_tempPackageRootDirectory, "Preload"), null);
+                    fastZip.ExtractZip(preloadArchive, Path.Combine(_tempPackageRootDirectory, "Preload"), null);
                     File.Delete(preloadArchive);
                 }
                 catch (Exception ex)
