@@ -123,22 +123,22 @@ namespace Core
           LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Couldnt get cursor position of current media", false));
         }
 
-        var iSkipInSeconds = 0d;
+        var skipInSeconds = 0d;
         if (mediaDurationInSeconds > 0)
         {
           // For example, 10 percent of a 120-second preview is 12 seconds. An unknown or failed
           // duration gives a 0-second skip.
-          iSkipInSeconds = (mediaDurationInSeconds * (iSkipPercent / 100.0));
+          skipInSeconds = (mediaDurationInSeconds * (iSkipPercent / 100.0));
         }
 
-        LogWriter.Debug("Skipping current track forward by [" + iSkipInSeconds + "] seconds, CurrentPosition[" + currentTimeOfMediaInSeconds + "] MediaDuration[" + mediaDurationInSeconds + "]");
+        LogWriter.Debug("Skipping current track forward by [" + skipInSeconds + "] seconds, CurrentPosition[" + currentTimeOfMediaInSeconds + "] MediaDuration[" + mediaDurationInSeconds + "]");
         try
         {
-          _mediaPlayer.SkipForwardBySeconds(iSkipInSeconds);
+          _mediaPlayer.SkipForwardBySeconds(skipInSeconds);
         }
         catch (Exception e)
         {
-          LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed skipping forward [" + iSkipInSeconds + "] seconds in track", false));
+          LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed skipping forward [" + skipInSeconds + "] seconds in track", false));
         }
       }
     }
