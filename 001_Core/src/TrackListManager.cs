@@ -1096,7 +1096,7 @@ namespace Core
       // listened track and reset.
       if ((_trackListCursor > -1) && (_trackListCursor <= GetTrackList().Count))
       {
-        int _startTrackListCursor = _trackListCursor;
+        int startTrackListCursor = _trackListCursor;
         
         // Record last played track
         if (_trackListCursor > 0)
@@ -1305,16 +1305,16 @@ namespace Core
           // Skipped counts exclude the single normal advance. For example, moving from 3 to 4
           // reports nothing, while moving from 3 to 6 reports 3 skipped, which includes the track
           // now playing.
-          if ((_trackListCursor - _startTrackListCursor) > 1)
+          if ((_trackListCursor - startTrackListCursor) > 1)
           {
-            RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - _startTrackListCursor));
+            RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - startTrackListCursor));
           }
           return PlayFromCursor();  
         }
 
-        if ((_trackListCursor - _startTrackListCursor) > 1)
+        if ((_trackListCursor - startTrackListCursor) > 1)
         {
-          RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - _startTrackListCursor));
+          RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - startTrackListCursor));
         }
 
         LogWriter.Debug("End of track list reached, resetting cursor and stopping play");
