@@ -261,11 +261,11 @@ namespace Core
             // Uses the last dot before any query string.
             var queryStart = url.IndexOf("?", StringComparison.Ordinal);
             if (queryStart > -1) { url = url.Substring(0, queryStart); }
-            int firstDot = url.LastIndexOf(".", StringComparison.Ordinal);   
+            int lastDot = url.LastIndexOf(".", StringComparison.Ordinal);   
          
-            if (firstDot > -1)
+            if (lastDot > -1)
             {
-                string dotFileExt = url.Substring(firstDot + 1);                
+                string dotFileExt = url.Substring(lastDot + 1);                
                 // Only 2 to 4 characters count as an extension; otherwise an empty string is
                 // returned.
                 if (dotFileExt.Length >= 2 && dotFileExt.Length <= 4)
@@ -418,15 +418,15 @@ namespace Core
         /// </summary>
         public static string HashString(string value)
         {
-            var par = new MD5CryptoServiceProvider();
+            var md5 = new MD5CryptoServiceProvider();
             byte[] bytes = Encoding.UTF8.GetBytes(value);
-            bytes = par.ComputeHash(bytes);
-            string s = "";
+            bytes = md5.ComputeHash(bytes);
+            string hexHash = "";
             for (int i = 0; i < bytes.Length; i++)
             {
-                s += bytes[i].ToString("x2").ToLower();
+                hexHash += bytes[i].ToString("x2").ToLower();
             }
-            return s;
+            return hexHash;
         }
 
         #region stringmanipulation
@@ -445,11 +445,11 @@ namespace Core
         {
             // Treats text before the first comma as the surname, e.g. "Smith, John" becomes "John
             // Smith".
-            int lastBracket = nameToChange.IndexOf(",", StringComparison.Ordinal);
-            if (lastBracket > -1)
+            int firstComma = nameToChange.IndexOf(",", StringComparison.Ordinal);
+            if (firstComma > -1)
             {
-                var surname = nameToChange.Substring(0, lastBracket);
-                var otherNames = nameToChange.Substring(lastBracket + 1, nameToChange.Length - (lastBracket + 1));
+                var surname = nameToChange.Substring(0, firstComma);
+                var otherNames = nameToChange.Substring(firstComma + 1, nameToChange.Length - (firstComma + 1));
                 return otherNames.Trim() + " " + surname.Trim();
             }
             return nameToChange;

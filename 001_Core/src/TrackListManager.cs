@@ -123,22 +123,22 @@ namespace Core
           LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Couldnt get cursor position of current media", false));
         }
 
-        var iSkipInSeconds = 0d;
+        var skipInSeconds = 0d;
         if (mediaDurationInSeconds > 0)
         {
           // For example, 10 percent of a 120-second preview is 12 seconds. An unknown or failed
           // duration gives a 0-second skip.
-          iSkipInSeconds = (mediaDurationInSeconds * (iSkipPercent / 100.0));
+          skipInSeconds = (mediaDurationInSeconds * (iSkipPercent / 100.0));
         }
 
-        LogWriter.Debug("Skipping current track forward by [" + iSkipInSeconds + "] seconds, CurrentPosition[" + currentTimeOfMediaInSeconds + "] MediaDuration[" + mediaDurationInSeconds + "]");
+        LogWriter.Debug("Skipping current track forward by [" + skipInSeconds + "] seconds, CurrentPosition[" + currentTimeOfMediaInSeconds + "] MediaDuration[" + mediaDurationInSeconds + "]");
         try
         {
-          _mediaPlayer.SkipForwardBySeconds(iSkipInSeconds);
+          _mediaPlayer.SkipForwardBySeconds(skipInSeconds);
         }
         catch (Exception e)
         {
-          LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed skipping forward [" + iSkipInSeconds + "] seconds in track", false));
+          LogWriter.Error(ErrorHandler.ExtractExceptionInfo(e, "Failed skipping forward [" + skipInSeconds + "] seconds in track", false));
         }
       }
     }
@@ -1096,7 +1096,7 @@ namespace Core
       // listened track and reset.
       if ((_trackListCursor > -1) && (_trackListCursor <= GetTrackList().Count))
       {
-        int _startTrackListCursor = _trackListCursor;
+        int startTrackListCursor = _trackListCursor;
         
         // Record last played track
         if (_trackListCursor > 0)
@@ -1305,16 +1305,16 @@ namespace Core
           // Skipped counts exclude the single normal advance. For example, moving from 3 to 4
           // reports nothing, while moving from 3 to 6 reports 3 skipped, which includes the track
           // now playing.
-          if ((_trackListCursor - _startTrackListCursor) > 1)
+          if ((_trackListCursor - startTrackListCursor) > 1)
           {
-            RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - _startTrackListCursor));
+            RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - startTrackListCursor));
           }
           return PlayFromCursor();  
         }
 
-        if ((_trackListCursor - _startTrackListCursor) > 1)
+        if ((_trackListCursor - startTrackListCursor) > 1)
         {
-          RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - _startTrackListCursor));
+          RaiseNotificationMessageEvent(NotificationMessage.PlaylistTracksSkipped, String.Format("{0} tracks skipped on playlist", _trackListCursor - startTrackListCursor));
         }
 
         LogWriter.Debug("End of track list reached, resetting cursor and stopping play");
