@@ -650,7 +650,7 @@ namespace Core
 
         public List<KeyValuePair<string, int>> GetPlaylistBpmCounts()
         {
-            Dictionary<string, int> dateCounts = new Dictionary<string, int>() {
+            Dictionary<string, int> bpmCounts = new Dictionary<string, int>() {
                 { "less 70 BPM" , 0 },
                 { "70 to 100 BPM" , 0 },
                 { "101 to 110 BPM" , 0 },
@@ -664,41 +664,41 @@ namespace Core
             {
                 if (track.Bpm > 0 && track.Bpm < 70)
                 {
-                    dateCounts["less 70 BPM"]++;
+                    bpmCounts["less 70 BPM"]++;
                 }
 
                 if (track.Bpm >= 70 && track.Bpm <= 100)
                 {
-                    dateCounts["70 to 100 BPM"]++;
+                    bpmCounts["70 to 100 BPM"]++;
                 }
 
                 if (track.Bpm >= 101 && track.Bpm <= 110)
                 {
-                    dateCounts["101 to 110 BPM"]++;
+                    bpmCounts["101 to 110 BPM"]++;
                 }
 
                 if (track.Bpm >= 111 && track.Bpm <= 120)
                 {
-                    dateCounts["111 to 120 BPM"]++;
+                    bpmCounts["111 to 120 BPM"]++;
                 }
 
                 if (track.Bpm >= 121 && track.Bpm <= 130)
                 {
-                    dateCounts["121 to 130 BPM"]++;
+                    bpmCounts["121 to 130 BPM"]++;
                 }
 
                 if (track.Bpm >= 131 && track.Bpm <= 140)
                 {
-                    dateCounts["131 to 140 BPM"]++;
+                    bpmCounts["131 to 140 BPM"]++;
                 }
 
                 if (track.Bpm > 140)
                 {
-                    dateCounts["over 140 BPM"]++;
+                    bpmCounts["over 140 BPM"]++;
                 }
             }
 
-            return dateCounts.ToList();
+            return bpmCounts.ToList();
         }
 
         public List<KeyValuePair<string, int>> GetPlaylistGenreCounts()
