@@ -4414,11 +4414,11 @@ namespace Core
             //quit now so we don't even skip it
             if (ignoreArtist && _playlistManager.GetPlayingTrack() != null)
             {
-                var track = _playlistManager.GetPlayingTrack().Artist;
+                var artist = _playlistManager.GetPlayingTrack().Artist;
 
-                if (!String.IsNullOrEmpty(track))
+                if (!String.IsNullOrEmpty(artist))
                 {
-                    AddFilter(new DLL_Filter("artist", "exclude", track, "contains"));
+                    AddFilter(new DLL_Filter("artist", "exclude", artist, "contains"));
                 }
             }
 
@@ -4468,11 +4468,11 @@ namespace Core
             //quit now so we don't even skip it
             if (ignoreLabel && _playlistManager.GetPlayingTrack() != null)
             {
-                var track = _playlistManager.GetPlayingTrack().PublishingLabel;
+                var publishingLabel = _playlistManager.GetPlayingTrack().PublishingLabel;
 
-                if (!String.IsNullOrEmpty(track))
+                if (!String.IsNullOrEmpty(publishingLabel))
                 {
-                    AddFilter(new DLL_Filter("label", "exclude", track, "contains"));
+                    AddFilter(new DLL_Filter("label", "exclude", publishingLabel, "contains"));
                 }
             }
 
