@@ -4046,9 +4046,9 @@ namespace Core
 
                 if (!preloadFailed && _playlistManager.PreloadTrack(track.Track))
                 {
-                    foreach (var listType1 in track.TrackListTypes)
+                    foreach (var trackListType in track.TrackListTypes)
                     {
-                        _dataAccessManager.UpdateTrackInList(track.Track, listType1, "Preload");
+                        _dataAccessManager.UpdateTrackInList(track.Track, trackListType, "Preload");
                     }
 
                     jobActionResult = JobActionResult.Success;
