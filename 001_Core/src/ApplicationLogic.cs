@@ -2755,8 +2755,8 @@ namespace Core
                                 bytesSoFar += bytesRead;
 
                                 var doubleBytesSoFar = (double)bytesSoFar;
-                                var dbByteArray = (double)Math.Max(fileSize, bytesSoFar);
-                                int percentDone = (int)((doubleBytesSoFar / dbByteArray) * 100);
+                                var totalBytes = (double)Math.Max(fileSize, bytesSoFar);
+                                int percentDone = (int)((doubleBytesSoFar / totalBytes) * 100);
 
                                 if (DownloadProgressEvent != null)
                                     DownloadProgressEvent(percentDone);
