@@ -2754,9 +2754,8 @@ namespace Core
                                 streamLocal.Write(buffer, 0, bytesRead);
                                 bytesSoFar += bytesRead;
 
-                                var doubleBytesSoFar = (double)bytesSoFar;
                                 var totalBytes = (double)Math.Max(fileSize, bytesSoFar);
-                                int percentDone = (int)((doubleBytesSoFar / totalBytes) * 100);
+                                int percentDone = (int)((bytesSoFar / totalBytes) * 100);
 
                                 if (DownloadProgressEvent != null)
                                     DownloadProgressEvent(percentDone);
