@@ -3751,7 +3751,7 @@ namespace Core
                     {
                         filteredTracks = _filterManager.FilterTracks(getTracksResponse.Tracks, filterMode, false);
 
-                        stepSize = 100.0 / ((double)getTracksResponse.TotalTracks / (double)ApiUtils.TracksToReturnDuringGet);
+                        stepSize = 100.0 / ((double)getTracksResponse.TotalTracks / ApiUtils.TracksToReturnDuringGet);
 
                         if (getTracksResponse.TotalTracks > (getTracksResponse.Offset + getTracksResponse.Tracks.Count))
                         {
@@ -4641,7 +4641,7 @@ namespace Core
                 BackgroundJobManager.UpdateGUIForJobState(jobName, 0, false);
             }
 
-            var stepSize = (100F / (float)tracksToRemove.Count);
+            var stepSize = (100F / tracksToRemove.Count);
             float progress = 0;
             var tracksRemovedBuffer = new List<DLL_Track>();
 
