@@ -2661,9 +2661,9 @@ namespace Core
             return false;
         }
 
-        private void MarkPlaylistListenedProgressUpdate(int numberOfTracksAdded, String message)
+        private void MarkPlaylistListenedProgressUpdate(int numberOfTracksMarked, String message)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * numberOfTracksAdded;
+            _foregroundJobProgress += _foregoundJobProgressBarStep * numberOfTracksMarked;
 
             BackgroundJobManager.UpdateGUIForJobState(
                 "Marking playlist listened..", (int)_foregroundJobProgress, false);
