@@ -90,7 +90,7 @@ namespace Core
         private Boolean _fastListenModeEnabled;
         private Boolean _installUpdateOnExit;
         private double _foregroundJobProgress = 0;
-        private double _foregoundJobProgressBarStep = 0;
+        private double _foregroundJobProgressBarStep = 0;
         private MusicFileTypes _musicFileTypeInView = MusicFileTypes.All;
         private Boolean _trackFailedToPlay;
         private Boolean _debugModeEnabled;
@@ -1886,7 +1886,7 @@ namespace Core
 
         private void MigrateStorage()
         {
-            _foregoundJobProgressBarStep = 100.0 / _storageMigrator.GetTotalMigrationSteps();
+            _foregroundJobProgressBarStep = 100.0 / _storageMigrator.GetTotalMigrationSteps();
 
             LogWriter.Debug("Starting storage migration");
 
@@ -1994,7 +1994,7 @@ namespace Core
 
         public void MigrateStorageProgressUpdate(int stepsCompleted)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * stepsCompleted;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * stepsCompleted;
 
             BackgroundJobManager.UpdateGUIForJobState(
                 "Migrating storage..", (int)_foregroundJobProgress, false);
@@ -2643,7 +2643,7 @@ namespace Core
                     "Marking playlist listened..", 0, false);
 
                 _foregroundJobProgress = 0;
-                _foregoundJobProgressBarStep = 100.0 / _playlistManager.GetUnlistenedCount();
+                _foregroundJobProgressBarStep = 100.0 / _playlistManager.GetUnlistenedCount();
 
                 _dataAccessManager.BulkOperationProgressEvent += MarkPlaylistListenedProgressUpdate;
                 _playlistManager.MarkAllAsListened(recordForAutoSync);
@@ -2663,7 +2663,7 @@ namespace Core
 
         private void MarkPlaylistListenedProgressUpdate(int numberOfTracksMarked, String message)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * numberOfTracksMarked;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * numberOfTracksMarked;
 
             BackgroundJobManager.UpdateGUIForJobState(
                 "Marking playlist listened..", (int)_foregroundJobProgress, false);
@@ -3092,7 +3092,7 @@ namespace Core
 
         private void TracksLoadedToTrackList(List<DLL_Track> tracksAdded, TrackListType list)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * tracksAdded.Count;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * tracksAdded.Count;
 
             if (list.Equals(TrackListType.Playlist))
             {
@@ -3153,7 +3153,7 @@ namespace Core
             BackgroundJobManager.UpdateGUIForJobState("Loading playlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
 
             if (!_playlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder))
             {
@@ -3175,7 +3175,7 @@ namespace Core
                 "Loading shortlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
 
             if (!_shortlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder))
             {
@@ -3201,7 +3201,7 @@ namespace Core
             BackgroundJobManager.UpdateGUIForJobState("Loading playlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
 
             _playlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder, typeToShow);
 
@@ -3213,7 +3213,7 @@ namespace Core
                 "Loading shortlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
 
             _shortlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder, typeToShow);
 
