@@ -37,8 +37,8 @@ namespace Core
 {
     public class ApplicationLogic
     {
-        public delegate void LoadEventHandler(ApplicationLogic l, String message);
-        public delegate void TrackListClearedEventHandler(ApplicationLogic l, TrackListType type);
+        public delegate void LoadEventHandler(ApplicationLogic applicationLogic, String message);
+        public delegate void TrackListClearedEventHandler(ApplicationLogic applicationLogic, TrackListType type);
         public delegate void CleanupProgressEventHandler(int progress, JobActionResult actionResult);
         public delegate void JobFrameUpdateEventHandler(String message, int progress, JobActionResult actionResult, bool showCancelButton);
         public delegate MessageResult ShowMessageEventHandler(String title, String message, MessageType messageType, MessageButtons messageButtons);
@@ -90,7 +90,7 @@ namespace Core
         private Boolean _fastListenModeEnabled;
         private Boolean _installUpdateOnExit;
         private double _foregroundJobProgress = 0;
-        private double _foregoundJobProgressBarStep = 0;
+        private double _foregroundJobProgressBarStep = 0;
         private MusicFileTypes _musicFileTypeInView = MusicFileTypes.All;
         private Boolean _trackFailedToPlay;
         private Boolean _debugModeEnabled;
@@ -650,7 +650,7 @@ namespace Core
 
         public List<KeyValuePair<string, int>> GetPlaylistBpmCounts()
         {
-            Dictionary<string, int> dateCounts = new Dictionary<string, int>() {
+            Dictionary<string, int> bpmCounts = new Dictionary<string, int>() {
                 { "less 70 BPM" , 0 },
                 { "70 to 100 BPM" , 0 },
                 { "101 to 110 BPM" , 0 },
@@ -664,41 +664,41 @@ namespace Core
             {
                 if (track.Bpm > 0 && track.Bpm < 70)
                 {
-                    dateCounts["less 70 BPM"]++;
+                    bpmCounts["less 70 BPM"]++;
                 }
 
                 if (track.Bpm >= 70 && track.Bpm <= 100)
                 {
-                    dateCounts["70 to 100 BPM"]++;
+                    bpmCounts["70 to 100 BPM"]++;
                 }
 
                 if (track.Bpm >= 101 && track.Bpm <= 110)
                 {
-                    dateCounts["101 to 110 BPM"]++;
+                    bpmCounts["101 to 110 BPM"]++;
                 }
 
                 if (track.Bpm >= 111 && track.Bpm <= 120)
                 {
-                    dateCounts["111 to 120 BPM"]++;
+                    bpmCounts["111 to 120 BPM"]++;
                 }
 
                 if (track.Bpm >= 121 && track.Bpm <= 130)
                 {
-                    dateCounts["121 to 130 BPM"]++;
+                    bpmCounts["121 to 130 BPM"]++;
                 }
 
                 if (track.Bpm >= 131 && track.Bpm <= 140)
                 {
-                    dateCounts["131 to 140 BPM"]++;
+                    bpmCounts["131 to 140 BPM"]++;
                 }
 
                 if (track.Bpm > 140)
                 {
-                    dateCounts["over 140 BPM"]++;
+                    bpmCounts["over 140 BPM"]++;
                 }
             }
 
-            return dateCounts.ToList();
+            return bpmCounts.ToList();
         }
 
         public List<KeyValuePair<string, int>> GetPlaylistGenreCounts()
@@ -1886,7 +1886,7 @@ namespace Core
 
         private void MigrateStorage()
         {
-            _foregoundJobProgressBarStep = 100.0 / _storageMigrator.GetTotalMigrationSteps();
+            _foregroundJobProgressBarStep = 100.0 / _storageMigrator.GetTotalMigrationSteps();
 
             LogWriter.Debug("Starting storage migration");
 
@@ -1994,7 +1994,7 @@ namespace Core
 
         public void MigrateStorageProgressUpdate(int stepsCompleted)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * stepsCompleted;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * stepsCompleted;
 
             BackgroundJobManager.UpdateGUIForJobState(
                 "Migrating storage..", (int)_foregroundJobProgress, false);
@@ -2643,7 +2643,7 @@ namespace Core
                     "Marking playlist listened..", 0, false);
 
                 _foregroundJobProgress = 0;
-                _foregoundJobProgressBarStep = 100.0 / _playlistManager.GetUnlistenedCount();
+                _foregroundJobProgressBarStep = 100.0 / _playlistManager.GetUnlistenedCount();
 
                 _dataAccessManager.BulkOperationProgressEvent += MarkPlaylistListenedProgressUpdate;
                 _playlistManager.MarkAllAsListened(recordForAutoSync);
@@ -2661,9 +2661,9 @@ namespace Core
             return false;
         }
 
-        private void MarkPlaylistListenedProgressUpdate(int numberOfTracksAdded, String message)
+        private void MarkPlaylistListenedProgressUpdate(int numberOfTracksMarked, String message)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * numberOfTracksAdded;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * numberOfTracksMarked;
 
             BackgroundJobManager.UpdateGUIForJobState(
                 "Marking playlist listened..", (int)_foregroundJobProgress, false);
@@ -2754,9 +2754,8 @@ namespace Core
                                 streamLocal.Write(buffer, 0, bytesRead);
                                 bytesSoFar += bytesRead;
 
-                                var doubleBytesSoFar = (double)bytesSoFar;
-                                var dbByteArray = (double)Math.Max(fileSize, bytesSoFar);
-                                int percentDone = (int)((doubleBytesSoFar / dbByteArray) * 100);
+                                var totalBytes = (double)Math.Max(fileSize, bytesSoFar);
+                                int percentDone = (int)((bytesSoFar / totalBytes) * 100);
 
                                 if (DownloadProgressEvent != null)
                                     DownloadProgressEvent(percentDone);
@@ -3093,7 +3092,7 @@ namespace Core
 
         private void TracksLoadedToTrackList(List<DLL_Track> tracksAdded, TrackListType list)
         {
-            _foregroundJobProgress += _foregoundJobProgressBarStep * tracksAdded.Count;
+            _foregroundJobProgress += _foregroundJobProgressBarStep * tracksAdded.Count;
 
             if (list.Equals(TrackListType.Playlist))
             {
@@ -3154,7 +3153,7 @@ namespace Core
             BackgroundJobManager.UpdateGUIForJobState("Loading playlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
 
             if (!_playlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder))
             {
@@ -3176,7 +3175,7 @@ namespace Core
                 "Loading shortlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
 
             if (!_shortlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder))
             {
@@ -3202,7 +3201,7 @@ namespace Core
             BackgroundJobManager.UpdateGUIForJobState("Loading playlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Playlist");
 
             _playlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder, typeToShow);
 
@@ -3214,7 +3213,7 @@ namespace Core
                 "Loading shortlist..", 0, false);
 
             _foregroundJobProgress = 0;
-            _foregoundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
+            _foregroundJobProgressBarStep = 100.0 / _dataAccessManager.GetTrackListCount("Shortlist");
 
             _shortlistManager.LoadTrackList(_appSettings.sSortKey, _appSettings.sSortOrder, typeToShow);
 
@@ -3752,7 +3751,7 @@ namespace Core
                     {
                         filteredTracks = _filterManager.FilterTracks(getTracksResponse.Tracks, filterMode, false);
 
-                        stepSize = 100.0 / ((double)getTracksResponse.TotalTracks / (double)ApiUtils.TracksToReturnDuringGet);
+                        stepSize = 100.0 / ((double)getTracksResponse.TotalTracks / ApiUtils.TracksToReturnDuringGet);
 
                         if (getTracksResponse.TotalTracks > (getTracksResponse.Offset + getTracksResponse.Tracks.Count))
                         {
@@ -4046,9 +4045,9 @@ namespace Core
 
                 if (!preloadFailed && _playlistManager.PreloadTrack(track.Track))
                 {
-                    foreach (var listType1 in track.TrackListTypes)
+                    foreach (var trackListType in track.TrackListTypes)
                     {
-                        _dataAccessManager.UpdateTrackInList(track.Track, listType1, "Preload");
+                        _dataAccessManager.UpdateTrackInList(track.Track, trackListType, "Preload");
                     }
 
                     jobActionResult = JobActionResult.Success;
@@ -4414,11 +4413,11 @@ namespace Core
             //quit now so we don't even skip it
             if (ignoreArtist && _playlistManager.GetPlayingTrack() != null)
             {
-                var track = _playlistManager.GetPlayingTrack().Artist;
+                var artist = _playlistManager.GetPlayingTrack().Artist;
 
-                if (!String.IsNullOrEmpty(track))
+                if (!String.IsNullOrEmpty(artist))
                 {
-                    AddFilter(new DLL_Filter("artist", "exclude", track, "contains"));
+                    AddFilter(new DLL_Filter("artist", "exclude", artist, "contains"));
                 }
             }
 
@@ -4468,11 +4467,11 @@ namespace Core
             //quit now so we don't even skip it
             if (ignoreLabel && _playlistManager.GetPlayingTrack() != null)
             {
-                var track = _playlistManager.GetPlayingTrack().PublishingLabel;
+                var publishingLabel = _playlistManager.GetPlayingTrack().PublishingLabel;
 
-                if (!String.IsNullOrEmpty(track))
+                if (!String.IsNullOrEmpty(publishingLabel))
                 {
-                    AddFilter(new DLL_Filter("label", "exclude", track, "contains"));
+                    AddFilter(new DLL_Filter("label", "exclude", publishingLabel, "contains"));
                 }
             }
 
@@ -4642,7 +4641,7 @@ namespace Core
                 BackgroundJobManager.UpdateGUIForJobState(jobName, 0, false);
             }
 
-            var stepSize = (100F / (float)tracksToRemove.Count);
+            var stepSize = (100F / tracksToRemove.Count);
             float progress = 0;
             var tracksRemovedBuffer = new List<DLL_Track>();
 
