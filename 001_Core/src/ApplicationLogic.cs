@@ -37,8 +37,8 @@ namespace Core
 {
     public class ApplicationLogic
     {
-        public delegate void LoadEventHandler(ApplicationLogic applicationLogic, String message);
-        public delegate void TrackListClearedEventHandler(ApplicationLogic applicationLogic, TrackListType type);
+        public delegate void LoadEventHandler(ApplicationLogic l, String message);
+        public delegate void TrackListClearedEventHandler(ApplicationLogic l, TrackListType type);
         public delegate void CleanupProgressEventHandler(int progress, JobActionResult actionResult);
         public delegate void JobFrameUpdateEventHandler(String message, int progress, JobActionResult actionResult, bool showCancelButton);
         public delegate MessageResult ShowMessageEventHandler(String title, String message, MessageType messageType, MessageButtons messageButtons);
