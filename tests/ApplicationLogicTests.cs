@@ -317,6 +317,10 @@ namespace Tests
                     exported = Names(session.App.GetPlaylistArray());
                     Assert.True(SyncHelper.ExportPackage(package, new List<SyncDataType> { SyncDataType.Playlist }));
                     session.WaitForJob();
+                    // a second package job in the same run opens the package database again
+                    Assert.True(SyncHelper.ExportPackage(package, new List<SyncDataType> { SyncDataType.Playlist }));
+                    session.WaitForJob();
+                    Assert.Equal(2, session.Messages.Count(m => m.StartsWith("Export package: The package was saved")));
                 }
                 Assert.True(File.Exists(package));
 

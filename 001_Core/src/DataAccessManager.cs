@@ -2569,7 +2569,7 @@ namespace Core
 
 		internal void Close()
 		{
-			_databaseManager.Disconnect();
+			_databaseManager.Cleanup();
 		}
 
 		/// <summary>
